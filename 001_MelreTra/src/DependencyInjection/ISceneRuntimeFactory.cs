@@ -1,0 +1,7 @@
+namespace MelreTra.DependencyInjection;
+
+public interface ISceneRuntimeFactory
+{
+    SceneRuntime Create(
+        Scene scene);
+}

@@ -1,0 +1,7 @@
+namespace MelreTra.Hosting;
+
+public enum AssemblyImageDomainKind
+{
+    Collectible = 0,
+    Interpreter = 1,
+}

@@ -1,0 +1,40 @@
+using System;
+
+namespace MelreTra;
+
+/// <summary>
+/// Turns values to text and back, and compiles text to bytes; converters can be added and later
+/// removed per assembly.
+/// </summary>
+public interface ITextDataCodec
+{
+    string Serialize(
+        object value);
+
+    /// <summary>
+    /// The strict flag is passed through to the codec, which decides how unknown or mismatched
+    /// input is handled.
+    /// </summary>
+    object Deserialize(
+        string text,
+        Type type,
+        bool strict);
+
+    byte[] Compile(
+        global::System.ReadOnlySpan<byte> text,
+        System.Threading.CancellationToken cancellationToken);
+
+    void RegisterConverter(
+        object converter);
+
+    /// <summary>
+    /// Removes every converter that came from the given assembly, so that assembly can be unloaded
+    /// without leftover references.
+    /// </summary>
+    void UnregisterConverters(
+        global::System.Reflection.Assembly assembly);
+
+    bool TryGetConverterVersion(
+        object exclusiveConverter,
+        out int version);
+}

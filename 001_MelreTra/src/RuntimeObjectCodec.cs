@@ -1,0 +1,89 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+
+namespace MelreTra;
+
+/// <summary>
+/// One serializer family for one engine object type and its durable address namespace.
+/// </summary>
+public abstract class RuntimeObjectCodec
+{
+    public abstract System.Type ObjectType { get; }
+
+    public abstract BObject ReadReference(string reference,
+        System.Collections.Generic.IReadOnlyDictionary<string, string> legacyFields = null);
+    public abstract string WriteReference(BObject value);
+
+    /// <summary>
+    /// Clears process-local identity caches when a new scene owns all previously cached values.
+    /// </summary>
+    public virtual void ClearReferences()
+    {
+    }
+
+    /// <summary>
+    /// Clones the supplied engine object. Asset codecs preserve durable identity and clear runtime life.
+    /// </summary>
+    public virtual BObject Clone(BObject value)
+        => throw new System.NotSupportedException(
+            "Instantiate does not support " + value.GetType().FullName + ".");
+
+    /// <summary>
+    /// Constructs an isolated clone target. Scene clone targets are allocated before population so
+    /// GameObjects and behaviours can safely reference each other.
+    /// </summary>
+    public virtual BObject CreateCloneInstance()
+        => RuntimeTypeCache.GetFactory(ObjectType)?.Invoke() as BObject ??
+           throw new System.NotSupportedException("Cannot construct an isolated " + ObjectType.FullName + ".");
+}
+
+/// <summary>
+/// Registry that lets engine modules contribute object references without exposing their types
+/// to MelreTra.Core.
+/// </summary>
+public static class RuntimeObjectCodecs
+{
+    private static readonly ConcurrentDictionary<System.Type, RuntimeObjectCodec>
+        Codecs = new();
+
+    public static void Register(RuntimeObjectCodec codec)
+    {
+        System.ArgumentNullException.ThrowIfNull(codec);
+        // Abstract types are accepted here, unlike the resource codec registry.
+        if (!typeof(BObject).IsAssignableFrom(codec.ObjectType))
+            throw new System.ArgumentException(
+                "Object codecs must describe an engine object type.", nameof(codec));
+        // One codec per exact type; a later registration silently replaces the earlier one.
+        Codecs[codec.ObjectType] = codec;
+    }
+
+    public static RuntimeObjectCodec Find(System.Type type)
+        => ((IReadOnlyDictionary<System.Type, RuntimeObjectCodec>)Codecs).GetValueOrDefault(type);
+
+    internal static void ClearReferences()
+    {
+        foreach (var codec in Codecs.Values) codec.ClearReferences();
+    }
+
+    public static bool IsReferenceType(System.Type type)
+        => typeof(BAsset).IsAssignableFrom(type) || Codecs.ContainsKey(type);
+
+    public static BObject ReadReference(System.Type type, string reference,
+        System.Collections.Generic.IReadOnlyDictionary<string, string> legacyFields = null)
+    {
+        // Blank references read as null without consulting any codec.
+        if (string.IsNullOrWhiteSpace(reference)) return null;
+        var codec = Find(type);
+        if (codec is null)
+            return BAssetReferenceLoader.LoadObjectReference(reference, type);
+
+        // Structural codecs are responsible for their own legacy field recognition.
+        return codec.ReadReference(reference, legacyFields);
+    }
+
+    public static void UnregisterAssembly(System.Reflection.Assembly assembly)
+    {
+        foreach (var entry in Codecs)
+            if (entry.Value.GetType().Assembly == assembly) Codecs.TryRemove(entry);
+    }
+}

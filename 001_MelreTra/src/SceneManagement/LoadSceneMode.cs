@@ -1,0 +1,9 @@
+using System;
+
+namespace MelreTra.SceneManagement;
+
+public enum LoadSceneMode
+{
+    Single = 0,
+    Additive = 1,
+}

@@ -1,0 +1,7 @@
+namespace MelreTra;
+
+public enum Space
+{
+    World = 0,
+    Self = 1,
+}

@@ -1,0 +1,6 @@
+namespace MelreTra.Launcher;
+
+/// <summary>
+/// Kind of change a file undergoes in an update.
+/// </summary>
+internal enum LauncherUpdateChangeKind { Added, Modified, Deleted }
