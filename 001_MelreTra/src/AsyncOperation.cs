@@ -114,8 +114,8 @@ public class AsyncOperation
     protected void Start(Func<BCancellationToken, BTask> operation)
     {
         ArgumentNullException.ThrowIfNull(operation);
-        // Ready is the default status, so only a fresh operation passes this check.
-        if (_status != AsyncOperationStatus.Ready)
+        // Created is the default status, so only a fresh operation passes this check.
+        if (_status != AsyncOperationStatus.Created)
             throw new InvalidOperationException("An AsyncOperation can only be started once.");
 
         _status = AsyncOperationStatus.Running;

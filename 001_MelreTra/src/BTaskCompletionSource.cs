@@ -20,3 +20,19 @@ public sealed class BTaskCompletionSource : BTask
     public new bool TrySetCanceled(BCancellationToken cancellationToken = default) => base.TrySetCanceled(cancellationToken);
     private static InvalidOperationException AlreadyCompleted() => new("The BTask completion source has already completed.");
 }
+
+/// <summary>
+/// The generic source is its task as well; Task returns this instance.
+/// </summary>
+public sealed class BTaskCompletionSource<TResult> : BTask<TResult>
+{
+    public BTaskCompletionSource() : base(BTaskScheduler.Main) { }
+    public BTask<TResult> Task => this;
+    public void SetResult(TResult result) { if (!TrySetResult(result)) throw AlreadyCompleted(); }
+    public void SetException(Exception exception) { if (!TrySetException(exception)) throw AlreadyCompleted(); }
+    public void SetCanceled(BCancellationToken cancellationToken = default) { if (!TrySetCanceled(cancellationToken)) throw AlreadyCompleted(); }
+    public new bool TrySetResult(TResult result) => base.TrySetResult(result);
+    public new bool TrySetException(Exception exception) => base.TrySetException(exception);
+    public new bool TrySetCanceled(BCancellationToken cancellationToken = default) => base.TrySetCanceled(cancellationToken);
+    private static InvalidOperationException AlreadyCompleted() => new("The BTask completion source has already completed.");
+}

@@ -210,3 +210,33 @@ public sealed class BValueTaskCompletionSource<TResult> : BTask<TResult>
     public new bool TrySetCanceled(BCancellationToken cancellationToken = default) => base.TrySetCanceled(cancellationToken);
     private static InvalidOperationException AlreadyCompleted() => new("The BValueTask completion source has already completed.");
 }
+
+/// <summary>Value-type wrapper for a BTask without a result; the default value is already completed.</summary>
+[AsyncMethodBuilder(typeof(BValueTaskMethodBuilder))]
+public readonly struct BValueTask
+{
+    private readonly BTask _source;
+
+    public BValueTask(BTask source) => _source = source ?? throw new ArgumentNullException(nameof(source));
+
+    public static BValueTask CompletedTask => default;
+    public bool IsCompleted => _source?.IsCompleted ?? true;
+    public bool IsCompletedSuccessfully => _source?.IsCompletedSuccessfully ?? true;
+    public BTaskAwaiter GetAwaiter() => AsBTask().GetAwaiter();
+    public BTask AsBTask() => _source ?? BTask.CompletedTask;
+}
+
+public struct BValueTaskMethodBuilder
+{
+    private BTaskMethodBuilder _builder;
+    public static BValueTaskMethodBuilder Create() => new() { _builder = BTaskMethodBuilder.Create() };
+    public BValueTask Task => new(_builder.Task);
+    public void SetResult() => _builder.SetResult();
+    public void SetException(Exception exception) => _builder.SetException(exception);
+    public void SetStateMachine(IAsyncStateMachine stateMachine) => _builder.SetStateMachine(stateMachine);
+    public void Start<TStateMachine>(ref TStateMachine stateMachine) where TStateMachine : IAsyncStateMachine => _builder.Start(ref stateMachine);
+    public void AwaitOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
+        where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine => _builder.AwaitOnCompleted(ref awaiter, ref stateMachine);
+    public void AwaitUnsafeOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
+        where TAwaiter : ICriticalNotifyCompletion where TStateMachine : IAsyncStateMachine => _builder.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine);
+}

@@ -82,7 +82,7 @@ public class AsyncLoadBatch<T> : AsyncOperation, System.IDisposable where T : cl
         _fractions = new float[count];
         _loader = loader;
         _release = release;
-        _externalCancellation = cancellationToken.Register(Cancel);
+        _externalCancellation = cancellationToken.Register(() => Cancel());
         // Workers are capped at the item count, so a batch of 3 items with a cap of 4 starts only
         // 3 workers.
         Start(token => RunAsync(System.Math.Min(count, maximumConcurrency), token));

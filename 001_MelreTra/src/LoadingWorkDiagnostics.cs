@@ -39,3 +39,8 @@ internal static class CooperativeLoadingDiagnostics
     internal static void StepReturned(IDisposable handle, long frame, CooperativeWorkStatus status) => Sink?.StepReturned(handle, frame, status);
     internal static void End(IDisposable handle, long frame, bool success) => Sink?.End(handle, frame, success);
 }
+
+/// <summary>A capture of loading work taken by the registered <see cref="ILoadingWorkDiagnostics"/>.</summary>
+public class LoadingWorkDiagnosticsSnapshot
+{
+}

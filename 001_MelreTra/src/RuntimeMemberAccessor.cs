@@ -1,5 +1,3 @@
-using MelreTra.Core.Diagnostics;
-
 namespace MelreTra;
 
 /// <summary>

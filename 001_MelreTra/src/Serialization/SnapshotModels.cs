@@ -65,7 +65,7 @@ internal sealed class TransformData
 	/// <summary>
 	/// The default scale is (1, 1), and position defaults to (0, 0).
 	/// </summary>
-	public FixedVector2Data LocalScale { get; set; } = new((fixed_lib.Fix64)1, (fixed_lib.Fix64)1);
+	public FixedVector2Data LocalScale { get; set; } = new((Fix64)1, (Fix64)1);
 	public Dictionary<string, string> Fields { get; set; } = [];
 	public ComponentGraphData? Graph { get; set; }
 }
@@ -95,7 +95,7 @@ internal sealed class PrefabReferenceData
 internal sealed class FixedVector2Data
 {
 	public FixedVector2Data() { }
-	public FixedVector2Data(MelreTra.Mathematics.Vector2 value)
+	public FixedVector2Data(Vector2 value)
 	{
 		// Written with Fix64.ToString and read back by Fix64.Parse in ToVector2, so both must
 		// agree on the text format.
@@ -103,8 +103,8 @@ internal sealed class FixedVector2Data
 		Y = value.y.ToString();
 	}
 
-	public FixedVector2Data(fixed_lib.Fix64 x, fixed_lib.Fix64 y) : this(new MelreTra.Mathematics.Vector2(x, y)) { }
+	public FixedVector2Data(Fix64 x, Fix64 y) : this(new Vector2(x, y)) { }
 	public string X { get; set; } = "0";
 	public string Y { get; set; } = "0";
-	public MelreTra.Mathematics.Vector2 ToVector2() => new(fixed_lib.Fix64.Parse(X), fixed_lib.Fix64.Parse(Y));
+	public Vector2 ToVector2() => new(Fix64.Parse(X), Fix64.Parse(Y));
 }
