@@ -118,7 +118,8 @@ public readonly struct Fix64 : IEquatable<Fix64>, IComparable<Fix64>
             term = -term * square / ((2 * n) * (2 * n + 1));
             sum += term;
         }
-        return sum;
+        // Rounding in the series can pass 1 by a few raw units near a quarter turn.
+        return sum > One ? One : sum < -One ? -One : sum;
     }
 
     public static Fix64 Cos(Fix64 radians) => Sin(radians + HalfPi);

@@ -91,8 +91,8 @@ public readonly
             return false;
         }
         // The first 16 digits are the high half, matching ToString, so Parse(h.ToString()) == h.
-        if (!ulong.TryParse(hash.AsSpan(0, 16), System.Globalization.NumberStyles.HexNumber, null, out ulong high) ||
-            !ulong.TryParse(hash.AsSpan(16), System.Globalization.NumberStyles.HexNumber, null, out ulong low))
+        if (!ulong.TryParse(hash.AsSpan(0, 16), System.Globalization.NumberStyles.AllowHexSpecifier, null, out ulong high) ||
+            !ulong.TryParse(hash.AsSpan(16), System.Globalization.NumberStyles.AllowHexSpecifier, null, out ulong low))
         {
             return false;
         }
