@@ -30,6 +30,12 @@ namespace System.Collections.Generic
 namespace MelreTra
 {
     [Microsoft.CodeAnalysis.Embedded]
+    internal readonly struct GCMemoryInfo(long totalAvailableMemoryBytes)
+    {
+        public long TotalAvailableMemoryBytes => totalAvailableMemoryBytes;
+    }
+
+    [Microsoft.CodeAnalysis.Embedded]
     internal static class Net48Members
     {
         extension(double)
@@ -46,6 +52,33 @@ namespace MelreTra
         {
             public static bool IsDynamicCodeSupported => true;
             public static bool IsDynamicCodeCompiled => true;
+        }
+
+        extension(System.IO.Path)
+        {
+            public static string GetFullPath(string path, string basePath) => System.IO.Path.GetFullPath(System.IO.Path.Combine(basePath, path));
+
+            public static bool IsPathFullyQualified(string path) => System.IO.Path.DirectorySeparatorChar == '/'
+                ? path.StartsWith("/", StringComparison.Ordinal)
+                : path.Length >= 3 && path[1] == ':' && path[2] is '\\' or '/' || path.StartsWith(@"\\", StringComparison.Ordinal);
+        }
+
+        extension(GC)
+        {
+            /// <summary>Physical memory from /proc/meminfo where Mono runs on Linux; 0 where it cannot be read.</summary>
+            public static GCMemoryInfo GetGCMemoryInfo()
+            {
+                const string meminfo = "/proc/meminfo";
+                var total = System.IO.File.Exists(meminfo)
+                    ? System.IO.File.ReadLines(meminfo).FirstOrDefault(line => line.StartsWith("MemTotal:", StringComparison.Ordinal))
+                    : null;
+                return new(total is null ? 0 : long.Parse(total.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)[1]) * 1024);
+            }
+        }
+
+        extension(Assembly assembly)
+        {
+            public bool IsCollectible => false;
         }
 
         extension(Task task)
@@ -77,16 +110,51 @@ namespace MelreTra
 
 namespace System.Runtime.Loader
 {
-    /// <summary>.NET Framework has one load context, never collectible, so it never unloads.</summary>
+    /// <summary>
+    /// .NET Framework has one load context and never unloads: every assembly is in Default, a new
+    /// context only names the assemblies loaded through it, and nothing is collectible.
+    /// </summary>
     [Microsoft.CodeAnalysis.Embedded]
-    internal sealed class AssemblyLoadContext
+    internal class AssemblyLoadContext
     {
+        private AssemblyLoadContext() : this("Default", false) { }
+        protected AssemblyLoadContext(string? name, bool isCollectible = false) => Name = name;
         public static AssemblyLoadContext Default { get; } = new();
         public static AssemblyLoadContext? GetLoadContext(Assembly assembly) => assembly is null ? throw new ArgumentNullException(nameof(assembly)) : Default;
+        public string? Name { get; }
         public bool IsCollectible => false;
 #pragma warning disable CS0067
         public event Action<AssemblyLoadContext>? Unloading;
 #pragma warning restore CS0067
+        public event Func<AssemblyLoadContext, AssemblyName, Assembly?>? Resolving
+        {
+            add => AppDomain.CurrentDomain.AssemblyResolve += Adapt(value);
+            remove => AppDomain.CurrentDomain.AssemblyResolve -= Adapt(value);
+        }
+        public Assembly LoadFromAssemblyName(AssemblyName name) => Load(name) ?? Assembly.Load(name);
+        public Assembly LoadFromStream(System.IO.Stream assembly, System.IO.Stream? symbols = null) => Assembly.Load(ReadAll(assembly), symbols is null ? null : ReadAll(symbols));
+        public void Unload() { }
+        protected virtual Assembly? Load(AssemblyName assemblyName) => null;
+
+        private static readonly System.Collections.Generic.Dictionary<Delegate, ResolveEventHandler> Handlers = new();
+
+        private static ResolveEventHandler Adapt(Func<AssemblyLoadContext, AssemblyName, Assembly?>? resolver)
+        {
+            lock (Handlers)
+            {
+                if (resolver is null) return (_, _) => null;
+                if (!Handlers.TryGetValue(resolver, out var handler))
+                    Handlers[resolver] = handler = (_, args) => resolver(Default, new AssemblyName(args.Name));
+                return handler;
+            }
+        }
+
+        private static byte[] ReadAll(System.IO.Stream stream)
+        {
+            using var copy = new System.IO.MemoryStream();
+            stream.CopyTo(copy);
+            return copy.ToArray();
+        }
     }
 }
 #endif

@@ -54,6 +54,12 @@ public static class RuntimeServices
         }
 
         _lastAttachment = attachment;
+        AsyncHostBridge.RegisterHost(
+            static () => GetService<RenderSettingsUtility>()?.targetFrameRate ?? 60,
+            static message => Debug.LogWarning(message),
+            static exception => Debug.LogError(exception),
+            static callback => Application.quitting += callback,
+            static callback => Application.quitting -= callback);
         return attachment;
     }
 
