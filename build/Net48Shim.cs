@@ -86,6 +86,16 @@ namespace MelreTra
             public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
         }
 
+        public static bool TryRemove<TKey, TValue>(this ConcurrentDictionary<TKey, TValue> dictionary, KeyValuePair<TKey, TValue> item)
+            => ((ICollection<KeyValuePair<TKey, TValue>>)dictionary).Remove(item);
+
+        public static bool TryWriteBytes(this Guid guid, Span<byte> destination)
+        {
+            if (destination.Length < 16) return false;
+            guid.ToByteArray().CopyTo(destination);
+            return true;
+        }
+
         public static int Count(this ReadOnlySpan<char> span, char value)
         {
             int count = 0;

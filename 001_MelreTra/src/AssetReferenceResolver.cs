@@ -168,14 +168,14 @@ internal sealed class PrefabDocumentCodec : IPrefabDocumentCodec
 
     public Guid? ReadAssetId(string path)
     {
-        // A blank path, a missing file, or an IO or data error yields null. Other exceptions still
-        // propagate.
+        // A blank path, a missing file, an empty file, or an IO or data error yields null. Other
+        // exceptions still propagate.
         if (string.IsNullOrWhiteSpace(path) || !Files.FileExists(path)) return null;
         try
         {
             return PrefabDocumentSnapshot.Parse(Files.ReadAllText(path)).Id;
         }
-        catch (Exception exception) when (exception is IOException or InvalidDataException)
+        catch (Exception exception) when (exception is IOException or InvalidDataException or ArgumentException)
         {
             return null;
         }

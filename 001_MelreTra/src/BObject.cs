@@ -73,6 +73,15 @@ public class BAsset : BObject
         guid = objectId.ToString();
     }
 
+    /// <summary>Loads the asset at a path, or null when there is none of that type.</summary>
+    public static T? Load<T>(string path) where T : BAsset => BAssetReferenceLoader.Load(path, typeof(T)) as T;
+
+    /// <summary>Loads the asset whose metadata carries this GUID, or null.</summary>
+    public static T? LoadByGuid<T>(string guid) where T : BAsset => BAssetReferenceLoader.LoadByGuid(guid, typeof(T)) as T;
+
+    /// <summary>Forgets what was loaded from a path, so the next load reads the file again.</summary>
+    public static void Invalidate(string path) => BAssetReferenceLoader.Invalidate(path);
+
     /// <summary>Refuses to save a destroyed asset or one that play mode made.</summary>
     internal void EnsureAssetCanBeSaved()
     {

@@ -31,8 +31,8 @@ public static partial class BinaryDataSerializer
     /// </summary>
     private static readonly byte[] Magic = [(byte)'B', (byte)'D', (byte)'A', (byte)'T', 1, 0, 0, 0];
     private static readonly UTF8Encoding Utf8 = new(false, true);
-    private static readonly ConditionalWeakTable<Type, TypePlan> Plans = [];
-    private static readonly ConditionalWeakTable<Type, BindingPlan> BindingPlans = [];
+    private static readonly ConditionalWeakTable<Type, TypePlan> Plans = new();
+    private static readonly ConditionalWeakTable<Type, BindingPlan> BindingPlans = new();
     private enum Kind : byte { Null, Scalar, Sequence, Mapping }
 
     /// <summary>

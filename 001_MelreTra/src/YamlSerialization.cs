@@ -94,12 +94,12 @@ internal sealed class CoreYamlTypeInspector : TypeInspectorSkeleton
                 && _inner.GetCustomAttribute<SerializationMemberAttribute>() is { } member)
             {
                 // SerializationMember is converted field by field, so aliases, order and naming
-                // opt-outs match the other formats.
+                // opt-outs match the other formats: an alias is written as given, never re-cased.
                 return (T)(object)new YamlMemberAttribute
                 {
                     Alias = member.Alias,
                     Order = member.Order,
-                    ApplyNamingConventions = member.ApplyNamingConventions,
+                    ApplyNamingConventions = member.ApplyNamingConventions && string.IsNullOrEmpty(member.Alias),
                 };
             }
             return null;

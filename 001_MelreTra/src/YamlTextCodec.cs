@@ -57,7 +57,7 @@ internal sealed class YamlTextCodec : ITextDataCodec
             .DisableAliases()
             .WithQuotingNecessaryStrings(false)
             .WithMaximumRecursion(64)
-            .ConfigureDefaultValuesHandling(DefaultValuesHandling.OmitDefaults), converters).Build();
+            .ConfigureDefaultValuesHandling(DefaultValuesHandling.OmitNull), converters).Build();
 
     private static IDeserializer CreateDeserializer(bool strict, IYamlTypeConverter[] converters)
     {

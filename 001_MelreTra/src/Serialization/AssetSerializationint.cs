@@ -61,7 +61,7 @@ internal static class PrefabAssetSerialization
         // prefab cannot carry links into the scene it was saved from.
         void ValidateReference(SerializedValueData value)
         {
-            if (value.Kind == nameof(EngineObject)
+            if (value.Kind == nameof(BObject)
                 && value.Value.StartsWith("scene:", StringComparison.Ordinal)
                 && Guid.TryParse(value.Value.AsSpan(6), out var targetId)
                 && !localIds.Contains(targetId))
@@ -223,7 +223,7 @@ internal static class PrefabResolver
         source.TryWriteBytes(bytes[16..]);
         Span<byte> hash = stackalloc byte[32];
         System.Security.Cryptography.SHA256.HashData(bytes, hash);
-        return new Guid(hash[..16]);
+        return new Guid(hash[..16].ToArray());
     }
 }
 public readonly struct SceneLoadData

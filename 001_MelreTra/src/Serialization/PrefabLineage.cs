@@ -25,7 +25,7 @@ public readonly struct PrefabReferenceSnapshot
 		ArgumentNullException.ThrowIfNull(asset);
 		ArgumentNullException.ThrowIfNull(objectIds);
 		// The id map is copied from the argument, and the baseline starts empty.
-		return new(new() { Asset = asset, Root = root, ObjectIds = new(objectIds) });
+		return new(new() { Asset = asset, Root = root, ObjectIds = objectIds.ToDictionary(static pair => pair.Key, static pair => pair.Value) });
 	}
 }
 

@@ -108,3 +108,29 @@ internal sealed class FixedVector2Data
 	public string Y { get; set; } = "0";
 	public Vector2 ToVector2() => new(Fix64.Parse(X), Fix64.Parse(Y));
 }
+
+/// <summary>Serialized form of one scene: its game objects and the prefab placements among them.</summary>
+internal sealed class SceneAssetData
+{
+	public string Format { get; set; } = "MelreTra.Scene";
+	public int Version { get; set; } = 2;
+	public Guid Id { get; set; }
+	public string Name { get; set; } = string.Empty;
+	public List<GameObjectData> GameObjects { get; set; } = [];
+	public List<PrefabReferenceData> PrefabInstances { get; set; } = [];
+	/// <summary>True for a capture of a running or runtime-only scene.</summary>
+	public bool IsRuntimeSnapshot { get; set; }
+}
+
+/// <summary>Serialized form of one prefab: a hierarchy under Root, an optional base and nested placements.</summary>
+internal sealed class PrefabAssetData
+{
+	public string Format { get; set; } = "MelreTra.Prefab";
+	public int Version { get; set; } = 3;
+	public Guid Id { get; set; }
+	public string Name { get; set; } = string.Empty;
+	public Guid Root { get; set; }
+	public PrefabReferenceData? BasePrefab { get; set; }
+	public List<GameObjectData> GameObjects { get; set; } = [];
+	public List<PrefabReferenceData> Instances { get; set; } = [];
+}

@@ -77,12 +77,12 @@ internal static class SourcePrefabResolver
         }
         var ids = objects.CollectObjectIds();
         // References whose root vanished during merging are pruned.
-        _ = references.RemoveWhere(reference => !ids.Contains(reference.Root));
+        references.RemoveWhere(reference => !ids.Contains(reference.Root));
     }
     private static void MergeReferences(PrefabReferenceSet current, PrefabReferenceSet inherited, SerializedHierarchy objects)
     {
         var ids = objects.CollectObjectIds();
-        _ = current.RemoveWhere(reference => !ids.Contains(reference.Root));
+        current.RemoveWhere(reference => !ids.Contains(reference.Root));
         foreach (var reference in inherited)
             if (ids.Contains(reference.Root) && current.Find(reference.Root) is null)
                 current.Add(reference);
