@@ -71,8 +71,8 @@ public static class PlayerPrefs
             try
             {
                 string? yaml = storage.Read(scope);
-                // Absent data and a document without values both load as an empty set.
-                _values = yaml is null
+                // Absent or empty data and a document without values all load as an empty set.
+                _values = string.IsNullOrWhiteSpace(yaml)
                     ? []
                     : YamlUtility.Deserialize<PlayerPrefsData>(yaml).Values ?? [];
             }
@@ -89,4 +89,10 @@ public static class PlayerPrefs
             return _values;
         }
     }
+}
+
+/// <summary>The stored form of the player preferences.</summary>
+public sealed class PlayerPrefsData
+{
+    public Dictionary<string, string>? Values { get; set; }
 }

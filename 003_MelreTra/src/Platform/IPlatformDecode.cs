@@ -35,4 +35,3 @@ public interface IPlatformAudioDecodeOperation : IDisposable
     /// </summary>
     int Copy(int firstFrame, Span<float> destination);
 }
-public enum PlatformVideoDecodeMode { Automatic, Software, HardwareRequired }

@@ -17,6 +17,7 @@ internal static class PlatformContractModule
         Hosting.HostAssemblyRegistry.Register(typeof(PlatformContractModule).Assembly);
         DependencyInjection.RuntimeServiceContributions.Register(static services =>
         {
+            services.TryAddSingleton<IGraphicsPlatformService, GraphicsPlatformService>();
             services.TryAddSingleton<GraphicsUtility>();
         });
         // The platform-state registration replaces the descriptor with the host's already-resolved

@@ -45,3 +45,6 @@ public interface ISceneRendererFactory
     /// </summary>
     ISceneRenderer Create(IGraphicsDevice device, bool ownsDevice = false);
 }
+
+/// <summary>What the scene renderer drew in one frame.</summary>
+public readonly record struct SceneRenderStatistics(int Scenes, int GameObjects, int DrawCalls, int Vertices, double Milliseconds);

@@ -1,15 +1,8 @@
-using MelreTra.Assets;
 using MelreTra.Build;
 using MelreTra.Hosting;
-using MelreTra.Logging;
-using MelreTra.Physics;
 using MelreTra.ProjectSystem;
-using MelreTra.ProjectSystem.Serialization;
 using MelreTra.Rendering;
-using MelreTra.Rendering.Gpu;
 using MelreTra.Rendering.Rhi;
-using MelreTra.Rendering.Rhi.Vulkan;
-using MelreTra.Rendering.Ui;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace MelreTra.Player;

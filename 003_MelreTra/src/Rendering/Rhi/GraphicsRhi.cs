@@ -9,11 +9,15 @@ namespace MelreTra.Rendering.Rhi;
 /// <param name="DisplayName">User-facing backend name.</param>
 /// <param name="HasBuiltInProvider">Whether this runtime/host build contains a provider outside a provider package.</param>
 /// <param name="ShaderLanguages">Native or bytecode shader contracts accepted by this backend.</param>
+/// <param name="Availability">Whether a device can be created now.</param>
+/// <param name="Reason">Explains the Availability value, for example why a backend is Unavailable.</param>
 public sealed record GraphicsBackendDescriptor(
     GraphicsBackend Backend,
     string DisplayName,
     bool HasBuiltInProvider,
-    IReadOnlyList<GraphicsShaderLanguage> ShaderLanguages);
+    IReadOnlyList<GraphicsShaderLanguage> ShaderLanguages,
+    GraphicsBackendAvailability Availability,
+    string Reason);
 
 /// <summary>
 /// Result of the cheap, driver-free part of backend selection.
@@ -203,7 +207,7 @@ public static class GraphicsBackendDefaults
     {
         // Matching ignores case. Null or unknown names fall back to Default instead of throwing.
         // The text "Auto" parses to Auto rather than to the default backend.
-        return Enum.TryParse<GraphicsBackend>(value, true, out var backend) ? backend : Default;
+        return Enum.TryParse<GraphicsBackend>(value, true, out var backend) && Enum.IsDefined(backend) ? backend : Default;
     }
 }
 

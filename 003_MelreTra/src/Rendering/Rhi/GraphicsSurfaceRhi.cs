@@ -15,14 +15,6 @@ public interface IGraphicsCpuFrameTimingSource
     GraphicsCpuFrameTiming CpuFrameTiming { get; }
 }
 
-/// <summary>
-/// Reason explains the Availability value, for example why a backend is Unavailable.
-/// </summary>
-public sealed record GraphicsBackendDescriptor(
-    GraphicsBackend Backend,
-    GraphicsBackendAvailability Availability,
-    string DisplayName,
-    string Reason);
 public interface IGraphicsPlatformService
 {
     GraphicsBackend DefaultBackend { get; }

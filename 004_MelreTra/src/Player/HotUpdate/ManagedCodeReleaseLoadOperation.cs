@@ -34,7 +34,7 @@ public sealed class ManagedCodeReleaseLoadOperation : AsyncOperation, IDisposabl
 
         // Cancelling the caller's token cancels this operation; the registration is released in
         // the finally block once the load ends.
-        _externalCancellation = cancellationToken.Register(Cancel);
+        _externalCancellation = cancellationToken.Register(() => Cancel());
         Start(async token =>
         {
             try
@@ -57,7 +57,7 @@ public sealed class ManagedCodeReleaseLoadOperation : AsyncOperation, IDisposabl
                 {
                     throw new InvalidDataException("The managed-code release contains too many modules.");
                 }
-                ManagedCodeGraph.Order(manifest.Modules, item => item.Name, item => item.Dependencies);
+                manifest.Modules = [.. ManagedCodeGraph.Order(manifest.Modules, item => item.Name, item => item.Dependencies)];
 
                 var addresses = new List<string>();
                 // Addresses that differ only in case share one batch slot and load once; index

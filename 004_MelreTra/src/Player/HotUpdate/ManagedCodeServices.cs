@@ -22,6 +22,6 @@ public static class ManagedCodeServices
 
     public static void ReleaseRegistrations(IEnumerable<Assembly> assemblies)
     {
-        HotUpdateAssemblyCleanup.Unregister(assemblies);
+        RuntimeAssemblyCleanup.Unregister(assemblies);
     }
 }
