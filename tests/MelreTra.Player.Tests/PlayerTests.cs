@@ -34,7 +34,13 @@ public sealed class PlayerTests : IDisposable
     private sealed class UpdateCounter : ISceneRuntimeSystem
     {
         public static int Updates;
-        public void Update(Scene scene, Fix64 deltaTime) => Updates++;
+        public static string? DeviceName;
+
+        public void Update(Scene scene, Fix64 deltaTime)
+        {
+            Updates++;
+            DeviceName = SystemInfo.graphicsDeviceName;
+        }
     }
 
     /// <summary>What the Player's Main registers, with a window of the given frame count and a render factory the test can see.</summary>
@@ -96,6 +102,7 @@ public sealed class PlayerTests : IDisposable
         Assert.Contains("draw Player 6", device.LastFrame);
         Assert.True(device.IsDisposed);
         Assert.Equal("Sample", Application.productName);
+        Assert.Equal("MelreTra stand-in device", UpdateCounter.DeviceName);
     }
 
     [Fact]
