@@ -145,31 +145,30 @@ public sealed class BTaskScheduler
 
     /// <summary>True when any handler of the delegate, its target or a captured value comes from one of the assemblies.</summary>
     internal static bool CallbackReferencesAnyAssembly(Delegate callback, IReadOnlySet<Assembly> assemblies)
-    {
-        foreach (var handler in callback.GetInvocationList())
-        {
-            if (assemblies.Contains(handler.Method.Module.Assembly) || ObjectReferencesAnyAssembly(handler.Target, assemblies))
-                return true;
-        }
-        return false;
-    }
+        => References(callback, assemblies, new HashSet<object>(ReferenceEqualityComparer.Instance));
 
     /// <summary>
-    /// True when the object's type comes from one of the assemblies, or it is a compiler closure
-    /// whose captured values do.
+    /// True when the object's type comes from one of the assemblies, or it is a delegate or a
+    /// compiler closure whose handlers or captured values do.
     /// </summary>
     internal static bool ObjectReferencesAnyAssembly(object? value, IReadOnlySet<Assembly> assemblies)
+        => References(value, assemblies, new HashSet<object>(ReferenceEqualityComparer.Instance));
+
+    /// <summary>Each object is looked at once, so closures that capture each other end the walk.</summary>
+    private static bool References(object? value, IReadOnlySet<Assembly> assemblies, HashSet<object> visited)
     {
-        if (value is null) return false;
+        if (value is null || !visited.Add(value)) return false;
         var type = value.GetType();
         if (assemblies.Contains(type.Assembly)) return true;
-        if (value is Delegate callback) return CallbackReferencesAnyAssembly(callback, assemblies);
+        if (value is Delegate callback)
+        {
+            foreach (var handler in callback.GetInvocationList())
+                if (assemblies.Contains(handler.Method.Module.Assembly) || References(handler.Target, assemblies, visited)) return true;
+            return false;
+        }
         if (!type.IsDefined(typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute), false)) return false;
         foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-        {
-            var captured = field.GetValue(value);
-            if (!ReferenceEquals(captured, value) && ObjectReferencesAnyAssembly(captured, assemblies)) return true;
-        }
+            if (References(field.GetValue(value), assemblies, visited)) return true;
         return false;
     }
 

@@ -48,4 +48,15 @@ public class AssemblyCleanupTests
         Assert.Equal(0, CleanupProbe.Hits);
         Assert.Contains(plugin, cleaned);
     }
+
+    [Fact]
+    public void Work_from_a_recursive_closure_is_kept_when_another_assembly_unloads()
+    {
+        Action? again = null;
+        again = () => again!();
+        BTaskScheduler.Main.Post(again);
+        RuntimeAssemblyCleanup.Unregister([EmitPlugin().Assembly]);
+        again = () => { };
+        BTaskScheduler.Main.Tick(TimeSpan.Zero);
+    }
 }
