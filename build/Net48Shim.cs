@@ -81,6 +81,11 @@ namespace MelreTra
             public bool IsCollectible => false;
         }
 
+        extension(Array)
+        {
+            public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+        }
+
         extension(Task task)
         {
             public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
@@ -115,6 +120,16 @@ namespace MelreTra
     internal static class Net48Enumerable
     {
         public static ReadOnlyHashSet<T> ToHashSet<T>(this IEnumerable<T> source, IEqualityComparer<T>? comparer = null) => new(source, comparer);
+    }
+}
+
+namespace System
+{
+    [Microsoft.CodeAnalysis.Embedded]
+    internal static class MathF
+    {
+        public static float Ceiling(float x) => (float)Math.Ceiling(x);
+        public static float Pow(float x, float y) => (float)Math.Pow(x, y);
     }
 }
 

@@ -12,7 +12,7 @@ internal sealed class GitHubPackageRepository:IDisposable {
   var address=GitHubPackageAddress.Parse(url);
   var source=address.Source;
   using var snapshot=await _git.OpenAsync(source.RepositoryUrl+".git",source.Reference,
-   source.Directory,progress,token,tree:address.TreePath).ConfigureAwait(false);
+   source.Directory,progress,token,treePath:address.TreePath).ConfigureAwait(false);
   // The snapshot settles the reference and directory actually used, and releases keep these
   // resolved values for later downloads.
   source=source with{Reference=snapshot.Reference,Directory=snapshot.Directory};
@@ -74,8 +74,8 @@ internal sealed class GitHubPackageRepository:IDisposable {
   if(snapshot.Commit!=release.Commit||!snapshot.Files.Any(value=>value.Path==file.Path&&
    value.Sha==file.Sha&&value.Size==file.Size))throw new InvalidDataException("Git package snapshot changed after the preview.");
   LauncherUpdateService.EnsureNoReparsePoints(snapshot.Root,file.Path);
-  await using var input=File.OpenRead(LauncherUpdateService.ResolvePath(snapshot.Root,file.Path));
-  await using var output=File.Create(destination);
+  using var input=File.OpenRead(LauncherUpdateService.ResolvePath(snapshot.Root,file.Path));
+  using var output=File.Create(destination);
   var buffer=new byte[81920];
   long copied=0;
   int count;

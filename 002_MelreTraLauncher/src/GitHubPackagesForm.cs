@@ -4,6 +4,8 @@ using MelreTra.ProjectSystem;
 
 namespace MelreTra.Launcher;
 
+using Color = System.Drawing.Color;
+
 internal sealed class GitHubPackagesForm : Form
 {
     private readonly GitHubPackageManager _manager;

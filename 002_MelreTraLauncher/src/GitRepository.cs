@@ -43,7 +43,7 @@ internal sealed class GitRepositoryClient(Func<string, string>? remoteResolver =
             string listed = await snapshot.RunAsync(["ls-remote", "--symref", "--",
                 remote, "HEAD", "refs/heads/*", "refs/tags/*"], token);
             string defaultBranch = "";
-            foreach (string row in listed.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+            foreach (string row in listed.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(static row => row.Trim()).Where(static row => row.Length > 0))
             {
                 string[] cells = row.Split('\t');
                 if (cells.Length != 2) continue;

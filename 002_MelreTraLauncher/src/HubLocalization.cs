@@ -13,6 +13,9 @@ internal sealed class HubLocalization
     /// Fixed at construction and only ever "zh-CN" or "en-US", so changing language means building
     /// a new instance.
     /// </summary>
+    /// <summary>The language of the operating system's user interface.</summary>
+    internal static HubLocalization system { get; } = new("system");
+
     internal CultureInfo Culture
     {
         get;

@@ -4,6 +4,8 @@ using System.Windows.Forms;
 
 namespace MelreTra.Launcher;
 
+using Color = System.Drawing.Color;
+
 /// <summary>
 /// Replaces the default disabled rendering so the text colour can be kept readable against
 /// BackColor.

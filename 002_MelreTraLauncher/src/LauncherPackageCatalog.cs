@@ -100,7 +100,7 @@ internal sealed partial class LauncherPackageCatalog : IDisposable
     IReadOnlyList<ProjectSystem.BPackageDefinition> releases = ProjectSystem.BPackageReleaseResolver.Resolve(definitions);
     // Roots come from all definitions marked Required, not only the resolved releases, so a
     // required package with no resolvable release still fails in ResolveRequirements.
-    HashSet<string> roots = new(
+    ReadOnlyHashSet<string> roots = new(
       definitions.Where(release => release.Document.Required)
         .Select(release => release.Document.Id),
       StringComparer.OrdinalIgnoreCase);

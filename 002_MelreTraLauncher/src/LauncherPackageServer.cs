@@ -62,7 +62,7 @@ internal sealed class LauncherPackageServer : IDisposable
                 }
                 var pipe = new NamedPipeServerStream(name, PipeDirection.InOut,
                     MaximumClients + 1,
-                    PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 try
                 {
                     await pipe.WaitForConnectionAsync(_stop.Token).ConfigureAwait(false);

@@ -2,6 +2,8 @@ using System.Drawing;
 
 namespace MelreTra.Launcher;
 
+using Color = System.Drawing.Color;
+
 internal sealed record LauncherPalette(
     Color Window,
     Color Sidebar,

@@ -7,6 +7,8 @@ using MelreTra.Tools;
 
 namespace MelreTra.Launcher;
 
+using Color = System.Drawing.Color;
+
 internal sealed class LauncherUpdateInstallerForm : Form
 {
     internal bool Succeeded { get; private set; }

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows.Forms;
-using MelreTra.Core.Persistence;
 
 namespace MelreTra.Launcher
 {

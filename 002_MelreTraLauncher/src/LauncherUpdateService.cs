@@ -103,7 +103,7 @@ internal sealed class LauncherUpdateService : IDisposable
         var commitSha = snapshot.Commit;
         var engineTree = snapshot.Tree;
         var commitMessage = snapshot.Message;
-        var commitUrl = _repositoryUrl.Replace(".git", "", StringComparison.Ordinal) + "/commit/" + commitSha;
+        var commitUrl = (_repositoryUrl.EndsWith(".git", StringComparison.Ordinal) ? _repositoryUrl[..^4] : _repositoryUrl) + "/commit/" + commitSha;
         var files = new List<LauncherUpdateFile>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var gitFile in snapshot.Files)
@@ -491,10 +491,10 @@ internal sealed class LauncherUpdateService : IDisposable
             var partial = Path.Combine(plan.WorkspaceRoot, "partial", Guid.NewGuid().ToString("N") + ".part");
             try
             {
-                await using (var input = new FileStream(verifiedSource,
+                using (var input = new FileStream(verifiedSource,
                     FileMode.Open, FileAccess.Read, FileShare.Read, 81920,
                     FileOptions.SequentialScan | FileOptions.Asynchronous))
-                await using (var output = new FileStream(partial,
+                using (var output = new FileStream(partial,
                     FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920,
                     FileOptions.SequentialScan | FileOptions.Asynchronous))
                 {
@@ -524,7 +524,7 @@ internal sealed class LauncherUpdateService : IDisposable
             // A missing manifest means no earlier install is known, so an empty list is returned.
             return [];
         }
-        await using var stream = File.OpenRead(manifestPath);
+        using var stream = File.OpenRead(manifestPath);
         var manifest = await JsonSerializer.DeserializeAsync<LauncherUpdateManifest>(
             stream, JsonOptions, cancellationToken).ConfigureAwait(false);
         if (manifest is null)
@@ -646,7 +646,7 @@ internal sealed class LauncherUpdateService : IDisposable
 
     internal static async Task<string> HashFileAsync(string path, CancellationToken cancellationToken)
     {
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 81920,
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 81920,
             FileOptions.SequentialScan | FileOptions.Asynchronous);
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA1);
         // Git names a blob by SHA-1 over the header "blob <length>\0" followed by the content.
@@ -659,7 +659,7 @@ internal sealed class LauncherUpdateService : IDisposable
         while ((read = await stream.ReadAsync(buffer, cancellationToken)
             .ConfigureAwait(false)) != 0)
         {
-            hash.AppendData(buffer.AsSpan(0, read));
+            hash.AppendData(buffer, 0, read);
         }
         return Convert.ToHexStringLower(hash.GetHashAndReset());
     }

@@ -2,6 +2,8 @@ using System.Drawing.Drawing2D;
 
 namespace MelreTra.Launcher;
 
+using Color = System.Drawing.Color;
+
 internal sealed class LauncherUpdateStatistics : Control
 {
     private static readonly LauncherUpdateChangeKind[] Kinds =

@@ -91,7 +91,7 @@ internal static class LauncherUpdateWorkspace
         // Validate accepts the folder, and the same root and commit always map to it. The root is
         // uppercased because paths compare case-insensitively.
         var digest = Convert.ToHexStringLower(
-            SHA256.HashData(Encoding.UTF8.GetBytes(normalizedInstallationRoot.ToUpperInvariant() + "\n" + commitSha))[..16]);
+            SHA256.HashData(Encoding.UTF8.GetBytes(normalizedInstallationRoot.ToUpperInvariant() + "\n" + commitSha)).AsSpan(0, 16).ToArray());
         var created = Path.Combine(directory, digest);
         Validate(normalizedInstallationRoot, created);
         Directory.CreateDirectory(created);

@@ -3,6 +3,8 @@ using System.Runtime.CompilerServices;
 
 namespace MelreTra.Launcher;
 
+using Color = System.Drawing.Color;
+
 internal sealed class PackageDependencyGraphControl : Control
 {
     internal LauncherPackageGraph Graph { get; private set; } = LauncherPackageGraph.Empty;
@@ -447,7 +449,7 @@ internal sealed class PackageDependencyGraphControl : Control
         {
             RectangleF bounds = _bounds![node.Id];
             if (!bounds.IntersectsWith(visible)) continue;
-            LauncherPackage? package = node.Package;
+            LauncherPackageInfo? package = node.Package;
             bool selected = node.Id == focus, dependency = _dependencies.Contains(node.Id), dependent = _dependents.Contains(node.Id), required = package?.IsRequired == true;
             _fillBrush.Color = selected ? _palette.Field : _palette.Raised; graphics.FillRectangle(_fillBrush, bounds);
             Color accent = selected ? _palette.Primary : dependency ? dependencyColor : dependentColor;
