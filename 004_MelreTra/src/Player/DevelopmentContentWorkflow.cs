@@ -36,7 +36,7 @@ internal sealed class DevelopmentContentWorkflow : IPlayerContentWorkflow
     }
 
     /// <summary>A development project reads its files in place, so there is nothing to hold.</summary>
-    public IDisposable ActivateStartupResources(PlayerStartupDescriptor startup, IServiceProvider services) => new ServiceCollection().BuildServiceProvider();
+    public IDisposable ActivateStartupResources(PlayerStartupDescriptor startup, IServiceProvider services) => new NothingHeld();
 
     public IPlayerStartupLog StartDiagnostics(PlayerStartupDescriptor startup, string persistentDataPath)
         => new PlayerStartupLog(PathUtility.Current.Combine(
@@ -61,6 +61,13 @@ internal sealed class DevelopmentContentWorkflow : IPlayerContentWorkflow
         Diagnostics.Phase("03_STARTUP_SCENE_LOADED", scene.path);
         return new DevelopmentContent(new PlayerSceneStage(startupServices, startupServices.GetRequiredService<ISceneRuntimeFactory>(),
             sceneManager, workspace.StartupScenePath, diagnostics: Diagnostics));
+    }
+
+    private sealed class NothingHeld : IDisposable
+    {
+        public void Dispose()
+        {
+        }
     }
 
     private sealed class DevelopmentContent(PlayerSceneStage stage) : IPlayerRuntimeContent
