@@ -8,6 +8,15 @@ using Color = System.Drawing.Color;
 /// <summary>Windows Forms members of .NET that .NET Framework and Mono lack.</summary>
 internal static class LauncherFormsCompatibility
 {
+    /// <summary>The screen's DPI, for controls that scale by DeviceDpi, which Mono's controls lack.</summary>
+    internal static int ScreenDpi { get; } = ReadScreenDpi();
+
+    private static int ReadScreenDpi()
+    {
+        using var graphics = Graphics.FromHwnd(IntPtr.Zero);
+        return (int)graphics.DpiX;
+    }
+
     extension(TextBox box)
     {
         /// <summary>.NET Framework's text box has no placeholder to show, so none is kept.</summary>

@@ -9,9 +9,9 @@ internal static class LauncherPackageProjectTemplates
     {
         var workspaceName = Path.GetFileName(workspace.RootPath);
         // Only a directory named ".melretra-project-" followed by a 32-hex-digit "N" GUID is
-        // accepted; Substring(17) skips exactly that prefix.
+        // accepted; Substring(18) skips exactly that prefix.
         if (!workspaceName.StartsWith(".melretra-project-", StringComparison.Ordinal) ||
-            !Guid.TryParseExact(workspaceName.Substring(17), "N", out _))
+            !Guid.TryParseExact(workspaceName.Substring(18), "N", out _))
         {
             throw new InvalidOperationException(
                 "Package project templates can only be installed into a new creation workspace.");

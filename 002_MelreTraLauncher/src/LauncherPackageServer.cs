@@ -65,11 +65,14 @@ internal sealed class LauncherPackageServer : IDisposable
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 try
                 {
-                    await pipe.WaitForConnectionAsync(_stop.Token).ConfigureAwait(false);
+                    // Mono's wait does not watch the token; disposing the pipe ends it there.
+                    using (_stop.Token.Register(pipe.Dispose))
+                        await pipe.WaitForConnectionAsync(_stop.Token).ConfigureAwait(false);
                 }
                 catch
                 {
                     pipe.Dispose();
+                    _stop.Token.ThrowIfCancellationRequested();
                     throw;
                 }
                 clients.Add(ServeAsync(pipe));

@@ -19,6 +19,8 @@ internal sealed class LauncherUpdateStatistics : Control
 
     private Func<string, string> _localize = key => key;
 
+    private new int DeviceDpi => LauncherFormsCompatibility.ScreenDpi;
+
     internal LauncherUpdateStatistics()
     {
         SetStyle(

@@ -54,6 +54,8 @@ internal sealed class PackageDependencyDiagramControl : Control
     internal event Action<string?>? PackageSelected;
     internal event Action<string>? PackageActivated;
 
+    private new int DeviceDpi => LauncherFormsCompatibility.ScreenDpi;
+
     internal PackageDependencyDiagramControl()
     {
         ResizeRedraw = TabStop = DoubleBuffered = true;

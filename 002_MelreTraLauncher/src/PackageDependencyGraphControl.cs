@@ -10,9 +10,9 @@ internal sealed class PackageDependencyGraphControl : Control
     internal LauncherPackageGraph Graph { get; private set; } = LauncherPackageGraph.Empty;
     private Dictionary<string, RectangleF>? _bounds;
     private readonly ToolTip _tooltip = new();
-    private readonly Font _titleFont;
-    private readonly Font _badgeFont;
-    private readonly StringFormat _titleFormat;
+    private readonly Font _titleFont = new("Segoe UI", 10F, FontStyle.Bold);
+    private readonly Font _badgeFont = new("Segoe UI", 8F);
+    private readonly StringFormat _titleFormat = new() { FormatFlags = StringFormatFlags.NoWrap, Trimming = StringTrimming.EllipsisCharacter };
     private LauncherPalette? _palette;
     private HubLocalization _language = HubLocalization.system;
     private PackageGraphLayout? _layout;
@@ -40,6 +40,8 @@ internal sealed class PackageDependencyGraphControl : Control
     internal int LayoutRevision { get; private set; }
     internal event Action<string?>? PackageSelected;
     internal event Action<string>? PackageActivated;
+
+    private new int DeviceDpi => LauncherFormsCompatibility.ScreenDpi;
 
     internal PackageDependencyGraphControl()
     {

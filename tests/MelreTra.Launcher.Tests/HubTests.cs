@@ -1,0 +1,169 @@
+using System.Drawing;
+using System.IO.Pipes;
+using MelreTra.ProjectSystem;
+using MelreTra.Tooling;
+
+namespace MelreTra.Launcher.Tests;
+
+using Point = System.Drawing.Point;
+using Rectangle = System.Drawing.Rectangle;
+
+public sealed class HubTests
+{
+    private static ProjectLauncherForm StartHub(LauncherSettingsData? settings = null)
+    {
+        var form = new ProjectLauncherForm(settings ?? new LauncherSettingsData());
+        form.Show();
+        return form;
+    }
+
+    private static void WritePackage(string id, string dependency = "")
+    {
+        var folder = Path.Combine(HubFixture.Root, "Packages", id);
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "package.yaml"),
+            $"id: {id}\npackageVersion: 1.0.0\ndescription: Test package {id}\nruntime:\n  assembly: {id}.Runtime\n"
+            + (dependency.Length == 0 ? "" : $"  dependencies:\n  - packageId: {dependency}\n"));
+    }
+
+    [Fact]
+    public void Hub_starts_on_the_chosen_page_and_saves_applied_settings()
+    {
+        HubFixture.OnUiThread(() =>
+        {
+            using var form = StartHub(new LauncherSettingsData { Personalization = { StartupPage = "Engines" } });
+            Assert.Equal("Engines", form.CurrentPage);
+
+            Assert.Null(form.ApplySettings(new LauncherPersonalization { Theme = "Light", ProjectSort = "Name A–Z" }));
+            var saved = YamlUtility.Load<LauncherSettingsData>(LauncherDataPaths.LauncherSettingsPath);
+            Assert.Equal(("Light", "Name A–Z"), (saved.Personalization.Theme, saved.Personalization.ProjectSort));
+
+            Assert.NotNull(form.ApplySettings(new LauncherPersonalization { DefaultProjectDirectory = "relative/folder" }));
+            Assert.Equal("Light", YamlUtility.Load<LauncherSettingsData>(LauncherDataPaths.LauncherSettingsPath).Personalization.Theme);
+        });
+    }
+
+    [Fact]
+    public void New_project_opens_in_the_editor_and_reports_the_start_outcome()
+    {
+        HubFixture.OnUiThread(() =>
+        {
+            var engine = Path.Combine(HubFixture.Root, "BEgine", "BEgine-" + EngineVersion.Current);
+            Directory.CreateDirectory(engine);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "MelreTra.Editor.exe"), Path.Combine(engine, "MelreTra.Editor.exe"), true);
+            using var form = StartHub();
+            var location = HubFixture.NewFolder();
+
+            var project = form.CreateProject("Game", location, EngineVersion.Current);
+            Assert.True(File.Exists(Path.Combine(location, "Game", "Project.yaml")));
+            Assert.Single(Directory.GetFileSystemEntries(location));
+            Assert.Throws<IOException>(() => form.CreateProject("Game", location, EngineVersion.Current));
+
+            project.LastOpenedUtc = string.Empty;
+            Assert.Equal(EditorStartupOutcomeKind.Ready, Pump(form.OpenProjectAsync(project)));
+            Assert.NotEqual(string.Empty, project.LastOpenedUtc);
+
+            File.Delete(Path.Combine(project.Path, "Project.yaml"));
+            Assert.Equal(EditorStartupOutcomeKind.Failed, Pump(form.OpenProjectAsync(project)));
+            Assert.Contains("Project.yaml", form.StatusText);
+        });
+    }
+
+    [Fact]
+    public void Engines_page_draws_the_dependency_graph_of_the_installed_packages()
+    {
+        HubFixture.OnUiThread(() =>
+        {
+            WritePackage("graph.core");
+            WritePackage("graph.ui", "graph.core");
+            using var form = StartHub();
+            form.ShowPage("Engines");
+
+            var graph = Find<PackageDependencyGraphControl>(form.PageContent);
+            Assert.Contains(graph.Graph.Edges, edge => edge.Source == "graph.ui" && edge.Target == "graph.core");
+            using var image = new Bitmap(graph.Width, graph.Height);
+            graph.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size));
+        });
+    }
+
+    [Fact]
+    public void Package_catalog_pipe_answers_a_snapshot_then_not_modified()
+    {
+        HubFixture.OnUiThread(() =>
+        {
+            WritePackage("pipe.package");
+            using var form = StartHub();
+            var packagesRoot = Path.Combine(HubFixture.Root, "Packages");
+
+            async Task<PackageCatalogResponse> AskAsync(string revision)
+            {
+                using var pipe = new NamedPipeClientStream(".", PackageCatalogTransport.PipeName(packagesRoot), PipeDirection.InOut, PipeOptions.Asynchronous);
+                pipe.Connect(10000);
+                await PackageCatalogTransport.WriteAsync(pipe, YamlUtility.Serialize(new PackageCatalogRequest { EngineVersion = EngineVersion.Current, Revision = revision }), default);
+                return YamlUtility.Deserialize<PackageCatalogResponse>(await PackageCatalogTransport.ReadAsync(pipe, default));
+            }
+
+            var first = Pump(AskAsync(string.Empty));
+            Assert.Contains(first.Snapshot!.Packages, package => package.Document.Id == "pipe.package");
+            Assert.True(Pump(AskAsync(first.Snapshot.Revision)).NotModified);
+        });
+    }
+
+    [Fact]
+    public async Task Update_installs_verified_files_and_restores_the_installation_when_one_is_damaged()
+    {
+        var root = HubFixture.NewFolder();
+        File.WriteAllText(Path.Combine(root, "kept.txt"), "old");
+        File.WriteAllText(Path.Combine(root, "removed.txt"), "gone");
+        LauncherUpdatePlan Plan(string content, string added)
+        {
+            var workspace = LauncherUpdateWorkspace.Create(root);
+            Directory.CreateDirectory(Path.Combine(workspace, "staging", "Sub"));
+            File.WriteAllText(Path.Combine(workspace, "staging", "kept.txt"), content);
+            File.WriteAllText(Path.Combine(workspace, "staging", "Sub", "added.txt"), added);
+            var files = new[] { "kept.txt", "Sub/added.txt" }.Select(path =>
+            {
+                var staged = Path.Combine(workspace, "staging", path);
+                return new LauncherUpdateFile(path, LauncherUpdateService.HashFileAsync(staged, default).Result, new FileInfo(staged).Length);
+            }).ToArray();
+            return new LauncherUpdatePlan
+            {
+                InstallationRoot = root,
+                WorkspaceRoot = workspace,
+                CommitSha = new string('a', 40),
+                Files = files,
+                Changes = [new("kept.txt", LauncherUpdateChangeKind.Modified), new("Sub/added.txt", LauncherUpdateChangeKind.Added), new("removed.txt", LauncherUpdateChangeKind.Deleted)]
+            };
+        }
+        var progress = new Progress<LauncherUpdateProgress>();
+
+        var damaged = Plan("new", "added");
+        File.WriteAllText(Path.Combine(damaged.StagingRoot, "Sub", "added.txt"), "tampered");
+        await Assert.ThrowsAsync<InvalidDataException>(() => LauncherUpdateInstaller.InstallAsync(damaged, progress, default,
+            waitForOwningProcess: false, stagePreverifiedPackage: true, recoveryOnly: false));
+        Assert.Equal("old", File.ReadAllText(Path.Combine(root, "kept.txt")));
+
+        await LauncherUpdateInstaller.InstallAsync(Plan("new", "added"), progress, default,
+            waitForOwningProcess: true, stagePreverifiedPackage: true, recoveryOnly: false);
+        Assert.Equal("new", File.ReadAllText(Path.Combine(root, "kept.txt")));
+        Assert.Equal("added", File.ReadAllText(Path.Combine(root, "Sub", "added.txt")));
+        Assert.False(File.Exists(Path.Combine(root, "removed.txt")));
+        Assert.True(File.Exists(Path.Combine(root, LauncherUpdateManifest.FileName)));
+        LauncherUpdateWorkspace.ThrowIfInstallationBusy(root);
+    }
+
+    /// <summary>Runs the message loop, as the Hub's own does, until the form's work completes.</summary>
+    private static T Pump<T>(Task<T> task)
+    {
+        while (!task.IsCompleted) System.Windows.Forms.Application.DoEvents();
+        return task.Result;
+    }
+
+    private static T Find<T>(Control parent) where T : Control =>
+        parent.Controls.OfType<T>().FirstOrDefault()
+        ?? parent.Controls.Cast<Control>().Select(child => FindOrNull<T>(child)).First(found => found is not null)!;
+
+    private static T? FindOrNull<T>(Control parent) where T : Control =>
+        parent.Controls.OfType<T>().FirstOrDefault()
+        ?? parent.Controls.Cast<Control>().Select(child => FindOrNull<T>(child)).FirstOrDefault(found => found is not null);
+}
