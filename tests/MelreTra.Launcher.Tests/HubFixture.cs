@@ -17,6 +17,9 @@ internal static class HubFixture
         Root = Path.Combine(Path.GetTempPath(), "melretra-hub-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(Root, "Packages"));
         Environment.SetEnvironmentVariable("MELRETRA_HUB_DIRECTORY", Root);
+        // The test's own git configuration (the Hub drops GIT_ variables, so through HOME) points the
+        // Hub's https sources at local repositories.
+        Environment.SetEnvironmentVariable("HOME", Root);
         YamlSerialization.Initialize();
         new Thread(() =>
         {
@@ -43,6 +46,31 @@ internal static class HubFixture
         });
         done.Wait();
         if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+
+    /// <summary>A local git repository on branch main holding the files, reached through <paramref name="url"/>.</summary>
+    internal static void ServeRepository(string url, IReadOnlyDictionary<string, string> files)
+    {
+        var repository = NewFolder();
+        foreach (var file in files)
+        {
+            var path = Path.Combine(repository, file.Key);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, file.Value);
+        }
+        Git(repository, "init", "-q", "-b", "main");
+        Git(repository, "add", "-A");
+        Git(repository, "-c", "user.name=Test", "-c", "user.email=test@example.invalid", "commit", "-q", "-m", "Release");
+        Git(Root, "config", "--global", $"url.{new Uri(repository).AbsoluteUri}.insteadOf", url);
+    }
+
+    private static void Git(string directory, params string[] arguments)
+    {
+        using var git = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("git",
+            string.Join(" ", arguments.Select(argument => argument.Contains(' ') ? $"\"{argument}\"" : argument)))
+        { WorkingDirectory = directory, UseShellExecute = false })!;
+        git.WaitForExit();
+        Assert.Equal(0, git.ExitCode);
     }
 
     internal static string NewFolder()

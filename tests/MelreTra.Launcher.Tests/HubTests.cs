@@ -152,6 +152,52 @@ public sealed class HubTests
         LauncherUpdateWorkspace.ThrowIfInstallationBusy(root);
     }
 
+    [Fact]
+    public async Task Update_check_and_download_read_the_engine_folder_of_the_update_repository()
+    {
+        HubFixture.ServeRepository("https://code.example/engine-team/MelreTra.git", new Dictionary<string, string>
+        {
+            ["Engine/MelreTra.Hub.exe"] = "hub",
+            ["Engine/Docs/readme.txt"] = "new docs"
+        });
+        var root = HubFixture.NewFolder();
+        File.WriteAllText(Path.Combine(root, "MelreTra.Hub.exe"), "hub");
+        using var updates = new LauncherUpdateService();
+        var progress = new Progress<LauncherUpdateProgress>();
+
+        var plan = await updates.CheckAsync(root, progress, default);
+        Assert.Equal([("Docs/readme.txt", LauncherUpdateChangeKind.Added)], plan.Changes.Select(change => (change.Path, change.Kind)));
+
+        plan = await updates.DownloadAsync(plan, progress, default);
+        Assert.Equal("new docs", File.ReadAllText(Path.Combine(plan.StagingRoot, "Docs", "readme.txt")));
+        Assert.True(File.Exists(plan.PlanPath));
+    }
+
+    [Fact]
+    public async Task GitHub_packages_are_read_installed_and_removed()
+    {
+        HubFixture.ServeRepository("https://github.com/owner/tools.git", new Dictionary<string, string>
+        {
+            ["Packages/ui/package.yaml"] = "id: tools.ui\npackageVersion: 1.2.0\ndescription: UI tools\nruntime:\n  assembly: Tools.UI\n",
+            ["Packages/ui/Runtime/readme.txt"] = "ui"
+        });
+        using var catalog = new LauncherPackageCatalog();
+        using var repository = new GitHubPackageRepository();
+        var manager = new GitHubPackageManager(catalog, repository);
+        var progress = new GitHubProgressSink<string>(_ => { });
+
+        var releases = await repository.ReadAsync("https://github.com/owner/tools.git?path=/Packages#main", progress, default);
+        Assert.Equal("tools.ui", Assert.Single(releases).Document.Id);
+
+        await manager.InstallAsync(releases, EngineVersion.Current, progress, default);
+        var installed = Assert.Single(manager.Installed());
+        Assert.Equal("ui", File.ReadAllText(Path.Combine(installed.Directory, "Runtime", "readme.txt")));
+        Assert.Contains(catalog.Discover(), package => package.Id == "tools.ui");
+
+        manager.Remove([installed], EngineVersion.Current);
+        Assert.Empty(manager.Installed());
+    }
+
     /// <summary>Runs the message loop, as the Hub's own does, until the form's work completes.</summary>
     private static T Pump<T>(Task<T> task)
     {
