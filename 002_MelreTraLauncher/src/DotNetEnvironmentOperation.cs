@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using MelreTra.ProjectSystem;
+
 namespace MelreTra.Launcher;
 
 internal sealed record DotNetEnvironmentSnapshot(
@@ -54,4 +57,49 @@ internal sealed record DotNetEnvironmentInstallResult(
  bool RestartRequired=false,
  bool Cancelled=false) {
  public bool IsReady=>Snapshot.IsReady;
+}
+
+/// <summary>
+/// Finds the .NET 10 Desktop Runtime and SDK that opening a project needs, from what the dotnet
+/// host on PATH lists.
+/// </summary>
+internal static class DotNetEnvironmentOperation
+{
+    internal static async Task<DotNetEnvironmentSnapshot> CheckAsync(CancellationToken token)
+    {
+        // Each line reads "<name> <version> [<folder>]" for runtimes and "<version> [<folder>]" for SDKs.
+        static (string Version, string Folder)? Newest(IEnumerable<string> lines, string prefix) => lines
+            .Where(line => line.StartsWith(prefix + "10.", StringComparison.Ordinal) && line.EndsWith("]", StringComparison.Ordinal))
+            .Select(line => line[prefix.Length..])
+            .Select(line => ((string Version, string Folder)?)(line[..line.IndexOf(' ')], line[(line.IndexOf('[') + 1)..^1]))
+            .OrderByDescending(entry => entry!.Value.Version, BPackageVersion.Comparer)
+            .FirstOrDefault();
+        var desktop = Newest(await ListAsync("--list-runtimes", token).ConfigureAwait(false), "Microsoft.WindowsDesktop.App ");
+        var sdk = Newest(await ListAsync("--list-sdks", token).ConfigureAwait(false), "");
+        return new DotNetEnvironmentSnapshot(
+            desktop?.Version, sdk?.Version,
+            desktop is { } runtime ? Path.GetDirectoryName(Path.GetDirectoryName(runtime.Folder)) : null,
+            sdk is { } kit ? Path.GetDirectoryName(kit.Folder) : null);
+    }
+
+    private static async Task<string[]> ListAsync(string argument, CancellationToken token)
+    {
+        try
+        {
+            using var dotnet = Process.Start(new ProcessStartInfo(OperatingSystem.IsWindows() ? "dotnet.exe" : "dotnet", argument)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                CreateNoWindow = true
+            })!;
+            var output = await dotnet.StandardOutput.ReadToEndAsync(token).ConfigureAwait(false);
+            await dotnet.WaitForExitAsync(token).ConfigureAwait(false);
+            return output.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries);
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            // No dotnet host on PATH: nothing is installed.
+            return [];
+        }
+    }
 }

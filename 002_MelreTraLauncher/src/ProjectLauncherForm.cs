@@ -589,7 +589,20 @@ internal sealed class ProjectLauncherForm : Form
             folder.Text = initial.DefaultProjectDirectory;
             SetStatus(T("Defaults selected. Apply settings to save them."));
         });
+        var runtime = new Label { AutoSize = true, Text = T("Desktop Runtime: checking...") };
+        var sdk = new Label { AutoSize = true, Text = T(".NET SDK: checking...") };
+        // Opening the page only fills the two lines; the button also reports the result below.
+        async void CheckEnvironment(bool report)
+        {
+            if (report) SetStatus(T("Checking installed .NET environments..."));
+            var found = await DotNetEnvironmentOperation.CheckAsync(default);
+            runtime.Text = T("Desktop Runtime: {0}", found.DesktopRuntimeVersion ?? T("Not installed"));
+            sdk.Text = T(".NET SDK: {0}", found.SdkVersion ?? T("Not installed"));
+            if (report) SetStatus(found.IsReady ? T("Environment ready. Compatible installations are reused.") : found.MissingComponents);
+        }
+        CheckEnvironment(false);
         return Rows(
+            new Label { AutoSize = true, Text = T("Development environment") }, Flow(runtime, sdk, Button("Check environment", () => CheckEnvironment(true))),
             new Label { AutoSize = true, Text = T("Personalize this Hub. These preferences are independent of engine and project settings.") },
             Flow(Caption("Language"), language), Flow(Caption("Theme"), theme), Flow(Caption("Accent color"), accent),
             Flow(Caption("Startup page"), startup), Flow(Caption("Project order"), order), paths, minimize,

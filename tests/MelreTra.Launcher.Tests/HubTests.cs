@@ -198,6 +198,16 @@ public sealed class HubTests
         Assert.Empty(manager.Installed());
     }
 
+    [Fact]
+    public async Task Environment_check_finds_the_dotnet_10_sdk_that_builds_the_hub()
+    {
+        var found = await DotNetEnvironmentOperation.CheckAsync(default);
+
+        Assert.StartsWith("10.", found.SdkVersion);
+        Assert.True(File.Exists(Path.Combine(found.SdkRoot!, "sdk", found.SdkVersion!, "dotnet.dll")));
+        Assert.Equal(found.HasDesktopRuntime ? string.Empty : ".NET 10 Desktop Runtime (x64)", found.MissingComponents);
+    }
+
     /// <summary>Runs the message loop, as the Hub's own does, until the form's work completes.</summary>
     private static T Pump<T>(Task<T> task)
     {
