@@ -61,7 +61,8 @@ internal static class LauncherUpdateInstaller
             if (recoveryOnly)
             {
                 progress.Report(new LauncherUpdateProgress("rollback", "Restoring the previous installation"));
-                Restore(root, backupRoot, journalPath);
+                // Without a journal the install stopped before it replaced anything.
+                if (File.Exists(journalPath)) Restore(root, backupRoot, journalPath);
             }
             else
             {

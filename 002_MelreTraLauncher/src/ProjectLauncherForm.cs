@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.Json;
 using MelreTra.ProjectSystem;
 
 namespace MelreTra.Launcher;
@@ -503,6 +504,27 @@ internal sealed class ProjectLauncherForm : Form
                 SetStatus(T("Could not check for updates") + ": " + error.Message);
             }
         });
+        // An install that stopped halfway leaves its pending marker; only recovery is offered then.
+        var pending = Path.Combine(root, ".melretra-update-pending.json");
+        if (File.Exists(pending))
+        {
+            check.Enabled = confirm.Enabled = false;
+            message.Text = T("An interrupted update needs recovery") + Environment.NewLine + T("Restore the previous installation from its local backup before checking for another update.");
+            var recover = Button("Recover interrupted update", async () =>
+            {
+                SetStatus(T("Starting recovery..."));
+                try
+                {
+                    using var marker = JsonDocument.Parse(File.ReadAllText(pending));
+                    await StartInstallerAsync(marker.RootElement.GetProperty("PlanPath").GetString()!, "--recover-update", "Recovery could not start. The backup has been kept.");
+                }
+                catch (Exception error) when (error is IOException or JsonException or KeyNotFoundException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+                {
+                    SetStatus(T("Recovery could not start. The backup has been kept.") + " " + error.Message);
+                }
+            });
+            return Rows(new Label { AutoSize = true, Text = T("Installation: {0}", root) }, message, Flow(recover, new Label { AutoSize = true, Text = T("Recovery does not need a network connection. Hub will close and restart.") }), changes);
+        }
         return Rows(new Label { AutoSize = true, Text = T("Installation: {0}", root) }, message, Flow(check, confirm), statistics, changes);
     }
 
@@ -520,24 +542,33 @@ internal sealed class ProjectLauncherForm : Form
             plan = await _updates.DownloadAsync(plan with { ParentProcessId = self.Id, ParentProcessStartTimeUtcTicks = self.StartTime.ToUniversalTime().Ticks },
                 new Progress<LauncherUpdateProgress>(value => SetStatus(T(value.Message))), default);
             SetStatus(T("Starting the update installer..."));
-            var installer = Path.Combine(plan.WorkspaceRoot, "installer");
-            Directory.CreateDirectory(installer);
-            foreach (var file in Directory.GetFiles(AppContext.BaseDirectory))
-                File.Copy(file, Path.Combine(installer, Path.GetFileName(file)), true);
-            var ready = Path.Combine(installer, "ready");
-            using var process = Process.Start(new ProcessStartInfo(Path.Combine(installer, Path.GetFileName(System.Windows.Forms.Application.ExecutablePath)))
-            {
-                Arguments = $"--install-update \"{plan.PlanPath}\"",
-                UseShellExecute = false
-            });
-            while (process is { HasExited: false } && !File.Exists(ready)) await Task.Delay(100);
-            if (File.Exists(ready)) Close();
-            else SetStatus(T("Update could not start. The installed engine was not changed."));
+            await StartInstallerAsync(plan.PlanPath, "--install-update", "Update could not start. The installed engine was not changed.");
         }
         catch (Exception error) when (error is IOException or InvalidDataException or GitCommandException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
             SetStatus(T("Update could not start. The installed engine was not changed.") + " " + error.Message);
         }
+    }
+
+    /// <summary>
+    /// Copies this Hub beside the plan and starts the copy on it, then closes once the copy's
+    /// window is up, so the installation's files are free to replace.
+    /// </summary>
+    private async Task StartInstallerAsync(string planPath, string mode, string failure)
+    {
+        var installer = Path.Combine(Path.GetDirectoryName(planPath)!, "installer");
+        Directory.CreateDirectory(installer);
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory))
+            File.Copy(file, Path.Combine(installer, Path.GetFileName(file)), true);
+        var ready = Path.Combine(installer, "ready");
+        using var process = Process.Start(new ProcessStartInfo(Path.Combine(installer, Path.GetFileName(System.Windows.Forms.Application.ExecutablePath)))
+        {
+            Arguments = $"{mode} \"{planPath}\"",
+            UseShellExecute = false
+        });
+        while (process is { HasExited: false } && !File.Exists(ready)) await Task.Delay(100);
+        if (File.Exists(ready)) Close();
+        else SetStatus(T(failure));
     }
 
     // Settings

@@ -143,8 +143,14 @@ public sealed class HubTests
             waitForOwningProcess: false, stagePreverifiedPackage: true, recoveryOnly: false));
         Assert.Equal("old", File.ReadAllText(Path.Combine(root, "kept.txt")));
 
-        await LauncherUpdateInstaller.InstallAsync(Plan("new", "added"), progress, default,
-            waitForOwningProcess: true, stagePreverifiedPackage: true, recoveryOnly: false);
+        // The Hub hands a verified plan to an installer copy of itself, which installs and exits.
+        var plan = Plan("new", "added");
+        File.WriteAllText(plan.PlanPath, System.Text.Json.JsonSerializer.Serialize(plan));
+        using (var installer = System.Diagnostics.Process.Start(Path.Combine(AppContext.BaseDirectory, "MelreTra.Launcher.exe"), $"--install-update \"{plan.PlanPath}\"")!)
+        {
+            installer.WaitForExit();
+            Assert.Equal(0, installer.ExitCode);
+        }
         Assert.Equal("new", File.ReadAllText(Path.Combine(root, "kept.txt")));
         Assert.Equal("added", File.ReadAllText(Path.Combine(root, "Sub", "added.txt")));
         Assert.False(File.Exists(Path.Combine(root, "removed.txt")));
