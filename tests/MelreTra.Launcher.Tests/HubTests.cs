@@ -51,11 +51,17 @@ public sealed class HubTests
             var engine = Path.Combine(HubFixture.Root, "BEgine", "BEgine-" + EngineVersion.Current);
             Directory.CreateDirectory(engine);
             File.Copy(Path.Combine(AppContext.BaseDirectory, "MelreTra.Editor.exe"), Path.Combine(engine, "MelreTra.Editor.exe"), true);
+            var core = Path.Combine(HubFixture.Root, "Packages", "template.core");
+            Directory.CreateDirectory(Path.Combine(core, "Editor", "Template", "Assets"));
+            File.WriteAllText(Path.Combine(core, "package.yaml"), "id: template.core\npackageVersion: 1.0.0\ndescription: Core\nrequired: true\nruntime:\n  assembly: Template.Core\n");
+            File.WriteAllText(Path.Combine(core, "Editor", "tooling.json"), "{\"projectTemplateDirectory\": \"Template\"}");
+            File.WriteAllText(Path.Combine(core, "Editor", "Template", "Assets", "Start.txt"), "from the template");
             using var form = StartHub();
             var location = HubFixture.NewFolder();
 
             var project = form.CreateProject("Game", location, EngineVersion.Current);
             Assert.True(File.Exists(Path.Combine(location, "Game", "Project.yaml")));
+            Assert.Equal("from the template", File.ReadAllText(Path.Combine(location, "Game", "Assets", "Start.txt")));
             Assert.Single(Directory.GetFileSystemEntries(location));
             Assert.Throws<IOException>(() => form.CreateProject("Game", location, EngineVersion.Current));
 
