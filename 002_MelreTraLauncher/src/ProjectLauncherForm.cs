@@ -91,7 +91,7 @@ internal sealed class ProjectLauncherForm : Form
         var sidebar = new FlowLayoutPanel { Dock = DockStyle.Left, Width = 210, FlowDirection = FlowDirection.TopDown, BackColor = _palette.Sidebar, Padding = new Padding(8) };
         foreach (var (page, title) in new[] { ("Projects", "Projects"), ("Engines", "Engines & packages"), ("Updates", "Updates"), ("Settings", "Settings") })
         {
-            var button = new LauncherNavigationButton { Text = T(title), Width = 190, Height = 40, FlatStyle = FlatStyle.Flat, BackColor = _palette.Sidebar, ForeColor = _palette.Primary };
+            var button = new LauncherNavigationButton { Text = T(title), UseMnemonic = false, Width = 190, Height = 40, FlatStyle = FlatStyle.Flat, BackColor = _palette.Sidebar, ForeColor = _palette.Primary };
             button.Click += (_, _) => ShowPage(page);
             sidebar.Controls.Add(button);
         }
@@ -136,7 +136,7 @@ internal sealed class ProjectLauncherForm : Form
         var layout = new TableLayoutPanel { ColumnCount = 1, RowCount = rows.Length, Padding = new Padding(16) };
         foreach (var row in rows)
         {
-            layout.RowStyles.Add(row is ListView or SplitContainer or TextBox { Multiline: true } ? new RowStyle(SizeType.Percent, 100) : new RowStyle(SizeType.AutoSize));
+            layout.RowStyles.Add(row is ListView or TableLayoutPanel or TextBox { Multiline: true } ? new RowStyle(SizeType.Percent, 100) : new RowStyle(SizeType.AutoSize));
             row.Dock = DockStyle.Fill;
             layout.Controls.Add(row);
         }
@@ -450,9 +450,13 @@ internal sealed class ProjectLauncherForm : Form
         graph.Dock = diagram.Dock = DockStyle.Fill;
         views.Controls.Add(graph);
         views.Controls.Add(diagram);
-        var split = new SplitContainer { Orientation = Orientation.Vertical, SplitterDistance = 360 };
-        split.Panel1.Controls.Add(Rows(engineList, details));
-        split.Panel2.Controls.Add(views);
+        var split = new TableLayoutPanel { ColumnCount = 2, RowCount = 1 };
+        split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 35));
+        split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 65));
+        var side = Rows(engineList, details);
+        side.Dock = DockStyle.Fill;
+        split.Controls.Add(side, 0, 0);
+        split.Controls.Add(views, 1, 0);
         var buttons = Flow(
             Button("Refresh", () => { _packages.Refresh(_packages.ResolvePackagesRoot()); ShowPage("Engines"); }),
             Button("Back to all packages", ShowPackages),

@@ -33,6 +33,12 @@ public sealed class HubTests
         {
             using var form = StartHub(new LauncherSettingsData { Personalization = { StartupPage = "Engines" } });
             Assert.Equal("Engines", form.CurrentPage);
+            foreach (var page in new[] { "Projects", "Updates", "Settings" })
+            {
+                form.ShowPage(page);
+                using var image = new Bitmap(form.Width, form.Height);
+                form.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size));
+            }
 
             Assert.Null(form.ApplySettings(new LauncherPersonalization { Theme = "Light", ProjectSort = "Name A–Z" }));
             var saved = YamlUtility.Load<LauncherSettingsData>(LauncherDataPaths.LauncherSettingsPath);
