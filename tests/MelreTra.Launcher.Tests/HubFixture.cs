@@ -49,19 +49,25 @@ internal static class HubFixture
     }
 
     /// <summary>A local git repository on branch main holding the files, reached through <paramref name="url"/>.</summary>
-    internal static void ServeRepository(string url, IReadOnlyDictionary<string, string> files)
+    internal static string ServeRepository(string url, IReadOnlyDictionary<string, string> files)
     {
         var repository = NewFolder();
+        Git(repository, "init", "-q", "-b", "main");
+        Commit(repository, files);
+        Git(Root, "config", "--global", $"url.{new Uri(repository).AbsoluteUri}.insteadOf", url);
+        return repository;
+    }
+
+    internal static void Commit(string repository, IReadOnlyDictionary<string, string> files)
+    {
         foreach (var file in files)
         {
             var path = Path.Combine(repository, file.Key);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllText(path, file.Value);
         }
-        Git(repository, "init", "-q", "-b", "main");
         Git(repository, "add", "-A");
         Git(repository, "-c", "user.name=Test", "-c", "user.email=test@example.invalid", "commit", "-q", "-m", "Release");
-        Git(Root, "config", "--global", $"url.{new Uri(repository).AbsoluteUri}.insteadOf", url);
     }
 
     private static void Git(string directory, params string[] arguments)

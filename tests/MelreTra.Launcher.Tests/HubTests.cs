@@ -192,9 +192,9 @@ public sealed class HubTests
     }
 
     [Fact]
-    public async Task GitHub_packages_are_read_installed_and_removed()
+    public async Task GitHub_packages_are_read_installed_updated_and_removed()
     {
-        HubFixture.ServeRepository("https://github.com/owner/tools.git", new Dictionary<string, string>
+        var source = HubFixture.ServeRepository("https://github.com/owner/tools.git", new Dictionary<string, string>
         {
             ["Packages/ui/package.yaml"] = "id: tools.ui\npackageVersion: 1.2.0\ndescription: UI tools\nruntime:\n  assembly: Tools.UI\n",
             ["Packages/ui/Runtime/readme.txt"] = "ui"
@@ -211,6 +211,13 @@ public sealed class HubTests
         var installed = Assert.Single(manager.Installed());
         Assert.Equal("ui", File.ReadAllText(Path.Combine(installed.Directory, "Runtime", "readme.txt")));
         Assert.Contains(catalog.Discover(), package => package.Id == "tools.ui");
+
+        HubFixture.Commit(source, new Dictionary<string, string> { ["Packages/ui/Runtime/readme.txt"] = "ui, fixed" });
+        releases = await repository.ReadAsync("https://github.com/owner/tools.git?path=/Packages#main", progress, default);
+        Assert.Equal(["1.2.0"], GitHubPackageChanges.Compare(manager.Installed(), releases).Modified);
+        await manager.InstallAsync(releases, EngineVersion.Current, progress, default);
+        installed = Assert.Single(manager.Installed());
+        Assert.Equal("ui, fixed", File.ReadAllText(Path.Combine(installed.Directory, "Runtime", "readme.txt")));
 
         manager.Remove([installed], EngineVersion.Current);
         Assert.Empty(manager.Installed());
