@@ -68,18 +68,18 @@ internal static class DotNetEnvironmentOperation
     internal static async Task<DotNetEnvironmentSnapshot> CheckAsync(CancellationToken token)
     {
         // Each line reads "<name> <version> [<folder>]" for runtimes and "<version> [<folder>]" for SDKs.
-        static (string Version, string Folder)? Newest(IEnumerable<string> lines, string prefix) => lines
+        static (string? Version, string? Folder) Newest(IEnumerable<string> lines, string prefix) => lines
             .Where(line => line.StartsWith(prefix + "10.", StringComparison.Ordinal) && line.EndsWith("]", StringComparison.Ordinal))
             .Select(line => line[prefix.Length..])
-            .Select(line => ((string Version, string Folder)?)(line[..line.IndexOf(' ')], line[(line.IndexOf('[') + 1)..^1]))
-            .OrderByDescending(entry => entry!.Value.Version, BPackageVersion.Comparer)
+            .Select(line => ((string?)line[..line.IndexOf(' ')], (string?)line[(line.IndexOf('[') + 1)..^1]))
+            .OrderByDescending(entry => entry.Item1, BPackageVersion.Comparer)
             .FirstOrDefault();
         var desktop = Newest(await ListAsync("--list-runtimes", token).ConfigureAwait(false), "Microsoft.WindowsDesktop.App ");
         var sdk = Newest(await ListAsync("--list-sdks", token).ConfigureAwait(false), "");
         return new DotNetEnvironmentSnapshot(
-            desktop?.Version, sdk?.Version,
-            desktop is { } runtime ? Path.GetDirectoryName(Path.GetDirectoryName(runtime.Folder)) : null,
-            sdk is { } kit ? Path.GetDirectoryName(kit.Folder) : null);
+            desktop.Version, sdk.Version,
+            desktop.Folder is { } runtime ? Path.GetDirectoryName(Path.GetDirectoryName(runtime)) : null,
+            sdk.Folder is { } kit ? Path.GetDirectoryName(kit) : null);
     }
 
     private static async Task<string[]> ListAsync(string argument, CancellationToken token)

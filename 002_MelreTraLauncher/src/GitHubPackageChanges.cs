@@ -207,15 +207,7 @@ internal static class GitHubPackageDiagnostics
     /// <summary>Appends a failed package operation to the Hub's package log.</summary>
     internal static void Write(string operation, Exception error)
     {
-        var text = $"{DateTimeOffset.UtcNow:O} {operation}: {GitRepositoryDiagnostics.Redact(error.ToString())}";
-        System.Diagnostics.Trace.WriteLine(text);
-        try
-        {
-            lock (Gate) File.AppendAllText(Path.Combine(LauncherDataPaths.LogsPath, "packages.log"), text + Environment.NewLine);
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-            System.Diagnostics.Trace.WriteLine(exception.Message);
-        }
+        GitRepositoryDiagnostics.AppendLine(Gate, "packages.log",
+            $"{DateTimeOffset.UtcNow:O} {operation}: {GitRepositoryDiagnostics.Redact(error.ToString())}");
     }
 }

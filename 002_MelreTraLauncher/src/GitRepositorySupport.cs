@@ -29,12 +29,15 @@ internal static partial class GitRepositoryDiagnostics
 {
     /// <summary>Appends a redacted line for the snapshot at <paramref name="root"/> to the Hub's git log.</summary>
     internal static void Write(string root, string message)
+        => AppendLine(Gate, "git.log", $"{DateTimeOffset.UtcNow:O} {Path.GetFileName(root)} {Redact(message)}");
+
+    /// <summary>Traces the line and appends it to a log under the Hub's Logs folder; a log that cannot be written is only traced.</summary>
+    internal static void AppendLine(object gate, string fileName, string line)
     {
-        var line = $"{DateTimeOffset.UtcNow:O} {Path.GetFileName(root)} {Redact(message)}";
         Trace.WriteLine(line);
         try
         {
-            lock (Gate) File.AppendAllText(Path.Combine(LauncherDataPaths.LogsPath, "git.log"), line + Environment.NewLine);
+            lock (gate) File.AppendAllText(Path.Combine(LauncherDataPaths.LogsPath, fileName), line + Environment.NewLine);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {

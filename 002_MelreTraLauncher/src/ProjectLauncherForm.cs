@@ -113,7 +113,6 @@ internal sealed class ProjectLauncherForm : Form
             "Settings" => BuildSettingsPage(),
             _ => BuildProjectsPage()
         };
-        content.Dock = DockStyle.Fill;
         _page.Controls.Add(content);
     }
 
@@ -133,7 +132,7 @@ internal sealed class ProjectLauncherForm : Form
 
     private static TableLayoutPanel Rows(params Control[] rows)
     {
-        var layout = new TableLayoutPanel { ColumnCount = 1, RowCount = rows.Length, Padding = new Padding(16) };
+        var layout = new TableLayoutPanel { ColumnCount = 1, RowCount = rows.Length, Padding = new Padding(16), Dock = DockStyle.Fill };
         foreach (var row in rows)
         {
             layout.RowStyles.Add(row is ListView or TableLayoutPanel or TextBox { Multiline: true } ? new RowStyle(SizeType.Percent, 100) : new RowStyle(SizeType.AutoSize));
@@ -408,7 +407,8 @@ internal sealed class ProjectLauncherForm : Form
         graph.SetAppearance(_palette, _language);
         diagram.SetAppearance(_palette, _language);
         IReadOnlyList<LauncherPackageInfo> packages = [];
-        string EngineVersionShown() => engineList.SelectedItems.Count == 1 ? ((LauncherEngineInfo)engineList.SelectedItems[0].Tag).Version : EngineVersion.Current;
+        LauncherEngineInfo? SelectedEngine() => engineList.SelectedItems.Count == 1 ? (LauncherEngineInfo)engineList.SelectedItems[0].Tag : null;
+        string EngineVersionShown() => SelectedEngine()?.Version ?? EngineVersion.Current;
         void ShowPackages()
         {
             var version = EngineVersionShown();
@@ -427,7 +427,7 @@ internal sealed class ProjectLauncherForm : Form
             graph.Visible = true;
             graph.SetGraph(LauncherPackageGraph.Create(packages, packages.Select(package => package.Id)), null,
                 packages.Count == 0 ? "No compatible packages for this engine version." : "No packages match the current type and search");
-            if (engineList.SelectedItems.Count == 1 && engineList.SelectedItems[0].Tag is LauncherEngineInfo engine)
+            if (SelectedEngine() is { } engine)
                 details.Text = T("Version {0}", engine.Version) + Environment.NewLine + T("Location\n{0}", engine.DirectoryPath) + Environment.NewLine + T(engine.Description);
         }
         void Describe(string? id)
@@ -453,9 +453,7 @@ internal sealed class ProjectLauncherForm : Form
         var split = new TableLayoutPanel { ColumnCount = 2, RowCount = 1 };
         split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 35));
         split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 65));
-        var side = Rows(engineList, details);
-        side.Dock = DockStyle.Fill;
-        split.Controls.Add(side, 0, 0);
+        split.Controls.Add(Rows(engineList, details), 0, 0);
         split.Controls.Add(views, 1, 0);
         var buttons = Flow(
             Button("Refresh", () => { _packages.Refresh(_packages.ResolvePackagesRoot()); ShowPage("Engines"); }),
@@ -470,7 +468,7 @@ internal sealed class ProjectLauncherForm : Form
             {
                 var path = graph.SelectedId is { } id && packages.FirstOrDefault(package => package.Id == id) is { } package
                     ? LauncherPackageCatalog.FindDocumentation(package.DirectoryPath)
-                    : engineList.SelectedItems.Count == 1 ? ((LauncherEngineInfo)engineList.SelectedItems[0].Tag).DocumentationPath : null;
+                    : SelectedEngine()?.DocumentationPath;
                 if (path is null || !File.Exists(path)) SetStatus(T("Documentation is not available for '{0}'.", graph.SelectedId ?? EngineVersionShown()));
                 else OpenExternal(path, "Could not open documentation for '{0}': {1}", Path.GetFileName(path));
             }));
@@ -487,9 +485,9 @@ internal sealed class ProjectLauncherForm : Form
         statistics.SetPresentation(_palette, key => T(key));
         var changes = List("Change", "File", "Size");
         var message = new Label { AutoSize = true, Text = T("Check the main branch for Hub, engine and package updates. Review changes before installing.") };
-        var confirm = Button("Confirm update and restart", async () => await InstallUpdateAsync(root));
-        confirm.Enabled = _plan?.HasUpdates == true;
         var progress = new Progress<LauncherUpdateProgress>(value => SetStatus(T(value.Message)));
+        var confirm = Button("Confirm update and restart", async () => await InstallUpdateAsync(progress));
+        confirm.Enabled = _plan?.HasUpdates == true;
         var check = Button("Check for updates", async () =>
         {
             SetStatus(T("Checking the remote snapshot and local installation..."));
@@ -536,7 +534,7 @@ internal sealed class ProjectLauncherForm : Form
     /// Downloads the checked plan, then hands it to an installer copy of the Hub that waits for this
     /// process to exit, installs, and starts the updated Hub.
     /// </summary>
-    private async Task InstallUpdateAsync(string root)
+    private async Task InstallUpdateAsync(IProgress<LauncherUpdateProgress> progress)
     {
         if (_plan is not { HasUpdates: true } plan) return;
         try
@@ -544,7 +542,7 @@ internal sealed class ProjectLauncherForm : Form
             SetStatus(T("Downloading update files..."));
             using var self = Process.GetCurrentProcess();
             plan = await _updates.DownloadAsync(plan with { ParentProcessId = self.Id, ParentProcessStartTimeUtcTicks = self.StartTime.ToUniversalTime().Ticks },
-                new Progress<LauncherUpdateProgress>(value => SetStatus(T(value.Message))), default);
+                progress, default);
             SetStatus(T("Starting the update installer..."));
             await StartInstallerAsync(plan.PlanPath, "--install-update", "Update could not start. The installed engine was not changed.");
         }

@@ -241,8 +241,7 @@ public sealed class HubTests
     }
 
     private static T Find<T>(Control parent) where T : Control =>
-        parent.Controls.OfType<T>().FirstOrDefault()
-        ?? parent.Controls.Cast<Control>().Select(child => FindOrNull<T>(child)).First(found => found is not null)!;
+        FindOrNull<T>(parent) ?? throw new InvalidOperationException("No " + typeof(T).Name + " on the page.");
 
     private static T? FindOrNull<T>(Control parent) where T : Control =>
         parent.Controls.OfType<T>().FirstOrDefault()
