@@ -56,7 +56,8 @@ internal static class BAssetReferenceLoader
         return Resolver is { } resolver ? resolver.LoadPreparedAsync(path, type, context) : BTask<BAsset?>.FromResult(null);
     }
     internal static BAsset LoadByGuid(string guid, Type type) => Resolver is { } resolver ? resolver.LoadByGuid(guid, type) : ResourceLoader.LoadAsset("guid:" + guid, type, "Resources");
-    internal static BObject? LoadObjectReference(string path, Type type) => typeof(BAsset).IsAssignableFrom(type) ? Load(path, type) : RuntimeObjectCodecs.Find(type)?.ReadReference(path, null);
+    internal static BObject? LoadObjectReference(string path, Type type) => !typeof(BAsset).IsAssignableFrom(type) ? RuntimeObjectCodecs.Find(type)?.ReadReference(path, null)
+        : path.StartsWith("guid:", StringComparison.OrdinalIgnoreCase) ? LoadByGuid(path[5..], type) ?? Load(path, type) : Load(path, type);
     internal static BAsset? LoadSubAsset(string path, long id, Type type) => Resolver?.LoadSubAsset(path, id, type);
     internal static void Invalidate(string path)
     {

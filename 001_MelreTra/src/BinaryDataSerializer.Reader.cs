@@ -25,6 +25,7 @@ public static partial class BinaryDataSerializer
             {
                 Kind.Scalar => Scalar(Text(), plan.Type),
                 Kind.Sequence when plan.SequenceElement is { } element => Sequence(plan, element, depth),
+                Kind.Mapping when plan.Type == typeof(Fix64) => LegacyFix64(depth),
                 Kind.Mapping when plan.DictionaryValue is { } value => Dictionary(plan, plan.DictionaryKey ?? typeof(string), value, depth),
                 Kind.Mapping when plan.PlainMapping => Mapping(plan.Type, depth),
                 Kind.Sequence or Kind.Mapping => throw new InvalidDataException($"Compiled data has a {kind} where '{plan.Type.FullName}' is expected."),
@@ -90,6 +91,14 @@ public static partial class BinaryDataSerializer
                 member.Set(target, value);
             }
             return target;
+        }
+
+        /// <summary>The older Fix64 mapping that YAML reads too: one integer rawValue, the stored bits.</summary>
+        private Fix64 LegacyFix64(int depth)
+        {
+            if (Count(MaximumCollectionCount) != 1 || Text() is not ("rawValue" or "RawValue") || Read(typeof(long), depth + 1) is not long raw)
+                throw new InvalidDataException("A legacy Fix64 mapping must contain exactly one integer rawValue.");
+            return Fix64.FromRaw(raw);
         }
 
         private static object Scalar(string text, Type type)

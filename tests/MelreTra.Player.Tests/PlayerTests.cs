@@ -72,6 +72,28 @@ public sealed class PlayerTests : IDisposable
     }
 
     [Fact]
+    public void Validate_reads_the_project_build_target_and_logs_under_the_project_company_and_product()
+    {
+        var project = CopySample("companyName: MelreTra", "companyName: Orbit Works");
+        Environment.SetEnvironmentVariable(MelreTraPlayer.PersistentDataPathEnvironmentVariable, null);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_temporary, "config"));
+        try
+        {
+            Assert.Equal(0, MelreTraPlayer.Run(Services(1), "--validate", project));
+            Assert.Contains($"MELRETRA_PLAYER_LOG|{Path.Combine(_temporary, "config", "Orbit Works", "Sample", "Logs", "Player.log")}", _error.ToString());
+            var manifest = Path.Combine(project, HostPackagedResourceAddresses.BuildTargetManifest);
+            Directory.CreateDirectory(Path.GetDirectoryName(manifest)!);
+            File.WriteAllText(manifest, "targetId: amiga\nplatform: Amiga\n");
+            Assert.Equal(1, MelreTraPlayer.Run(Services(1), "--validate", project));
+            Assert.Contains("Amiga", _error.ToString());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+        }
+    }
+
+    [Fact]
     public void Validate_fails_a_project_whose_window_is_too_narrow()
     {
         var project = CopySample("width: 800", "width: 200");

@@ -7,6 +7,7 @@ public sealed class Spinner : Component
 {
     public Fix64 speed;
     public GameObject? target;
+    public GameConfig? config;
     public List<string> tags = [];
 }
 
@@ -163,6 +164,12 @@ public sealed class AssetTests : IDisposable
         Assert.Same(config, BAsset.LoadByGuid<GameConfig>(id.ToString()));
         Assert.Null(BAsset.LoadByGuid<GameConfig>(Guid.NewGuid().ToString()));
         Assert.Null(BAsset.Load<GameConfig>("Assets/Missing.asset.yaml"));
+
+        var holder = Hierarchy("Holder", "Child", 1);
+        holder.GetComponent<Spinner>()!.config = config;
+        Prefabs.Save(holder, "Assets/Holder.prefab.yaml", Guid.NewGuid());
+        Assert.Contains($"guid:{id}", File.ReadAllText(Path.Combine(_project, "Assets/Holder.prefab.yaml")));
+        Assert.Same(config, BAsset.Load<PrefabAsset>("Assets/Holder.prefab.yaml")!.Instantiate(new Scene()).GetComponent<Spinner>()!.config);
     }
 
     [Fact]

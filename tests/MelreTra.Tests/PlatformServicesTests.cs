@@ -33,6 +33,10 @@ public class PlatformServicesTests
             Input.EndFrame();
             Assert.False(InputUtility.Current.GetKeyDown(KeyCode.Space));
             Assert.True(InputUtility.Current.GetKey(KeyCode.Space));
+            InputUtility.Current.SetKeyState(KeyCode.Mouse1, true);
+            Assert.True(InputUtility.Current.GetMouseButtonDown(1) && InputUtility.Current.GetMouseButton(1) && !InputUtility.Current.GetMouseButton(0));
+            InputUtility.Current.SetKeyState(KeyCode.Mouse1, false);
+            Assert.True(InputUtility.Current.GetMouseButtonUp(1));
 
             Assert.Equal(0, DisplayUtility.Current.currentResolution.width);
             DisplayUtility.Current.ReportDisplay(800, 600, FullScreenMode.Windowed);

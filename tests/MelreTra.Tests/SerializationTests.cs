@@ -75,6 +75,9 @@ public class SerializationTests
         Assert.Throws<InvalidDataException>(() => BinaryDataSerializer.Deserialize<Settings>(unknown, strict: true));
         Assert.Throws<InvalidDataException>(() => BinaryDataSerializer.Deserialize<Settings>(bytes.AsSpan(0, bytes.Length - 1)));
         Assert.Throws<InvalidDataException>(() => BinaryDataSerializer.CompileYaml(Encoding.UTF8.GetBytes("a: 1\na: 2\n")));
+        var legacy = BinaryDataSerializer.CompileYaml(Encoding.UTF8.GetBytes("speed: {rawValue: 6442450944}\n"));
+        Assert.Equal(Fix64.Parse("1.5"), BinaryDataSerializer.Deserialize<Settings>(legacy, strict: true).Speed);
+        Assert.Equal(Fix64.Parse("1.5"), YamlUtility.Deserialize<Settings>("speed: {rawValue: 6442450944}\n").Speed);
     }
 
     [Fact]

@@ -34,10 +34,10 @@ internal sealed class DesktopInputService : IInputService
     public bool GetKey(string name) => GetKey(ParseKey(name));
     public bool GetKeyDown(string name) => GetKeyDown(ParseKey(name));
     public bool GetKeyUp(string name) => GetKeyUp(ParseKey(name));
-    /// <summary>The host reports no mouse buttons through this service.</summary>
-    public bool GetMouseButton(int button) => false;
-    public bool GetMouseButtonDown(int button) => false;
-    public bool GetMouseButtonUp(int button) => false;
+    /// <summary>Mouse button N is the key Mouse0 + N, which the host records like any key.</summary>
+    public bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+    public bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+    public bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
     public Fix64 GetAxis(string axisName) => _axes.TryGetValue(axisName, out var value) ? value : Fix64.Zero;
     public Fix64 GetAxisRaw(string axisName) => GetAxis(axisName);
     /// <summary>A button is the key of the same name.</summary>

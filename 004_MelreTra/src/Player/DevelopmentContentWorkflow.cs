@@ -35,8 +35,17 @@ internal sealed class DevelopmentContentWorkflow : IPlayerContentWorkflow
         return workspace;
     }
 
-    /// <summary>A development project reads its files in place, so there is nothing to hold.</summary>
-    public IDisposable ActivateStartupResources(PlayerStartupDescriptor startup, IServiceProvider services) => new NothingHeld();
+    /// <summary>
+    /// Opens the project before the log and the build target are read, so that they come from its
+    /// folder and from its company and product. A development project reads its files in place, so
+    /// there is nothing to hold.
+    /// </summary>
+    public IDisposable ActivateStartupResources(PlayerStartupDescriptor startup, IServiceProvider services)
+    {
+        var settings = OpenWorkspace(startup.ProjectPath, services).Settings;
+        RuntimeConfiguration.ApplyIdentity(settings.CompanyName, settings.ProductName);
+        return new NothingHeld();
+    }
 
     public IPlayerStartupLog StartDiagnostics(PlayerStartupDescriptor startup, string persistentDataPath)
         => new PlayerStartupLog(PathUtility.Current.Combine(
