@@ -497,6 +497,7 @@ internal sealed class HubLocalization
         ["Documentation is not available for '{0}'."] = "“{0}”未提供文档。",
         ["Opened documentation for '{0}'."] = "已打开“{0}”的文档。",
         ["Could not open documentation for '{0}': {1}"] = "无法打开“{0}”的文档：{1}",
+        ["Could not open '{0}': {1}"] = "无法打开“{0}”：{1}",
         ["Starting '{0}'..."] = "正在启动“{0}”…",
         ["Opened '{0}'."] = "已打开“{0}”。",
         ["Removed '{0}' from the recent projects list. Files were not deleted."] = "已将“{0}”从最近工程列表移除，未删除文件。",

@@ -19,11 +19,25 @@ internal static class LauncherFormsCompatibility
 
     extension(TextBox box)
     {
-        /// <summary>.NET Framework's text box has no placeholder to show, so none is kept.</summary>
+        /// <summary>
+        /// The hint shown while the box is empty. .NET Framework's text box has no placeholder, so a
+        /// grey label inside the box shows it.
+        /// </summary>
         public string PlaceholderText
         {
-            get => string.Empty;
-            set { }
+            get => box.Controls.OfType<Label>().FirstOrDefault()?.Text ?? string.Empty;
+            set
+            {
+                if (box.Controls.OfType<Label>().FirstOrDefault() is not { } hint)
+                {
+                    hint = new Label { AutoSize = true, Location = new Point(1, 1), ForeColor = SystemColors.GrayText, Cursor = Cursors.IBeam };
+                    hint.Click += (_, _) => box.Focus();
+                    box.TextChanged += (_, _) => hint.Visible = box.TextLength == 0;
+                    box.Controls.Add(hint);
+                }
+                hint.Text = value;
+                hint.Visible = box.TextLength == 0;
+            }
         }
     }
 }

@@ -67,10 +67,10 @@ internal sealed class LauncherNavigationButton : Button
             flags |= TextFormatFlags.RightToLeft;
         }
 
-        // Without HidePrefix an ampersand is drawn as an underline cue, not as literal text.
+        // Without NoPrefix an ampersand is drawn as an underline cue, not as literal text.
         if (!ShowKeyboardCues)
         {
-            flags |= TextFormatFlags.HidePrefix;
+            flags |= TextFormatFlags.NoPrefix;
         }
 
         TextRenderer.DrawText(e.Graphics, Text, Font, textBounds, DisabledTextColor, flags);

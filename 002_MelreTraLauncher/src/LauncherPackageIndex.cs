@@ -114,7 +114,8 @@ internal sealed class LauncherPackageIndex : IDisposable
                 {
                     Path = item.Path,
                     Document = item.Document,
-                    Distribution = bundled.Classify(item)
+                    Distribution = GitHubPackageManager.IsManagedPath("Packages/" + Path.GetRelativePath(_root, item.Path).Replace('\\', '/'))
+                        ? PackageDistributionKind.External : bundled.Classify(item)
                 }).ToList()
             };
             _versions.Add(engineVersion, snapshot);

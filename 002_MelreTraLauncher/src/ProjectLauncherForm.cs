@@ -57,8 +57,12 @@ internal sealed class ProjectLauncherForm : Form
             windowIcons?.Dispose();
             windowIcons = null;
         };
+        var released = false;
         Disposed += (_, _) =>
         {
+            // Mono raises Disposed again when the closed form is disposed; the services go once.
+            if (released) return;
+            released = true;
             _packageServer.Dispose();
             _packages.Dispose();
             _gitHub.Dispose();
@@ -95,7 +99,7 @@ internal sealed class ProjectLauncherForm : Form
             button.Click += (_, _) => ShowPage(page);
             sidebar.Controls.Add(button);
         }
-        sidebar.Controls.Add(Button("Engine website", () => OpenExternal(WebsiteUrl, "Could not open the engine website: {0}")));
+        sidebar.Controls.Add(Button("Engine website", () => OpenExternal(WebsiteUrl, null, "Could not open the engine website: {0}")));
         Controls.Add(_page);
         Controls.Add(sidebar);
         Controls.Add(_status);
@@ -105,7 +109,8 @@ internal sealed class ProjectLauncherForm : Form
     internal void ShowPage(string page)
     {
         _currentPage = page;
-        _page.Controls.Clear();
+        // Disposing a control also removes it from the page.
+        while (_page.Controls.Count > 0) _page.Controls[0].Dispose();
         var content = page switch
         {
             "Engines" => BuildEnginesPage(),
@@ -196,7 +201,7 @@ internal sealed class ProjectLauncherForm : Form
                 ShowPage("Projects");
                 SetStatus(T("Removed '{0}' from the recent projects list. Files were not deleted.", project.Name));
             }),
-            Button("Show in Explorer", () => { if (Selected() is { } project) OpenExternal(project.Path, "Could not open documentation for '{0}': {1}", project.Name); }));
+            Button("Show in Explorer", () => { if (Selected() is { } project) OpenExternal(project.Path, null, "Could not open '{0}': {1}", project.Name); }));
         Fill();
         return Rows(buttons, list);
     }
@@ -218,6 +223,7 @@ internal sealed class ProjectLauncherForm : Form
             _settings.Projects.Add(project);
         }
         _settings.LastProjectDirectory = Path.GetDirectoryName(path) ?? string.Empty;
+        SetStatus(string.Empty);
         SaveSettings();
         ShowPage("Projects");
         return project;
@@ -238,6 +244,11 @@ internal sealed class ProjectLauncherForm : Form
         catch (Exception error) when (error is IOException or InvalidOperationException or ArgumentException)
         {
             SetStatus(error.Message);
+            return EditorStartupOutcomeKind.Failed;
+        }
+        if (!Directory.Exists(project.Path))
+        {
+            SetStatus(T("{0}  (Missing)", project.Name));
             return EditorStartupOutcomeKind.Failed;
         }
         var token = Guid.NewGuid().ToString("N");
@@ -279,6 +290,7 @@ internal sealed class ProjectLauncherForm : Form
             {
                 project.LastOpenedUtc = DateTimeOffset.UtcNow.ToString("O");
                 SaveSettings();
+                if (_currentPage == "Projects") ShowPage("Projects");
                 if (_settings.Personalization.MinimizeOnOpen) WindowState = FormWindowState.Minimized;
             }
             return outcome.Kind;
@@ -433,7 +445,7 @@ internal sealed class ProjectLauncherForm : Form
         void Describe(string? id)
         {
             if (packages.FirstOrDefault(package => package.Id == id) is not { } package) return;
-            details.Text = package.SelectionLabel + Environment.NewLine + T("Distribution: {0}", T(package.DistributionLabel)) + Environment.NewLine + package.Description
+            details.Text = package.SelectionLabel + Environment.NewLine + package.Description
                 + Environment.NewLine + package.DescribeContents(_language);
         }
         graph.PackageSelected += Describe;
@@ -470,7 +482,7 @@ internal sealed class ProjectLauncherForm : Form
                     ? LauncherPackageCatalog.FindDocumentation(package.DirectoryPath)
                     : SelectedEngine()?.DocumentationPath;
                 if (path is null || !File.Exists(path)) SetStatus(T("Documentation is not available for '{0}'.", graph.SelectedId ?? EngineVersionShown()));
-                else OpenExternal(path, "Could not open documentation for '{0}': {1}", Path.GetFileName(path));
+                else OpenExternal(path, "Opened documentation for '{0}'.", "Could not open documentation for '{0}': {1}", Path.GetFileName(path));
             }));
         ShowPackages();
         return Rows(buttons, split);
@@ -481,7 +493,7 @@ internal sealed class ProjectLauncherForm : Form
     private Control BuildUpdatesPage()
     {
         var root = LauncherInstallationPaths.ResolveRoot();
-        var statistics = new LauncherUpdateStatistics();
+        var statistics = new LauncherUpdateStatistics { AutoSize = true };
         statistics.SetPresentation(_palette, key => T(key));
         var changes = List("Change", "File", "Size");
         var message = new Label { AutoSize = true, Text = T("Check the main branch for Hub, engine and package updates. Review changes before installing.") };
@@ -563,6 +575,7 @@ internal sealed class ProjectLauncherForm : Form
         foreach (var file in Directory.GetFiles(AppContext.BaseDirectory))
             File.Copy(file, Path.Combine(installer, Path.GetFileName(file)), true);
         var ready = Path.Combine(installer, "ready");
+        File.Delete(ready);
         using var process = Process.Start(new ProcessStartInfo(Path.Combine(installer, Path.GetFileName(System.Windows.Forms.Application.ExecutablePath)))
         {
             Arguments = $"{mode} \"{planPath}\"",
@@ -676,11 +689,20 @@ internal sealed class ProjectLauncherForm : Form
         }
     }
 
-    private void OpenExternal(string target, string failure, params object[] arguments)
+    private void OpenExternal(string target, string? success, string failure, params object[] arguments)
     {
         try
         {
-            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose();
+            try
+            {
+                Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose();
+            }
+            catch (System.ComponentModel.Win32Exception) when (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                // Mono's shell cannot open a file, folder or address; the desktop's opener can.
+                Process.Start(new ProcessStartInfo("xdg-open", $"\"{target}\"") { UseShellExecute = false })?.Dispose();
+            }
+            if (success is not null) SetStatus(T(success, arguments));
         }
         catch (Exception error) when (error is System.ComponentModel.Win32Exception or IOException or InvalidOperationException)
         {

@@ -46,6 +46,8 @@ public sealed class HubTests
 
             Assert.NotNull(form.ApplySettings(new LauncherPersonalization { DefaultProjectDirectory = "relative/folder" }));
             Assert.Equal("Light", YamlUtility.Load<LauncherSettingsData>(LauncherDataPaths.LauncherSettingsPath).Personalization.Theme);
+            // The Hub's start closes its window, then disposes it.
+            form.Close();
         });
     }
 
@@ -78,6 +80,53 @@ public sealed class HubTests
             File.Delete(Path.Combine(project.Path, "Project.yaml"));
             Assert.Equal(EditorStartupOutcomeKind.Failed, Pump(form.OpenProjectAsync(project)));
             Assert.Contains("Project.yaml", form.StatusText);
+
+            var missing = new LauncherProjectRecord { Name = "Gone", Path = Path.Combine(location, "Gone"), EngineVersion = EngineVersion.Current };
+            Assert.Equal(EditorStartupOutcomeKind.Failed, Pump(form.OpenProjectAsync(missing)));
+            Assert.False(Directory.Exists(missing.Path));
+        });
+    }
+
+    [Fact]
+    public void Website_project_folder_and_documentation_open_through_xdg_open()
+    {
+        HubFixture.OnUiThread(() =>
+        {
+            var bin = HubFixture.NewFolder();
+            var log = Path.Combine(bin, "opened.log");
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> \"{log}\"\n");
+            System.Diagnostics.Process.Start("chmod", $"+x \"{Path.Combine(bin, "xdg-open")}\"")!.WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+            try
+            {
+                var engine = Path.Combine(HubFixture.Root, "BEgine", "BEgine-" + EngineVersion.Current);
+                Directory.CreateDirectory(Path.Combine(engine, "Editor", "Doc"));
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "MelreTra.Editor.exe"), Path.Combine(engine, "MelreTra.Editor.exe"), true);
+                File.WriteAllText(Path.Combine(engine, "Editor", "Doc", "index.html"), "<html></html>");
+                var folder = HubFixture.NewFolder();
+                File.WriteAllText(Path.Combine(folder, "Project.yaml"), "format: MelreTra.Project\nversion: 1\nname: Shown\n");
+                using var form = StartHub();
+                Assert.Null(form.AddExistingProject(HubFixture.NewFolder()));
+                var project = form.AddExistingProject(folder);
+                Assert.Equal(string.Empty, form.StatusText);
+
+                Click(form, "Engine website");
+                Find<ListView>(form.PageContent).Items.Cast<ListViewItem>().Single(item => ReferenceEquals(item.Tag, project)).Selected = true;
+                Click(form.PageContent, "Show in Explorer");
+                form.ShowPage("Engines");
+                Find<ListView>(form.PageContent).Items[0].Selected = true;
+                Click(form.PageContent, "Open Documentation");
+                Assert.Equal("Opened documentation for 'index.html'.", form.StatusText);
+                // Each opener runs on its own, so the lines arrive in any order.
+                for (int wait = 0; wait < 100 && (!File.Exists(log) || File.ReadAllLines(log).Length < 3); wait++) Thread.Sleep(100);
+                Assert.Equal(new[] { "https://code.example/engine-team/MelreTra", folder, Path.Combine(engine, "Editor", "Doc", "index.html") }.Order(),
+                    File.ReadAllLines(log).Order());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
         });
     }
 
@@ -240,10 +289,12 @@ public sealed class HubTests
         return task.Result;
     }
 
-    private static T Find<T>(Control parent) where T : Control =>
-        FindOrNull<T>(parent) ?? throw new InvalidOperationException("No " + typeof(T).Name + " on the page.");
+    private static void Click(Control parent, string text) => Find<Button>(parent, button => button.Text == text).PerformClick();
 
-    private static T? FindOrNull<T>(Control parent) where T : Control =>
-        parent.Controls.OfType<T>().FirstOrDefault()
-        ?? parent.Controls.Cast<Control>().Select(child => FindOrNull<T>(child)).FirstOrDefault(found => found is not null);
+    private static T Find<T>(Control parent, Func<T, bool>? match = null) where T : Control =>
+        FindOrNull(parent, match ?? (_ => true)) ?? throw new InvalidOperationException("No " + typeof(T).Name + " on the page.");
+
+    private static T? FindOrNull<T>(Control parent, Func<T, bool> match) where T : Control =>
+        parent.Controls.OfType<T>().FirstOrDefault(match)
+        ?? parent.Controls.Cast<Control>().Select(child => FindOrNull(child, match)).FirstOrDefault(found => found is not null);
 }
