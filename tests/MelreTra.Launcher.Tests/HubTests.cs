@@ -259,7 +259,7 @@ public sealed class HubTests
         await manager.InstallAsync(releases, EngineVersion.Current, progress, default);
         var installed = Assert.Single(manager.Installed());
         Assert.Equal("ui", File.ReadAllText(Path.Combine(installed.Directory, "Runtime", "readme.txt")));
-        Assert.Contains(catalog.Discover(), package => package.Id == "tools.ui");
+        Assert.Contains(catalog.Discover(), package => package.Id == "tools.ui" && package.Distribution == PackageDistributionKind.External);
 
         HubFixture.Commit(source, new Dictionary<string, string> { ["Packages/ui/Runtime/readme.txt"] = "ui, fixed" });
         releases = await repository.ReadAsync("https://github.com/owner/tools.git?path=/Packages#main", progress, default);
