@@ -47,7 +47,8 @@ public static class RuntimeLifecycle
 public static class RuntimeTypeCache
 {
     private static readonly object Gate = new();
-    private static readonly HashSet<Assembly> Unregistered = [];
+    /// <summary>Held weakly, so that an unregistered collectible assembly can still be collected.</summary>
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Assembly, object> Unregistered = new();
     private static Type[]? _types;
 
     static RuntimeTypeCache() => AppDomain.CurrentDomain.AssemblyLoad += (_, _) => Invalidate();
@@ -60,7 +61,7 @@ public static class RuntimeTypeCache
         lock (Gate)
         {
             return _types ??= [.. AppDomain.CurrentDomain.GetAssemblies()
-                .Where(static assembly => !assembly.IsDynamic && !Unregistered.Contains(assembly) && IsRuntimeAssembly(assembly))
+                .Where(static assembly => !assembly.IsDynamic && !Unregistered.TryGetValue(assembly, out _) && IsRuntimeAssembly(assembly))
                 .OrderBy(static assembly => assembly.FullName, StringComparer.Ordinal)
                 .SelectMany(LoadableTypes)];
         }
@@ -71,7 +72,7 @@ public static class RuntimeTypeCache
     {
         lock (Gate)
         {
-            Unregistered.UnionWith(assemblies);
+            foreach (var assembly in assemblies) Unregistered.GetOrCreateValue(assembly);
             _types = null;
         }
     }

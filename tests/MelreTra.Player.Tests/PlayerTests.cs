@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using MelreTra.Hosting;
 using MelreTra.Player.StandIns;
 using MelreTra.Rendering;
@@ -125,6 +126,43 @@ public sealed class PlayerTests : IDisposable
         Assert.True(device.IsDisposed);
         Assert.Equal("Sample", Application.productName);
         Assert.Equal("MelreTra stand-in device", UpdateCounter.DeviceName);
+    }
+
+    [Fact]
+    public void A_project_release_runs_the_game_system_on_its_component_and_is_collected_after_the_run()
+    {
+        var project = CopySample("    localPosition: {x: 1, y: 2}\n", """
+                localPosition: {x: 1, y: 2}
+              components:
+              - id: 3c6b1d2e-5a41-4e0f-9b1a-000000000012
+                type: OrbitGame.Spinner, OrbitGame
+                graph:
+                  members:
+                  - name: speed
+                    value: {kind: Scalar, value: '90'}
+
+            """);
+        var release = Path.Combine(project, "Assets", "__MelreTra", "HotUpdate");
+        Directory.CreateDirectory(release);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "OrbitGame", "OrbitGame.dll"), Path.Combine(release, "OrbitGame.dll"));
+        File.WriteAllText(Path.Combine(release, "release.yaml"),
+            "releaseId: orbit-1\nmodules:\n- name: OrbitGame\n  assemblyAddress: Assets/__MelreTra/HotUpdate/OrbitGame.dll\n  dependencies: [MelreTra]\n");
+
+        Assert.Equal(0, MelreTraPlayer.Run(Services(10), project));
+        Assert.Contains("OrbitGame: Player spins at 90", File.ReadAllText(Path.Combine(_temporary, "data", "Logs", "Player.log")));
+        Assert.True(IsCollected("OrbitGame"));
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static bool IsCollected(string assemblyName)
+    {
+        for (int attempt = 0; attempt < 10; attempt++)
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            if (!AppDomain.CurrentDomain.GetAssemblies().Any(assembly => assembly.GetName().Name == assemblyName)) return true;
+        }
+        return false;
     }
 
     [Fact]

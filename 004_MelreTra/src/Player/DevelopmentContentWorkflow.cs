@@ -2,7 +2,9 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using MelreTra.DependencyInjection;
 using MelreTra.Hosting;
+using MelreTra.Build;
 using MelreTra.Platform;
+using MelreTra.Player.HotUpdate;
 using MelreTra.ProjectSystem;
 using MelreTra.SceneManagement;
 using MelreTra.Serialization;
@@ -17,6 +19,9 @@ namespace MelreTra.Player;
 /// </summary>
 internal sealed class DevelopmentContentWorkflow : IPlayerContentWorkflow
 {
+    /// <summary>The project's hot-update release: the game's own code, when the project carries it.</summary>
+    internal const string ReleaseManifestAddress = "Assets/__MelreTra/HotUpdate/release.yaml";
+
     public PlayerRuntimeDiagnostics Diagnostics => PlayerRuntimeDiagnostics.Default;
 
     public void ConfigureServices(IServiceCollection services)
@@ -54,7 +59,10 @@ internal sealed class DevelopmentContentWorkflow : IPlayerContentWorkflow
     public IPlayerStartupLog StartFailureDiagnostics(string playerRoot)
         => new PlayerStartupLog(PathUtility.Current.Combine(playerRoot, "Logs", "Player.log"));
 
-    /// <summary>Loads the startup scene on a later frame and registers it as the single loaded scene.</summary>
+    /// <summary>
+    /// Loads the project's release, when it has one, then the startup scene on a later frame, and
+    /// registers the scene as the single loaded scene.
+    /// </summary>
     public async BValueTask<IPlayerRuntimeContent> PrepareAsync(
         RuntimeWorkspace workspace,
         string persistentDataPath,
@@ -64,12 +72,47 @@ internal sealed class DevelopmentContentWorkflow : IPlayerContentWorkflow
     {
         await BTask.Yield();
         cancellationToken.ThrowIfCancellationRequested();
-        var sceneManager = startupServices.GetRequiredService<IRuntimeSceneManager>();
-        var scene = SceneAssetLoading.LoadSource(workspace.StartupScenePath, startupServices);
-        sceneManager.RegisterScene(scene, LoadSceneMode.Single);
-        Diagnostics.Phase("03_STARTUP_SCENE_LOADED", scene.path);
-        return new DevelopmentContent(new PlayerSceneStage(startupServices, startupServices.GetRequiredService<ISceneRuntimeFactory>(),
-            sceneManager, workspace.StartupScenePath, diagnostics: Diagnostics));
+        var code = await LoadManagedCodeAsync(workspace, startupServices, cancellationToken);
+        try
+        {
+            var sceneManager = startupServices.GetRequiredService<IRuntimeSceneManager>();
+            var scene = SceneAssetLoading.LoadSource(workspace.StartupScenePath, startupServices);
+            sceneManager.RegisterScene(scene, LoadSceneMode.Single);
+            Diagnostics.Phase("03_STARTUP_SCENE_LOADED", scene.path);
+            return new DevelopmentContent(new PlayerSceneStage(startupServices, startupServices.GetRequiredService<ISceneRuntimeFactory>(),
+                sceneManager, workspace.StartupScenePath, diagnostics: Diagnostics), code);
+        }
+        catch
+        {
+            if (code is not null) await code.DisposeAsync();
+            throw;
+        }
+    }
+
+    /// <summary>Loads the project's release through the managed-code runtime of its build target; null without a release.</summary>
+    private async BValueTask<IManagedCodeRuntime?> LoadManagedCodeAsync(RuntimeWorkspace workspace, IServiceProvider services, BCancellationToken cancellationToken)
+    {
+        var files = services.GetRequiredService<FileUtility>();
+        var paths = services.GetRequiredService<PathUtility>();
+        string PathOf(string address) => paths.Combine(workspace.RootPath, address);
+        if (!files.FileExists(PathOf(ReleaseManifestAddress))) return null;
+        using var operation = new ManagedCodeReleaseLoadOperation(
+            (address, _) => BValueTask<ManagedCodeResource>.FromResult(new ManagedCodeResource(files.ReadAllBytes(PathOf(address)))),
+            ReleaseManifestAddress, resourceExists: address => files.FileExists(PathOf(address)), cancellationToken: cancellationToken);
+        await operation;
+        var kind = BuildTargetManifestSerializer.LoadCurrent(workspace.RootPath, files, paths, services.GetRequiredService<PlatformUtility>()).ManagedCodeRuntime;
+        var runtime = services.GetRequiredService<IManagedCodeRuntimeFactory>().CreateRuntime(new ManagedCodeRuntimeRequest(kind, services));
+        try
+        {
+            var loaded = await runtime.LoadAsync(operation.release!, cancellationToken);
+            Diagnostics.Phase("03_MANAGED_CODE_LOADED", loaded.ReleaseId);
+            return runtime;
+        }
+        catch
+        {
+            await runtime.DisposeAsync();
+            throw;
+        }
     }
 
     private sealed class NothingHeld : IDisposable
@@ -79,10 +122,16 @@ internal sealed class DevelopmentContentWorkflow : IPlayerContentWorkflow
         }
     }
 
-    private sealed class DevelopmentContent(PlayerSceneStage stage) : IPlayerRuntimeContent
+    /// <summary>The startup stage, and the release's runtime, which is released after the stage.</summary>
+    private sealed class DevelopmentContent(PlayerSceneStage stage, IManagedCodeRuntime? code) : IPlayerRuntimeContent
     {
         public PlayerSceneStage InitialStage => stage;
-        public BValueTask DisposeAsync() => stage.DisposeAsync();
+
+        public async BValueTask DisposeAsync()
+        {
+            try { await stage.DisposeAsync(); }
+            finally { if (code is not null) await code.DisposeAsync(); }
+        }
     }
 }
 

@@ -1,4 +1,5 @@
 using MelreTra.DependencyInjection;
+using MelreTra.Player.HotUpdate;
 using MelreTra.SceneManagement;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -19,12 +20,17 @@ internal static class PlayerRuntimeModules
 
 public static class PlayerRuntimeServiceCollectionExtensions
 {
-    /// <summary>The scene services the Player's sessions resolve, unless the host registered its own.</summary>
+    /// <summary>
+    /// The scene services the Player's sessions resolve, and the managed-code runtimes that load a
+    /// project's release, unless the host registered its own.
+    /// </summary>
     public static IServiceCollection AddMelreTraPlayerRuntimeServices(this IServiceCollection services)
     {
         ArgumentNullException.ThrowIfNull(services);
         services.TryAddSingleton<IRuntimeSceneManager, RuntimeSceneManager>();
         services.TryAddSingleton<ISceneRuntimeFactory, SceneRuntimeFactory>();
+        services.TryAddSingleton<IManagedCodeRuntimeFactory, ManagedCodeRuntimeFactory>();
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<IManagedCodeRuntimeProvider, CoreClrManagedCodeRuntimeProvider>());
         return services;
     }
 }
