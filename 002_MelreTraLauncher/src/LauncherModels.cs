@@ -9,6 +9,8 @@ internal sealed class LauncherSettingsData
     public string LastProjectDirectory { get; set; } = string.Empty;
     public List<LauncherProjectRecord> Projects { get; set; } = [];
     public LauncherPersonalization Personalization { get; set; } = new();
+    /// <summary>Where the .NET 10 release information is read from: Microsoft's releases.json of the channel, or a copy of it.</summary>
+    public string DotNetReleaseInformation { get; set; } = "https://builds.dotnet.microsoft.com/dotnet/release-metadata/10.0/releases.json";
 }
 
 internal sealed class LauncherProjectRecord

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Text.Json;
 using MelreTra.ProjectSystem;
 
@@ -250,6 +251,15 @@ internal sealed class ProjectLauncherForm : Form
         {
             SetStatus(T("{0}  (Missing)", project.Name));
             return EditorStartupOutcomeKind.Failed;
+        }
+        if (!(await DotNetEnvironmentOperation.CheckAsync(default)).IsReady)
+        {
+            if (!Confirm("Opening a project requires .NET 10 Desktop Runtime and SDK. Install the missing components now? Existing compatible versions are reused."))
+            {
+                SetStatus(T("Install the missing components before opening a project. Hub updates remain available."));
+                return EditorStartupOutcomeKind.Failed;
+            }
+            if (await InstallEnvironmentAsync() is not { IsReady: true }) return EditorStartupOutcomeKind.Failed;
         }
         var token = Guid.NewGuid().ToString("N");
         var statusPath = LauncherDataPaths.GetStartupStatusPath(project.Path, token);
@@ -637,22 +647,63 @@ internal sealed class ProjectLauncherForm : Form
         });
         var runtime = new Label { AutoSize = true, Text = T("Desktop Runtime: checking...") };
         var sdk = new Label { AutoSize = true, Text = T(".NET SDK: checking...") };
+        void ShowEnvironment(DotNetEnvironmentSnapshot found)
+        {
+            runtime.Text = T("Desktop Runtime: {0}", found.DesktopRuntimeVersion ?? T("Not installed"));
+            sdk.Text = T(".NET SDK: {0}", found.SdkVersion ?? T("Not installed"));
+        }
         // Opening the page only fills the two lines; the button also reports the result below.
         async void CheckEnvironment(bool report)
         {
             if (report) SetStatus(T("Checking installed .NET environments..."));
             var found = await DotNetEnvironmentOperation.CheckAsync(default);
-            runtime.Text = T("Desktop Runtime: {0}", found.DesktopRuntimeVersion ?? T("Not installed"));
-            sdk.Text = T(".NET SDK: {0}", found.SdkVersion ?? T("Not installed"));
+            ShowEnvironment(found);
             if (report) SetStatus(found.IsReady ? T("Environment ready. Compatible installations are reused.") : found.MissingComponents);
         }
         CheckEnvironment(false);
+        var install = Button("Install missing components", async () =>
+        {
+            if (Confirm("Hub will check again and install only missing .NET 10 components from Microsoft. Existing compatible versions are kept. Continue?")
+                && await InstallEnvironmentAsync() is { } result)
+                ShowEnvironment(result.Snapshot);
+        });
         return Rows(
-            new Label { AutoSize = true, Text = T("Development environment") }, Flow(runtime, sdk, Button("Check environment", () => CheckEnvironment(true))),
+            new Label { AutoSize = true, Text = T("Development environment") }, Flow(runtime, sdk, Button("Check environment", () => CheckEnvironment(true)), install),
+            new Label { AutoSize = true, Text = T("Existing compatible installations are reused. Only missing components are installed.") },
             new Label { AutoSize = true, Text = T("Personalize this Hub. These preferences are independent of engine and project settings.") },
             Flow(Caption("Language"), language), Flow(Caption("Theme"), theme), Flow(Caption("Accent color"), accent),
             Flow(Caption("Startup page"), startup), Flow(Caption("Project order"), order), paths, minimize,
             Flow(Caption("Default project folder"), folder), Flow(apply, defaults));
+    }
+
+    private bool Confirm(string question)
+        => MessageBox.Show(this, T(question), T("Development environment"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+
+    /// <summary>Installs the missing .NET components, showing each step and the outcome; null when the install failed.</summary>
+    private async Task<DotNetEnvironmentInstallResult?> InstallEnvironmentAsync()
+    {
+        var progress = new Progress<DotNetEnvironmentProgress>(value =>
+            SetStatus(value.TotalBytes > 0 ? $"{T(value.Message)} {value.Percent:0}% ({value.BytesReceived:N0} / {value.TotalBytes:N0})" : T(value.Message)));
+        try
+        {
+            var result = await DotNetEnvironmentOperation.InstallAsync(_settings.DotNetReleaseInformation, progress, default);
+            SetStatus(T(result.Cancelled ? "Environment installation cancelled. You can retry when ready."
+                : result.RestartRequired ? "Restart Windows, then check the environment again."
+                : result.IsReady ? "Environment ready. Compatible installations are reused."
+                : "Required .NET components are still missing. Check the installer result and retry."));
+            return result;
+        }
+        catch (OperationCanceledException)
+        {
+            SetStatus(T("Environment operation cancelled."));
+        }
+        catch (Exception error) when (error is IOException or InvalidDataException or WebException or JsonException or KeyNotFoundException
+                                          or InvalidOperationException or UriFormatException or NotSupportedException or UnauthorizedAccessException
+                                          or System.ComponentModel.Win32Exception)
+        {
+            SetStatus(T("Environment check or installation failed: {0}", error.Message));
+        }
+        return null;
     }
 
     /// <summary>Validates and saves the preferences, then rebuilds the window in them; returns the error, if any.</summary>

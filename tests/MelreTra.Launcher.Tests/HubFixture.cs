@@ -79,6 +79,49 @@ internal static class HubFixture
         Assert.Equal(0, git.ExitCode);
     }
 
+    /// <summary>Read off the UI thread, which the check's awaits may need while a test waits for it.</summary>
+    private static readonly Lazy<string> InstalledDotNetRoot = new(() => Task.Run(() => DotNetEnvironmentOperation.CheckAsync(default)).Result.SdkRoot!);
+
+    /// <summary>
+    /// A private dotnet root: a copy of the installed dotnet host, with the .NET 10 Desktop Runtime
+    /// and SDK, as far as the Hub's check reads them, where asked for.
+    /// </summary>
+    internal static string PrivateDotNet(bool desktopRuntime, bool sdk)
+    {
+        var installed = InstalledDotNetRoot.Value;
+        var root = NewFolder();
+        foreach (var file in Directory.GetFiles(Path.Combine(installed, "host"), "*", SearchOption.AllDirectories).Append(Path.Combine(installed, "dotnet")))
+        {
+            var target = Path.Combine(root, file.Substring(installed.Length + 1));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+        if (desktopRuntime)
+        {
+            Directory.CreateDirectory(Path.Combine(root, "shared", "Microsoft.WindowsDesktop.App", "10.0.0"));
+            File.WriteAllText(Path.Combine(root, "shared", "Microsoft.WindowsDesktop.App", "10.0.0", "Microsoft.WindowsDesktop.App.deps.json"), "{}");
+        }
+        if (sdk)
+        {
+            Directory.CreateDirectory(Path.Combine(root, "sdk", "10.0.100"));
+            File.WriteAllText(Path.Combine(root, "sdk", "10.0.100", "dotnet.dll"), string.Empty);
+        }
+        return root;
+    }
+
+    /// <summary>Puts the folder first on PATH until the result is disposed.</summary>
+    internal static IDisposable FirstOnPath(string folder)
+    {
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", folder + Path.PathSeparator + path);
+        return new PathRestore(path);
+    }
+
+    private sealed class PathRestore(string? path) : IDisposable
+    {
+        public void Dispose() => Environment.SetEnvironmentVariable("PATH", path);
+    }
+
     internal static string NewFolder()
     {
         var path = Path.Combine(Root, "Work", Guid.NewGuid().ToString("N"));

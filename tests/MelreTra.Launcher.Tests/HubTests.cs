@@ -64,6 +64,7 @@ public sealed class HubTests
             File.WriteAllText(Path.Combine(core, "package.yaml"), "id: template.core\npackageVersion: 1.0.0\ndescription: Core\nrequired: true\nruntime:\n  assembly: Template.Core\n");
             File.WriteAllText(Path.Combine(core, "Editor", "tooling.json"), "{\"projectTemplateDirectory\": \"Template\"}");
             File.WriteAllText(Path.Combine(core, "Editor", "Template", "Assets", "Start.txt"), "from the template");
+            using var dotnet = HubFixture.FirstOnPath(HubFixture.PrivateDotNet(desktopRuntime: true, sdk: true));
             using var form = StartHub();
             var location = HubFixture.NewFolder();
 
@@ -96,9 +97,7 @@ public sealed class HubTests
             var log = Path.Combine(bin, "opened.log");
             File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> \"{log}\"\n");
             System.Diagnostics.Process.Start("chmod", $"+x \"{Path.Combine(bin, "xdg-open")}\"")!.WaitForExit();
-            var path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
-            try
+            using (HubFixture.FirstOnPath(bin))
             {
                 var engine = Path.Combine(HubFixture.Root, "BEgine", "BEgine-" + EngineVersion.Current);
                 Directory.CreateDirectory(Path.Combine(engine, "Editor", "Doc"));
@@ -122,10 +121,6 @@ public sealed class HubTests
                 for (int wait = 0; wait < 100 && (!File.Exists(log) || File.ReadAllLines(log).Length < 3); wait++) Thread.Sleep(100);
                 Assert.Equal(new[] { "https://code.example/engine-team/MelreTra", folder, Path.Combine(engine, "Editor", "Doc", "index.html") }.Order(),
                     File.ReadAllLines(log).Order());
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("PATH", path);
             }
         });
     }
@@ -270,6 +265,89 @@ public sealed class HubTests
 
         manager.Remove([installed], EngineVersion.Current);
         Assert.Empty(manager.Installed());
+    }
+
+    [Fact]
+    public void Settings_page_installs_the_missing_dotnet_components_from_the_release_information()
+    {
+        HubFixture.OnUiThread(() =>
+        {
+            var root = HubFixture.PrivateDotNet(desktopRuntime: false, sdk: false);
+            using (HubFixture.FirstOnPath(root))
+            {
+                Assert.Equal(".NET 10 SDK and Desktop Runtime (x64)", Pump(DotNetEnvironmentOperation.CheckAsync(default)).MissingComponents);
+                Assert.Equal("Environment ready. Compatible installations are reused.", InstallFromSettingsPage(ReleaseInformation(damaged: false)));
+                var found = Pump(DotNetEnvironmentOperation.CheckAsync(default));
+                Assert.Equal(("10.0.1", "10.0.101", root), (found.DesktopRuntimeVersion, found.SdkVersion, found.DotNetRoot));
+            }
+        });
+    }
+
+    [Fact]
+    public void A_damaged_dotnet_installer_download_installs_nothing_and_reports_the_failure()
+    {
+        HubFixture.OnUiThread(() =>
+        {
+            var root = HubFixture.PrivateDotNet(desktopRuntime: false, sdk: false);
+            using (HubFixture.FirstOnPath(root))
+            {
+                Assert.StartsWith("Environment check or installation failed: dotnet-sdk-10.0.101-win-x64.exe does not match",
+                    InstallFromSettingsPage(ReleaseInformation(damaged: true)));
+                Assert.False(Directory.Exists(Path.Combine(root, "shared")) || Directory.Exists(Path.Combine(root, "sdk")));
+            }
+        });
+    }
+
+    /// <summary>
+    /// Microsoft's release information of one 10.0 release, pointing at copies of the installer
+    /// stand-in; a damaged SDK download no longer matches its SHA-512.
+    /// </summary>
+    private static string ReleaseInformation(bool damaged)
+    {
+        var folder = HubFixture.NewFolder();
+        string Installer(string name, string listedName)
+        {
+            var path = Path.Combine(folder, name);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "MelreTra.DotNetInstaller.exe"), path);
+            using var sha512 = System.Security.Cryptography.SHA512.Create();
+            var hash = BitConverter.ToString(sha512.ComputeHash(File.ReadAllBytes(path))).Replace("-", string.Empty);
+            if (damaged && name.StartsWith("dotnet-sdk", StringComparison.Ordinal)) File.AppendAllText(path, "damaged");
+            return $"{{\"name\": \"{listedName}\", \"rid\": \"win-x64\", \"url\": \"{new Uri(path).AbsoluteUri}\", \"hash\": \"{hash}\"}}";
+        }
+        var information = Path.Combine(folder, "releases.json");
+        File.WriteAllText(information, $$"""
+            {"channel-version": "10.0", "latest-release": "10.0.1", "releases": [{"release-version": "10.0.1",
+              "windowsdesktop": {"version": "10.0.1", "files": [
+                {"name": "windowsdesktop-runtime-win-arm64.exe", "rid": "win-arm64", "url": "file:///missing/arm64.exe", "hash": ""},
+                {"name": "windowsdesktop-runtime-win-x64.zip", "rid": "win-x64", "url": "file:///missing/x64.zip", "hash": ""},
+                {{Installer("windowsdesktop-runtime-10.0.1-win-x64.exe", "windowsdesktop-runtime-win-x64.exe")}}]},
+              "sdk": {"version": "10.0.101", "files": [
+                {{Installer("dotnet-sdk-10.0.101-win-x64.exe", "dotnet-sdk-win-x64.exe")}}]} }]}
+            """);
+        return new Uri(information).AbsoluteUri;
+    }
+
+    /// <summary>Confirms "Install missing components" on the Settings page and returns the outcome it shows.</summary>
+    private static string InstallFromSettingsPage(string releaseInformation)
+    {
+        using var form = StartHub(new LauncherSettingsData { DotNetReleaseInformation = releaseInformation });
+        form.ShowPage("Settings");
+        var confirmation = new System.Windows.Forms.Timer { Interval = 50 };
+        confirmation.Tick += (_, _) =>
+        {
+            if (System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(open => open.Modal) is not { } question) return;
+            confirmation.Dispose();
+            question.DialogResult = DialogResult.Yes;
+        };
+        confirmation.Start();
+        Click(form.PageContent, "Install missing components");
+        string[] outcomes = ["Environment ready", "Environment check or installation failed", "Required .NET components", "Environment installation cancelled"];
+        for (var waited = 0; waited < 6000 && !outcomes.Any(form.StatusText.StartsWith); waited++)
+        {
+            System.Windows.Forms.Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        return form.StatusText;
     }
 
     [Fact]
