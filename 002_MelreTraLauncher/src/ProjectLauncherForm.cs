@@ -484,7 +484,8 @@ internal sealed class ProjectLauncherForm : Form
             {
                 using var form = new GitHubPackagesForm(_gitHubPackages, _gitHub, _language, _palette, EngineVersionShown());
                 form.ShowDialog(this);
-                ShowPackages();
+                // A package change while the dialog was open has already replaced this page.
+                if (!graph.IsDisposed) ShowPackages();
             }),
             Button("Open Documentation", () =>
             {
