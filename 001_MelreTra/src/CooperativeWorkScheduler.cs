@@ -515,7 +515,7 @@ public sealed class CooperativeWorkScheduler
 
 	private void UnsubscribeIfEmpty()
 	{
-		if (PendingCount != 0 || !_subscribed) return;
+		if (PendingCount != 0 || _current != null || !_subscribed) return;
 		_subscribed = false;
 		BTaskScheduler.Main.FrameAdvanced -= _advance;
 	}

@@ -111,8 +111,8 @@ public static class FrameWorkBudget
 
 	internal static double CooperativeBudget(double configuredBudget)
 	{
-		// With no frame in progress the configured budget is used unchanged.
-		if (!IsActive) return configuredBudget;
+		// With no frame in progress, or the budget disabled, the configured budget is used unchanged.
+		if (!IsActive || !enabled) return configuredBudget;
 		// Outside loading the configured budget is capped by the frame share; a loading scope uses its own
 		// frame budget instead.
 		return isLoading ? _milliseconds : Math.Min(configuredBudget, _milliseconds);

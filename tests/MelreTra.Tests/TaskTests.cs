@@ -132,6 +132,38 @@ public class TaskTests
         Assert.Equal(0, scheduler.PendingCount);
         Assert.True(insideFrameBudget);
         Assert.False(FrameWorkBudget.isActive);
+
+        // With the budget disabled, a tiny frame share no longer caps the configured budget.
+        FrameWorkBudget.enabled = false;
+        FrameWorkBudget.frameFraction = .0001d;
+        try
+        {
+            steps = 0;
+            scheduler = new CooperativeWorkScheduler { BudgetMilliseconds = 1_000d, MaximumStepMilliseconds = 1_000d, MaximumStepsPerFrame = 3 };
+            scheduler.Schedule(() => ++steps < 7 ? CooperativeWorkStatus.Continue : CooperativeWorkStatus.Complete, ex => throw ex);
+            Tick();
+            Assert.Equal(3, steps);
+        }
+        finally
+        {
+            FrameWorkBudget.enabled = true;
+            FrameWorkBudget.frameFraction = .15d;
+        }
+    }
+
+    [Fact]
+    public void Cooperative_work_keeps_running_after_its_step_disposes_the_other_request()
+    {
+        var scheduler = new CooperativeWorkScheduler { MaximumStepsPerFrame = 1 };
+        int steps = 0;
+        var other = scheduler.Schedule(() => CooperativeWorkStatus.Continue, ex => throw ex, CooperativeWorkPriority.Background);
+        scheduler.Schedule(() =>
+        {
+            other.Dispose();
+            return ++steps < 3 ? CooperativeWorkStatus.Continue : CooperativeWorkStatus.Complete;
+        }, ex => throw ex, CooperativeWorkPriority.Realtime);
+        for (var frame = 0; frame < 100 && scheduler.PendingCount > 0; frame++) Tick();
+        Assert.Equal(3, steps);
     }
 
     [Fact]

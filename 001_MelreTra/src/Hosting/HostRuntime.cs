@@ -98,9 +98,8 @@ public static class HostAssemblyRegistry
         lock (Assemblies)
         {
             var assembly = Assemblies.GetValueOrDefault(name);
-            // Uses Current, so Find throws PlatformNotSupportedException when no domain service is
-            // available, even though Register accepted the assembly.
-            return assembly is null || AssemblyDomains.Current.IsDefaultAssembly(assembly)
+            // As in Register, without a domain service every assembly counts as default.
+            return assembly is null || (AssemblyDomains.Available?.IsDefaultAssembly(assembly) ?? true)
                 ? assembly
                 : throw new ArgumentException(
                     "A host assembly must belong to the default load context.",

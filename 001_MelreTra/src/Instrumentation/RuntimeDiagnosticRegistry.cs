@@ -36,12 +36,15 @@ public static class RuntimeDiagnosticRegistry
         var module = new RuntimeDiagnosticModule(id, displayName, Array.AsReadOnly(counters));
         // Re-registering an id replaces the earlier module rather than failing; the earlier
         // registration's Dispose then leaves the newer module in place.
-        Modules[id] = module;
+        lock (Modules) Modules[id] = module;
         return new Registration(module);
     }
 
-    /// <summary>Currently registered modules.</summary>
-    public static IReadOnlyCollection<RuntimeDiagnosticModule> modules => Modules.Values;
+    /// <summary>A snapshot of the currently registered modules.</summary>
+    public static IReadOnlyCollection<RuntimeDiagnosticModule> modules
+    {
+        get { lock (Modules) return Modules.Values.ToArray(); }
+    }
 
     private static bool HaveUniqueNames(RuntimeDiagnosticCounter[] counters)
     {
@@ -66,8 +69,8 @@ public static class RuntimeDiagnosticRegistry
     }
 
     /// <summary>
-    /// Plain dictionary without a lock, so registration, disposal and enumeration of modules are
-    /// not synchronized with each other.
+    /// Registration, disposal and enumeration of modules lock this dictionary, since subsystems
+    /// and assembly-unload callbacks reach it from different threads.
     /// </summary>
     private static readonly Dictionary<string, RuntimeDiagnosticModule> Modules = new(StringComparer.Ordinal);
 
@@ -91,8 +94,9 @@ public static class RuntimeDiagnosticRegistry
             if (module is null) return;
             // Removes only if the entry is still this module, so a newer module registered under
             // the same id survives.
-            if (RuntimeDiagnosticRegistry.Modules.TryGetValue(module.Id, out var current) && ReferenceEquals(current, module))
-                RuntimeDiagnosticRegistry.Modules.Remove(module.Id);
+            lock (RuntimeDiagnosticRegistry.Modules)
+                if (RuntimeDiagnosticRegistry.Modules.TryGetValue(module.Id, out var current) && ReferenceEquals(current, module))
+                    RuntimeDiagnosticRegistry.Modules.Remove(module.Id);
             _unloading.Dispose();
         }
     }

@@ -28,10 +28,12 @@ internal static class PrefabMerge
             // survive from the clone of source.
             foreach (var name in oldObject.Select(pair => pair.Key).Union(changedObject.Select(pair => pair.Key)))
             {
-                // A key removed locally stays removed even if upstream still has it, and a key
-                // added locally overrides upstream.
+                // A key removed locally stays removed even if upstream still has it, a key added
+                // locally overrides upstream, and a key removed upstream and unchanged locally
+                // stays removed.
                 if (!changedObject.ContainsKey(name)) result.Remove(name);
                 else if (!oldObject.ContainsKey(name)) result[name] = changedObject[name]?.DeepClone();
+                else if (!keptObject.ContainsKey(name) && JsonNode.DeepEquals(oldObject[name], changedObject[name])) result.Remove(name);
                 else result[name] = MergeNode(oldObject[name], changedObject[name], keptObject[name], name);
             }
             return result;
