@@ -72,13 +72,14 @@ internal sealed class LauncherUpdateService : IDisposable
             if (plan.HasUpdates)
             {
                 // The snapshot is stored under the same lock that Dispose takes, so a concurrent
-                // Dispose cannot miss it. If the service was disposed or the check cancelled, the
-                // throw lands in the catch block below, which disposes the snapshot.
+                // Dispose cannot miss it, and an overlapping check's stored snapshot is released. If
+                // the service was disposed or the check cancelled, the throw lands in the catch block
+                // below, which disposes the snapshot.
                 lock (_snapshotGate)
                 {
                     ObjectDisposedException.ThrowIf(_disposed, this);
                     cancellationToken.ThrowIfCancellationRequested();
-                    _previewSnapshot = snapshot;
+                    Interlocked.Exchange(ref _previewSnapshot, snapshot)?.Dispose();
                 }
             }
             else
@@ -769,10 +770,9 @@ internal sealed class LauncherUpdateService : IDisposable
     {
         lock (_snapshotGate)
         {
-            // The preview is disposed under the lock, so a check that is storing its snapshot
-            // cannot race with this call.
-            _previewSnapshot?.Dispose();
-            _previewSnapshot = null;
+            // The preview is taken atomically under the lock, so neither a check that is storing
+            // its snapshot nor a download taking it can race with this call.
+            Interlocked.Exchange(ref _previewSnapshot, null)?.Dispose();
         }
     }
 }

@@ -509,10 +509,10 @@ internal sealed class PackageDependencyDiagramControl : Control
     {
         base.OnMouseWheel(e);
         // Wheel events left of the root scroll dependencies and those right of it scroll
-        // dependents. Over the root's span, which covers the whole width in stacked layout, the
-        // dependent list is used when it can scroll.
-        var scroll = e.X < _rootBox.Left ? _dependencyScroll
-            : e.X > _rootBox.Right ? _dependentScroll
+        // dependents; in stacked layout, where the root sits above both columns, the columns
+        // themselves decide. Between them, the dependent list is used when it can scroll.
+        var scroll = e.X < (_stackedRoot ? _leftColumn.Right : _rootBox.Left) ? _dependencyScroll
+            : e.X > (_stackedRoot ? _rightColumn.Left : _rootBox.Right) ? _dependentScroll
             : _dependentScroll.Visible ? _dependentScroll : _dependencyScroll;
         // Each wheel notch (120 units of Delta) moves three rows. Integer division drops partial
         // notches from high-resolution wheels, and the upper bound is the same reachable maximum
