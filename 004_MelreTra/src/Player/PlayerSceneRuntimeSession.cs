@@ -141,10 +141,13 @@ public sealed class PlayerSceneRuntimeSession : IPlayerRuntimeSession
         }
         catch
         {
-            // A startup failure reverts the session to not-started, so the next Start call
-            // attempts the whole startup again.
+            // A startup failure stops scenes that already started and reverts the session to
+            // not-started, so the next Start call attempts the whole startup again.
             IsStarted = false;
             Application.isPlaying = false;
+            if (_scenes.IsRunning)
+                _scenes.Stop(exception => Debug.LogError(
+                    $"Failed to stop Player scenes after startup failed: {exception}"));
             throw;
         }
     }
