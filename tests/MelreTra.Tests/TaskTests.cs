@@ -140,12 +140,13 @@ public class TaskTests
         {
             steps = 0;
             scheduler = new CooperativeWorkScheduler { BudgetMilliseconds = 1_000d, MaximumStepMilliseconds = 1_000d, MaximumStepsPerFrame = 3 };
-            scheduler.Schedule(() => ++steps < 7 ? CooperativeWorkStatus.Continue : CooperativeWorkStatus.Complete, ex => throw ex);
+            scheduler.Schedule(() => ++steps < 7 ? CooperativeWorkStatus.Continue : CooperativeWorkStatus.Complete, _ => { });
             Tick();
             Assert.Equal(3, steps);
         }
         finally
         {
+            scheduler.CancelPending();
             FrameWorkBudget.enabled = true;
             FrameWorkBudget.frameFraction = .15d;
         }
