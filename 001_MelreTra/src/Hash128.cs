@@ -3,9 +3,7 @@ namespace MelreTra;
 /// <summary>
 /// 表示稳定的 128 位哈希值，用作组件类型标识。
 /// </summary>
-public readonly
-    struct
-    Hash128 : System.IEquatable<Hash128>
+public readonly struct Hash128 : IEquatable<Hash128>
 {
     /// <summary>
     /// 获取当前哈希值是否为有效值。
@@ -42,7 +40,7 @@ public readonly
     /// <returns>字符串数据对应的 128 位哈希值。</returns>
     public static Hash128 Compute(string data)
     {
-        System.ArgumentNullException.ThrowIfNull(data);
+        ArgumentNullException.ThrowIfNull(data);
         Span<byte> hash = stackalloc byte[16];
         // Up to 128 chars are encoded on the stack; GetMaxByteCount(128) is (128+1)*3 = 387 bytes.
         // Longer strings use a heap array, bounding stack use.
@@ -71,7 +69,7 @@ public readonly
     {
         if (!TryParse(hash, out Hash128 value))
         {
-            throw new System.FormatException($"'{hash}' is not a Hash128 value.");
+            throw new FormatException($"'{hash}' is not a Hash128 value.");
         }
         return value;
     }

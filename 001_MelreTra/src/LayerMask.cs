@@ -3,15 +3,12 @@ namespace MelreTra;
 /// <summary>
 /// 表示一个渲染排序层级定义。
 /// </summary>
-public readonly
-    record struct
-    LayerDefinition(
-        ulong Value,
-        string Name,
-        bool IsBuiltIn = false,
-        bool IsUi = false,
-        string BuiltInId = ""
-    )
+public readonly record struct LayerDefinition(
+    ulong Value,
+    string Name,
+    bool IsBuiltIn = false,
+    bool IsUi = false,
+    string BuiltInId = "")
 {
     /// <summary>
     /// 获取该层级在排序顺序中的索引。
@@ -22,9 +19,7 @@ public readonly
 /// <summary>
 /// 表示按位组合的渲染排序层级掩码。
 /// </summary>
-public readonly
-    struct
-    LayerMask : IEquatable<LayerMask>
+public readonly struct LayerMask : IEquatable<LayerMask>
 {
     /// <summary>
     /// 获取渲染层级掩码值。
