@@ -10,16 +10,33 @@ public static class RuntimeAssetDecoding
         ArgumentNullException.ThrowIfNull(assetType);
         return RuntimeAssetCodecRegistry.HasPreparedDecoder(assetType);
     }
-    public static bool HasFileLoader(Type assetType) {ArgumentNullException.ThrowIfNull(assetType); return RuntimeAssetCodecRegistry.HasFileLoader(assetType);}
-    public static BAsset LoadFile(string path, Type assetType) {ArgumentNullException.ThrowIfNull(path); ArgumentNullException.ThrowIfNull(assetType); return RuntimeAssetCodecRegistry.LoadFile(path, assetType);}
+    public static bool HasFileLoader(Type assetType)
+    {
+        ArgumentNullException.ThrowIfNull(assetType);
+        return RuntimeAssetCodecRegistry.HasFileLoader(assetType);
+    }
+    public static BAsset LoadFile(string path, Type assetType)
+    {
+        ArgumentNullException.ThrowIfNull(path);
+        ArgumentNullException.ThrowIfNull(assetType);
+        return RuntimeAssetCodecRegistry.LoadFile(path, assetType);
+    }
     /// <summary>
     /// Returns null when no artifact resolver is registered.
     /// </summary>
     public static string? ResolveArtifactPath(string path, Type assetType) => DependencyInjection.RuntimeServiceContributions.GetDefault<IAssetArtifactResolver>()?.Resolve(path, assetType);
     public static bool HasDecoder(Type assetType)
-        {ArgumentNullException.ThrowIfNull(assetType); return RuntimeAssetCodecRegistry.HasDecoder(assetType);}
+    {
+        ArgumentNullException.ThrowIfNull(assetType);
+        return RuntimeAssetCodecRegistry.HasDecoder(assetType);
+    }
 
-    public static bool TryDecodeRegistered(ReadOnlyMemory<byte> bytes, string sourcePath, Type assetType, out BAsset asset) {ArgumentNullException.ThrowIfNull(assetType); ArgumentNullException.ThrowIfNull(sourcePath); return RuntimeAssetCodecRegistry.TryDecode(bytes, sourcePath, assetType, out asset);}
+    public static bool TryDecodeRegistered(ReadOnlyMemory<byte> bytes, string sourcePath, Type assetType, out BAsset asset)
+    {
+        ArgumentNullException.ThrowIfNull(assetType);
+        ArgumentNullException.ThrowIfNull(sourcePath);
+        return RuntimeAssetCodecRegistry.TryDecode(bytes, sourcePath, assetType, out asset);
+    }
 
     public static BTask<BAsset> DecodeRegisteredAsync(ReadOnlyMemory<byte> bytes, string sourcePath, Type assetType, AsyncLoadContext context)
     {
