@@ -4,18 +4,18 @@ using System.IO;
 
 namespace MelreTra;
 
-public readonly record struct ApplicationTick(long Frame, System.TimeSpan Elapsed, System.TimeSpan DeltaTime);
+public readonly record struct ApplicationTick(long Frame, TimeSpan Elapsed, TimeSpan DeltaTime);
 
 internal static class AsyncHostBridge {
     static readonly object Gate = new();
-    static readonly HashSet<System.Action> QuittingCallbacks = [];
-    static System.Action<System.Action> _subscribeQuitting;
-    static System.Action<System.Action> _unsubscribeQuitting;
-    internal static System.Func<int> TargetFrameRate { get; private set; } = static () => 60;
-    internal static System.Action<string> WriteDiagnostic { get; private set; }
-    internal static System.Action<System.Exception> LogException { get; private set; }
+    static readonly HashSet<Action> QuittingCallbacks = [];
+    static Action<Action> _subscribeQuitting;
+    static Action<Action> _unsubscribeQuitting;
+    internal static Func<int> TargetFrameRate { get; private set; } = static () => 60;
+    internal static Action<string> WriteDiagnostic { get; private set; }
+    internal static Action<Exception> LogException { get; private set; }
 
-    internal static void RegisterHost(System.Func<int> targetFrameRate, System.Action<string> writeDiagnostic, System.Action<System.Exception> logException, System.Action<System.Action> subscribeQuitting, System.Action<System.Action> unsubscribeQuitting) {
+    internal static void RegisterHost(Func<int> targetFrameRate, Action<string> writeDiagnostic, Action<Exception> logException, Action<Action> subscribeQuitting, Action<Action> unsubscribeQuitting) {
         ArgumentNullException.ThrowIfNull(targetFrameRate);
         ArgumentNullException.ThrowIfNull(writeDiagnostic);
         ArgumentNullException.ThrowIfNull(logException);
@@ -35,7 +35,7 @@ internal static class AsyncHostBridge {
         }
     }
 
-    internal static void SubscribeQuitting(System.Action callback) {
+    internal static void SubscribeQuitting(Action callback) {
         lock (Gate) {
             // The set drops duplicates, so a callback is subscribed to the host at most once.
             if (!QuittingCallbacks.Add(callback)) return;
@@ -43,7 +43,7 @@ internal static class AsyncHostBridge {
         }
     }
 
-    internal static void UnsubscribeQuitting(System.Action callback) {
+    internal static void UnsubscribeQuitting(Action callback) {
         lock (Gate) {
             if (!QuittingCallbacks.Remove(callback)) return;
             _unsubscribeQuitting?.Invoke(callback);
@@ -52,13 +52,13 @@ internal static class AsyncHostBridge {
 }
 
 /// <summary>Completes when every successfully submitted item has finished, failed, or been cancelled.</summary>
-public class AsyncLoadBatch<T> : AsyncOperation, System.IDisposable where T : class {
+public class AsyncLoadBatch<T> : AsyncOperation, IDisposable where T : class {
     readonly T[] _results;
     readonly float[] _fractions;
-    readonly System.Action<T> _release;
-    readonly System.Func<int, AsyncLoadContext, BValueTask<T>> _loader;
+    readonly Action<T> _release;
+    readonly Func<int, AsyncLoadContext, BValueTask<T>> _loader;
     BCancellationRegistration _externalCancellation;
-    System.Exception _failure;
+    Exception _failure;
     double _progressSum;
     int _next;
     bool _disposed;
@@ -67,16 +67,16 @@ public class AsyncLoadBatch<T> : AsyncOperation, System.IDisposable where T : cl
     public int completedCount { get; private set; }
     public int activeCount { get; private set; }
 
-    public AsyncLoadBatch(int count, System.Func<int, AsyncLoadContext, BValueTask<T>> loader,
-        int maximumConcurrency = 4, System.Action<T> release = null, BCancellationToken cancellationToken = default) {
+    public AsyncLoadBatch(int count, Func<int, AsyncLoadContext, BValueTask<T>> loader,
+        int maximumConcurrency = 4, Action<T> release = null, BCancellationToken cancellationToken = default) {
         // The unsigned cast rejects negative counts along with anything above 65536, so a count of
         // 0 is accepted and yields an empty batch.
         if ((uint)count > 65536)
-            throw new System.ArgumentOutOfRangeException(nameof(count));
+            throw new ArgumentOutOfRangeException(nameof(count));
         // Subtracting one before the unsigned cast maps 0 and negatives to large values, so only 1
         // through 32 workers pass.
         if ((uint)(maximumConcurrency - 1) > 31)
-            throw new System.ArgumentOutOfRangeException(nameof(maximumConcurrency));
+            throw new ArgumentOutOfRangeException(nameof(maximumConcurrency));
         ArgumentNullException.ThrowIfNull(loader);
         _results = new T[count];
         _fractions = new float[count];
@@ -85,20 +85,20 @@ public class AsyncLoadBatch<T> : AsyncOperation, System.IDisposable where T : cl
         _externalCancellation = cancellationToken.Register(() => Cancel());
         // Workers are capped at the item count, so a batch of 3 items with a cap of 4 starts only
         // 3 workers.
-        Start(token => RunAsync(System.Math.Min(count, maximumConcurrency), token));
+        Start(token => RunAsync(Math.Min(count, maximumConcurrency), token));
     }
 
     public float GetItemProgress(int index) => _fractions[index];
 
     public bool TryGetResult(int index, out T result) {
-        System.ObjectDisposedException.ThrowIf(_disposed, this);
+        ObjectDisposedException.ThrowIf(_disposed, this);
         result = _results[index];
         return result is not null;
     }
 
     public T GetResult(int index) {
-        System.ObjectDisposedException.ThrowIf(_disposed, this);
-        return _results[index] ?? throw new System.InvalidOperationException("The batch item has not completed.");
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        return _results[index] ?? throw new InvalidOperationException("The batch item has not completed.");
     }
 
     async BTask RunAsync(int workers, BCancellationToken token) {
@@ -114,13 +114,13 @@ public class AsyncLoadBatch<T> : AsyncOperation, System.IDisposable where T : cl
             // Dispose may run while workers are still active; in that case Dispose skips the
             // release, so it is done here once the workers have finished.
             if (_disposed) ReleaseResults();
-        } catch (System.Exception error) {
+        } catch (Exception error) {
             try {
                 ReleaseResults();
-            } catch (System.Exception releaseError) {
+            } catch (Exception releaseError) {
                 // Both errors are kept so that a cleanup failure does not hide the load failure
                 // that triggered it.
-                throw new System.AggregateException("Batch preparation and result release both failed.", error, releaseError);
+                throw new AggregateException("Batch preparation and result release both failed.", error, releaseError);
             }
             throw;
         } finally {
@@ -153,11 +153,11 @@ public class AsyncLoadBatch<T> : AsyncOperation, System.IDisposable where T : cl
                 // A worker yields a frame only when more items remain and an active frame budget
                 // is already spent; otherwise it moves straight to the next item.
                 if (_next >= count || !FrameWorkBudget.IsActive || FrameWorkBudget.remainingMilliseconds > 0) continue;
-                await BTask.Delay(System.TimeSpan.Zero, token);
+                await BTask.Delay(TimeSpan.Zero, token);
             }
         } catch (BOperationCanceledException) {
             Cancel();
-        } catch (System.Exception error) {
+        } catch (Exception error) {
             // Only the first failure is kept and rethrown; later failures from other workers are
             // dropped, and cancelling stops the remaining workers.
             _failure ??= error;
@@ -169,7 +169,7 @@ public class AsyncLoadBatch<T> : AsyncOperation, System.IDisposable where T : cl
         var previous = _fractions[index];
         // Progress per item never decreases, so a late lower report cannot pull the overall value
         // back.
-        _fractions[index] = System.Math.Max(previous, fraction);
+        _fractions[index] = Math.Max(previous, fraction);
         // Only the increase is added to the running sum, so overall progress is the mean item
         // fraction without summing the array each time; with 4 items at 1, 0.5, 0, 0 it reports
         // 0.375.
@@ -178,7 +178,7 @@ public class AsyncLoadBatch<T> : AsyncOperation, System.IDisposable where T : cl
     }
 
     void ReleaseResults() {
-        List<System.Exception> releaseErrors = null;
+        List<Exception> releaseErrors = null;
         for (var i = 0; i < _results.Length; i++) {
             var result = _results[i];
             // Each slot is cleared before its release runs, so a second ReleaseResults call never
@@ -187,11 +187,11 @@ public class AsyncLoadBatch<T> : AsyncOperation, System.IDisposable where T : cl
             if (result is null || _release is null) continue;
             try {
                 _release(result);
-            } catch (System.Exception error) {
+            } catch (Exception error) {
                 (releaseErrors ??= []).Add(error);
             }
         }
-        if (releaseErrors is not null) throw new System.AggregateException("Batch result release failed.", releaseErrors);
+        if (releaseErrors is not null) throw new AggregateException("Batch result release failed.", releaseErrors);
     }
 
     public void Dispose() {
@@ -205,8 +205,8 @@ public class AsyncLoadBatch<T> : AsyncOperation, System.IDisposable where T : cl
 
 /// <summary>Supplies cancellation and capped progress to a load step.</summary>
 public sealed class AsyncLoadContext {
-    readonly System.Collections.Generic.HashSet<System.IDisposable> _work = [];
-    readonly System.Action<float> _report;
+    readonly System.Collections.Generic.HashSet<IDisposable> _work = [];
+    readonly Action<float> _report;
     int _priority;
 
     public BCancellationToken cancellationToken { get; }
@@ -226,24 +226,24 @@ public sealed class AsyncLoadContext {
         _ => CooperativeWorkPriority.Normal
     };
 
-    public AsyncLoadContext(BCancellationToken cancellationToken = default, System.Action<float> progress = null) {
+    public AsyncLoadContext(BCancellationToken cancellationToken = default, Action<float> progress = null) {
         this.cancellationToken = cancellationToken;
         _report = progress;
     }
 
     public void ReportProgress(float value) {
         cancellationToken.ThrowIfCancellationRequested();
-        if (!float.IsFinite(value)) throw new System.ArgumentOutOfRangeException(nameof(value));
+        if (!float.IsFinite(value)) throw new ArgumentOutOfRangeException(nameof(value));
         // Values are clamped to 0..1; NaN and infinities are rejected because clamping cannot give
         // them a meaningful value.
-        _report?.Invoke(System.Math.Clamp(value, 0f, 1f));
+        _report?.Invoke(Math.Clamp(value, 0f, 1f));
     }
 
-    public BTask RunSteps(System.Func<CooperativeWorkStatus> step) {
+    public BTask RunSteps(Func<CooperativeWorkStatus> step) {
         ArgumentNullException.ThrowIfNull(step);
         cancellationToken.ThrowIfCancellationRequested();
         var completion = new BTaskCompletionSource();
-        System.IDisposable handle = null;
+        IDisposable handle = null;
         BCancellationRegistration cancellation = default;
 
         void ReleaseWork() {
@@ -285,8 +285,8 @@ public sealed class AsyncLoadContext {
 
     public async BTask<byte[]> ReadAllBytesAsync(System.IO.Stream stream, int maximumBytes = 256 * 1024 * 1024) {
         ArgumentNullException.ThrowIfNull(stream);
-        System.ArgumentOutOfRangeException.ThrowIfNegative(maximumBytes);
-        if (!stream.CanRead || !stream.CanSeek) throw new System.NotSupportedException("Cooperative byte reads require a readable, seekable stream.");
+        ArgumentOutOfRangeException.ThrowIfNegative(maximumBytes);
+        if (!stream.CanRead || !stream.CanSeek) throw new NotSupportedException("Cooperative byte reads require a readable, seekable stream.");
         var length = stream.Length - stream.Position;
         // Only bytes from the current position onward are read; the default limit of 256 MiB keeps
         // the int cast below in range.
@@ -298,7 +298,7 @@ public sealed class AsyncLoadContext {
                 var offset = 0;
                 while (offset < result.Length) {
                     token.ThrowIfCancellationRequested();
-                    var read = System.Math.Min(64 * 1024, result.Length - offset);
+                    var read = Math.Min(64 * 1024, result.Length - offset);
                     // Read may return fewer bytes than requested, so the loop keeps going until
                     // the buffer is full, and a return of zero means the stream ended early.
                     var count = stream.Read(result, offset, read);
@@ -322,7 +322,7 @@ public sealed class AsyncLoadContext {
                 // without reading.
                 return length != 0 ? CooperativeWorkStatus.Continue : CooperativeWorkStatus.Complete;
             }
-            var read = System.Math.Min(64 * 1024, buffer.Length - offset);
+            var read = Math.Min(64 * 1024, buffer.Length - offset);
             stream.ReadExactly(buffer.AsSpan(offset, read));
             offset += read;
             // Reads map onto 0.05 to 0.85, so after 128 KiB of a 256 KiB resource this reports

@@ -1,8 +1,5 @@
 using MelreTra.Platform;
 
-
-
-
 namespace MelreTra;
 
 /// <summary>
@@ -30,7 +27,7 @@ public static class Cursor
         get { return CursorUtility.Current.texture; }
     }
 
-    public static global::MelreTra.Vector2 hotspot
+    public static Vector2 hotspot
     {
         get { return CursorUtility.Current.hotspot; }
     }
@@ -40,7 +37,7 @@ public static class Cursor
         get { return CursorUtility.Current.mode; }
     }
 
-    public static void SetCursor(BAsset cursorTexture, global::MelreTra.Vector2 cursorHotspot, CursorMode cursorMode)
+    public static void SetCursor(BAsset cursorTexture, Vector2 cursorHotspot, CursorMode cursorMode)
     {
         CursorUtility.Current.SetCursor(cursorTexture, cursorHotspot, cursorMode);
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 
 namespace MelreTra;
 
@@ -8,33 +9,23 @@ namespace MelreTra;
 /// </summary>
 public interface ITextDataCodec
 {
-    string Serialize(
-        object value);
+    string Serialize(object value);
 
     /// <summary>
     /// The strict flag is passed through to the codec, which decides how unknown or mismatched
     /// input is handled.
     /// </summary>
-    object Deserialize(
-        string text,
-        Type type,
-        bool strict);
+    object Deserialize(string text, Type type, bool strict);
 
-    byte[] Compile(
-        global::System.ReadOnlySpan<byte> text,
-        System.Threading.CancellationToken cancellationToken);
+    byte[] Compile(ReadOnlySpan<byte> text, CancellationToken cancellationToken);
 
-    void RegisterConverter(
-        object converter);
+    void RegisterConverter(object converter);
 
     /// <summary>
     /// Removes every converter that came from the given assembly, so that assembly can be unloaded
     /// without leftover references.
     /// </summary>
-    void UnregisterConverters(
-        global::System.Reflection.Assembly assembly);
+    void UnregisterConverters(Assembly assembly);
 
-    bool TryGetConverterVersion(
-        object exclusiveConverter,
-        out int version);
+    bool TryGetConverterVersion(object exclusiveConverter, out int version);
 }

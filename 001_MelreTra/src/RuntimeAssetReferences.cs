@@ -10,10 +10,10 @@ public static class RuntimeAssetReferences
     public static string ResolvePath(string path) => AssetReferencePath.Resolve(path);
     public static string ToReferencePath(string path) => AssetReferencePath.ToReference(path);
 
-    public static System.Guid ResolveIdentity(string path, System.Type assetType)
+    public static Guid ResolveIdentity(string path, Type assetType)
         => BAssetReferenceLoader.ResolveIdentity(path, assetType);
 
-    public static string ResolveGuidPath(System.Guid guid)
+    public static string ResolveGuidPath(Guid guid)
         => BAssetReferenceLoader.ResolveGuidPath(guid);
 
     public static string CanonicalPath(string path) => BAssetReferenceLoader.CanonicalPath(path);
@@ -28,12 +28,12 @@ public static class RuntimeAssetReferences
         => BAssetReferenceLoader.TryReadMeta(path, out metadata);
 
     /// <summary>Returns whether the asset is a generated member of an owner file.</summary>
-    public static bool TryGetSubAssetIdentity(BAsset asset, out System.Guid ownerId, out long localId)
+    public static bool TryGetSubAssetIdentity(BAsset asset, out Guid ownerId, out long localId)
     {
-        System.ArgumentNullException.ThrowIfNull(asset);
+        ArgumentNullException.ThrowIfNull(asset);
         // An owner-less asset reports Guid.Empty and its own local identifier, so callers must
         // test the return value before using either out value.
-        ownerId = asset.parentAssetGuid ?? System.Guid.Empty;
+        ownerId = asset.parentAssetGuid ?? Guid.Empty;
         localId = asset.localIdentifier;
         return asset.parentAssetGuid is not null;
     }
@@ -41,9 +41,9 @@ public static class RuntimeAssetReferences
     /// <summary>Defaults an absent runtime type; a conflicting importer type is rejected earlier.</summary>
     public static void EnsureAssetType(BAsset asset, string assetType)
     {
-        System.ArgumentNullException.ThrowIfNull(asset);
-        System.ArgumentNullException.ThrowIfNull(assetType);
-        System.ObjectDisposedException.ThrowIf(asset.isDestroyed, asset);
+        ArgumentNullException.ThrowIfNull(asset);
+        ArgumentNullException.ThrowIfNull(assetType);
+        ObjectDisposedException.ThrowIf(asset.isDestroyed, asset);
         // Only a blank type is filled in; a type already set is kept even when it differs from the
         // argument.
         if (string.IsNullOrWhiteSpace(asset.assetType)) asset.assetType = assetType;
@@ -52,9 +52,9 @@ public static class RuntimeAssetReferences
     /// <summary>Binds a durable address without changing raw source, artifact, or metadata storage.</summary>
     public static void BindReference(BAsset asset, string address, string sourcePath = null)
     {
-        System.ArgumentNullException.ThrowIfNull(asset);
-        System.ArgumentNullException.ThrowIfNull(address);
-        System.ObjectDisposedException.ThrowIf(asset.isDestroyed, asset);
+        ArgumentNullException.ThrowIfNull(asset);
+        ArgumentNullException.ThrowIfNull(address);
+        ObjectDisposedException.ThrowIf(asset.isDestroyed, asset);
         asset.BindAssetReference(address);
         if (sourcePath is not null) asset.sourcePath = sourcePath;
     }
@@ -64,28 +64,28 @@ public static class RuntimeAssetReferences
     /// Path validation and normalization occur in the master identity table.
     /// </summary>
     public static void BindSource(BAsset asset, string address, string sourcePath, string artifactPath,
-                                  System.Guid id, string assetType)
+                                  Guid id, string assetType)
     {
-        System.ArgumentNullException.ThrowIfNull(asset);
+        ArgumentNullException.ThrowIfNull(asset);
         // Unlike BindReference, the destroyed check runs before the remaining null checks, so a
         // destroyed asset with a null address throws ObjectDisposedException.
-        System.ObjectDisposedException.ThrowIf(asset.isDestroyed, asset);
-        System.ArgumentNullException.ThrowIfNull(address);
-        System.ArgumentNullException.ThrowIfNull(sourcePath);
-        System.ArgumentNullException.ThrowIfNull(artifactPath);
-        System.ArgumentNullException.ThrowIfNull(assetType);
+        ObjectDisposedException.ThrowIf(asset.isDestroyed, asset);
+        ArgumentNullException.ThrowIfNull(address);
+        ArgumentNullException.ThrowIfNull(sourcePath);
+        ArgumentNullException.ThrowIfNull(artifactPath);
+        ArgumentNullException.ThrowIfNull(assetType);
         // The GUID is passed through unchecked here, so Guid.Empty reaches BindAssetFile; only
         // Bind rejects it.
         asset.BindAssetFile(address, sourcePath, artifactPath, id, assetType);
     }
 
     /// <summary>Binds an owner-relative generated sub-resource identity and marks it durable.</summary>
-    public static void BindSubAsset(BAsset asset, string ownerAddress, System.Guid ownerId, long localId,
-                                    System.Guid objectId, string defaultAssetType = null)
+    public static void BindSubAsset(BAsset asset, string ownerAddress, Guid ownerId, long localId,
+                                    Guid objectId, string defaultAssetType = null)
     {
-        System.ArgumentNullException.ThrowIfNull(asset);
-        System.ObjectDisposedException.ThrowIf(asset.isDestroyed, asset);
-        System.ArgumentNullException.ThrowIfNull(ownerAddress);
+        ArgumentNullException.ThrowIfNull(asset);
+        ObjectDisposedException.ThrowIf(asset.isDestroyed, asset);
+        ArgumentNullException.ThrowIfNull(ownerAddress);
         asset.BindSubAssetReference(ownerAddress, ownerId, localId, objectId);
         // A null default leaves a blank type blank, and an existing type is never overwritten.
         if (string.IsNullOrWhiteSpace(asset.assetType) && defaultAssetType is not null)
@@ -97,7 +97,7 @@ public static class RuntimeAssetReferences
     /// </summary>
     public static bool IsTransient(BObject value)
     {
-        System.ArgumentNullException.ThrowIfNull(value);
+        ArgumentNullException.ThrowIfNull(value);
         // A GameObject counts as transient through its scene too, so an object inside a running or
         // runtime-only scene is transient even when not flagged itself.
         return value.IsRuntimeOnly ||
@@ -110,26 +110,26 @@ public static class RuntimeAssetReferences
     /// <summary>Assigns a scene's loader identity; it is storage metadata, not an asset-root claim.</summary>
     public static void BindScenePath(Scene scene, string path)
     {
-        System.ArgumentNullException.ThrowIfNull(scene);
-        System.ArgumentNullException.ThrowIfNull(path);
-        System.ObjectDisposedException.ThrowIf(scene.isDestroyed, scene);
+        ArgumentNullException.ThrowIfNull(scene);
+        ArgumentNullException.ThrowIfNull(path);
+        ObjectDisposedException.ThrowIf(scene.isDestroyed, scene);
         scene.path = path;
     }
 
     /// <summary>Binds one validated address and its immutable GUID identity. This is the UI/tool entrypoint.</summary>
     public static void Bind(BAsset asset, in RuntimeResourceMetadata metadata)
     {
-        System.ArgumentNullException.ThrowIfNull(asset);
-        System.ObjectDisposedException.ThrowIf(asset.isDestroyed, asset);
+        ArgumentNullException.ThrowIfNull(asset);
+        ObjectDisposedException.ThrowIf(asset.isDestroyed, asset);
         // This check covers a null, empty or whitespace-only address before identity validation.
-        System.ArgumentException.ThrowIfNullOrWhiteSpace(metadata.Address);
+        ArgumentException.ThrowIfNullOrWhiteSpace(metadata.Address);
         // Local identifier 0 means a top-level asset and needs no owner; any positive value is a
         // sub-asset and needs both owner GUID and owner address, and negatives are always
         // rejected.
-        if (metadata.Guid == System.Guid.Empty || metadata.LocalIdentifier < 0 ||
-            (metadata.LocalIdentifier > 0 && (metadata.OwnerGuid == System.Guid.Empty ||
+        if (metadata.Guid == Guid.Empty || metadata.LocalIdentifier < 0 ||
+            (metadata.LocalIdentifier > 0 && (metadata.OwnerGuid == Guid.Empty ||
                                               string.IsNullOrWhiteSpace(metadata.OwnerAddress))))
-            throw new System.ArgumentException(
+            throw new ArgumentException(
                 "Resource identity must contain a valid GUID and owner for a sub-asset.", nameof(metadata));
         // A sub-asset is filed under its owner's address with empty source and artifact paths, and
         // only then is the owner-relative identity bound on top.

@@ -8,7 +8,7 @@ namespace MelreTra;
 /// </summary>
 public abstract class RuntimeObjectCodec
 {
-    public abstract System.Type ObjectType { get; }
+    public abstract Type ObjectType { get; }
 
     public abstract BObject ReadReference(string reference,
         System.Collections.Generic.IReadOnlyDictionary<string, string> legacyFields = null);
@@ -25,7 +25,7 @@ public abstract class RuntimeObjectCodec
     /// Clones the supplied engine object. Asset codecs preserve durable identity and clear runtime life.
     /// </summary>
     public virtual BObject Clone(BObject value)
-        => throw new System.NotSupportedException(
+        => throw new NotSupportedException(
             "Instantiate does not support " + value.GetType().FullName + ".");
 
     /// <summary>
@@ -34,7 +34,7 @@ public abstract class RuntimeObjectCodec
     /// </summary>
     public virtual BObject CreateCloneInstance()
         => RuntimeTypeCache.GetFactory(ObjectType)?.Invoke() as BObject ??
-           throw new System.NotSupportedException("Cannot construct an isolated " + ObjectType.FullName + ".");
+           throw new NotSupportedException("Cannot construct an isolated " + ObjectType.FullName + ".");
 }
 
 /// <summary>
@@ -43,32 +43,32 @@ public abstract class RuntimeObjectCodec
 /// </summary>
 public static class RuntimeObjectCodecs
 {
-    private static readonly ConcurrentDictionary<System.Type, RuntimeObjectCodec>
+    private static readonly ConcurrentDictionary<Type, RuntimeObjectCodec>
         Codecs = new();
 
     public static void Register(RuntimeObjectCodec codec)
     {
-        System.ArgumentNullException.ThrowIfNull(codec);
+        ArgumentNullException.ThrowIfNull(codec);
         // Abstract types are accepted here, unlike the resource codec registry.
         if (!typeof(BObject).IsAssignableFrom(codec.ObjectType))
-            throw new System.ArgumentException(
+            throw new ArgumentException(
                 "Object codecs must describe an engine object type.", nameof(codec));
         // One codec per exact type; a later registration silently replaces the earlier one.
         Codecs[codec.ObjectType] = codec;
     }
 
-    public static RuntimeObjectCodec Find(System.Type type)
-        => ((IReadOnlyDictionary<System.Type, RuntimeObjectCodec>)Codecs).GetValueOrDefault(type);
+    public static RuntimeObjectCodec Find(Type type)
+        => Codecs.GetValueOrDefault(type);
 
     internal static void ClearReferences()
     {
         foreach (var codec in Codecs.Values) codec.ClearReferences();
     }
 
-    public static bool IsReferenceType(System.Type type)
+    public static bool IsReferenceType(Type type)
         => typeof(BAsset).IsAssignableFrom(type) || Codecs.ContainsKey(type);
 
-    public static BObject ReadReference(System.Type type, string reference,
+    public static BObject ReadReference(Type type, string reference,
         System.Collections.Generic.IReadOnlyDictionary<string, string> legacyFields = null)
     {
         // Blank references read as null without consulting any codec.

@@ -8,8 +8,8 @@ namespace MelreTra;
 /// keeps registry lookups and future cache details out of each codec implementation.
 /// </summary>
 public readonly record struct RuntimeResourceMetadata(
-    string Address, string SourcePathPrefix, string OwnerAddress, System.Guid Guid,
-    System.Guid OwnerGuid, long LocalIdentifier, string AssetType, string Importer,
+    string Address, string SourcePathPrefix, string OwnerAddress, Guid Guid,
+    Guid OwnerGuid, long LocalIdentifier, string AssetType, string Importer,
     System.Collections.Generic.IReadOnlyDictionary<string, string> Settings,
     bool IsSynthetic = false)
 {
@@ -30,11 +30,11 @@ public readonly record struct RuntimeResourceMetadata(
 /// </summary>
 public abstract class RuntimeResourceCodec
 {
-    public abstract System.Type ObjectType { get; }
+    public abstract Type ObjectType { get; }
 
     public abstract bool CanDecode(in RuntimeResourceMetadata metadata);
     public abstract BObject Decode(
-        System.ReadOnlyMemory<byte> bytes, in RuntimeResourceMetadata metadata);
+        ReadOnlyMemory<byte> bytes, in RuntimeResourceMetadata metadata);
 
     /// <summary>Zero reserves the owner object for top-level resource decoders.</summary>
     public virtual long SyntheticLocalIdentifier => 0;
@@ -52,7 +52,7 @@ public static class RuntimeResourceCodecs
     /// These plain dictionaries are not synchronized, so registration, lookup and unloading must
     /// not run concurrently.
     /// </summary>
-    private static readonly Dictionary<System.Type, List<RuntimeResourceCodec>> Codecs = [];
+    private static readonly Dictionary<Type, List<RuntimeResourceCodec>> Codecs = [];
     /// <summary>
     /// Keyed by child identity; only codecs with a positive identity are listed here.
     /// </summary>
@@ -61,10 +61,10 @@ public static class RuntimeResourceCodecs
     /// <summary>Inserts or replaces an extension batch while retaining lower-priority fallbacks.</summary>
     public static void Register(RuntimeResourceCodec codec)
     {
-        System.ArgumentNullException.ThrowIfNull(codec);
+        ArgumentNullException.ThrowIfNull(codec);
         if (!typeof(BObject).IsAssignableFrom(codec.ObjectType) || codec.ObjectType.IsAbstract ||
             codec.SyntheticLocalIdentifier < 0)
-            throw new System.ArgumentException(
+            throw new ArgumentException(
                 "A concrete engine object type and a non-negative child identity are required.",
                 nameof(codec));
         if (!Codecs.TryGetValue(codec.ObjectType, out var codecs))
@@ -89,7 +89,7 @@ public static class RuntimeResourceCodecs
         }
     }
 
-    public static RuntimeResourceCodec Find(System.Type objectType)
+    public static RuntimeResourceCodec Find(Type objectType)
         => Codecs.TryGetValue(objectType, out var codecs) && codecs.Count > 0
             ? codecs[^1]
             : null;
@@ -107,7 +107,7 @@ public static class RuntimeResourceCodecs
 
     public static void UnregisterAssembly(System.Reflection.Assembly assembly)
     {
-        System.ArgumentNullException.ThrowIfNull(assembly);
+        ArgumentNullException.ThrowIfNull(assembly);
         // Snapshot with ToArray so entries can be removed from Codecs inside the loop.
         foreach (var (objectType, codecs) in Codecs.ToArray())
         {

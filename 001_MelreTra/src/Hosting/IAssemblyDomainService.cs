@@ -12,32 +12,25 @@ public interface IAssemblyDomainService
     /// <summary>
     /// Tells whether LoadDefaultImage and image-based domains can be used on this host.
     /// </summary>
-    global::System.Boolean SupportsImageLoading { get; }
+    bool SupportsImageLoading { get; }
 
-    global::System.Collections.Generic.IReadOnlyList<global::System.Reflection.Assembly> DefaultAssemblies { get; }
+    IReadOnlyList<Assembly> DefaultAssemblies { get; }
 
-    global::System.Boolean IsDefaultAssembly(
-        global::System.Reflection.Assembly assembly);
+    bool IsDefaultAssembly(Assembly assembly);
 
-    global::System.Boolean IsCollectible(
-        global::System.Reflection.Assembly assembly);
+    bool IsCollectible(Assembly assembly);
 
-    global::System.String GetDomainName(
-        global::System.Reflection.Assembly assembly);
+    string GetDomainName(Assembly assembly);
 
-    global::System.Reflection.Assembly LoadDefault(
-        global::System.Reflection.AssemblyName name);
+    Assembly LoadDefault(AssemblyName name);
 
-    global::System.Reflection.Assembly LoadDefaultImage(
-        MelreTra.Hosting.AssemblyImage image);
+    Assembly LoadDefaultImage(AssemblyImage image);
 
     /// <summary>
     /// The returned handle stops the resolver when disposed; keeping it alive keeps the resolver
     /// registered.
     /// </summary>
-    global::System.IDisposable ObserveDefaultResolution(
-        global::System.Func<global::System.Reflection.AssemblyName, global::System.Reflection.Assembly> resolver);
+    IDisposable ObserveDefaultResolution(Func<AssemblyName, Assembly> resolver);
 
-    MelreTra.Hosting.IAssemblyImageDomain CreateDomain(
-        MelreTra.Hosting.AssemblyImageDomainOptions options);
+    IAssemblyImageDomain CreateDomain(AssemblyImageDomainOptions options);
 }

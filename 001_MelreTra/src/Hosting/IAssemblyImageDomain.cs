@@ -6,18 +6,16 @@ namespace MelreTra.Hosting;
 /// <summary>
 /// A separate load domain; disposing it ends its lifetime.
 /// </summary>
-public interface IAssemblyImageDomain : global::System.IDisposable
+public interface IAssemblyImageDomain : IDisposable
 {
-    global::System.Boolean IsCollectible { get; }
+    bool IsCollectible { get; }
 
     /// <summary>
     /// The weak reference lets callers check whether the domain has been collected after disposal.
     /// </summary>
-    global::System.WeakReference Lifetime { get; }
+    WeakReference Lifetime { get; }
 
-    global::System.Boolean OwnsAssembly(
-        global::System.Reflection.Assembly assembly);
+    bool OwnsAssembly(Assembly assembly);
 
-    global::System.Reflection.Assembly Load(
-        global::System.String name);
+    Assembly Load(string name);
 }

@@ -7,17 +7,16 @@ namespace MelreTra.Hosting;
 /// </summary>
 public interface IHostSplashProgress
 {
-    global::System.Single LogoOpacity { get; }
+    float LogoOpacity { get; }
 
-    global::System.Single Progress { get; }
+    float Progress { get; }
 
-    global::System.Boolean ShowProgressBar { get; }
+    bool ShowProgressBar { get; }
 
     void RestartPresentation();
 
     /// <summary>
     /// Reports the progress value actually shown, which can lag behind Progress.
     /// </summary>
-    void ConfirmProgressPresented(
-        global::System.Single displayedProgress);
+    void ConfirmProgressPresented(float displayedProgress);
 }

@@ -5,15 +5,13 @@ namespace MelreTra.Instrumentation;
 
 public interface IRuntimeDiagnosticsPlatform
 {
-    global::MelreTra.Instrumentation.DiagnosticThreadInfo CurrentThread { get; }
+    DiagnosticThreadInfo CurrentThread { get; }
 
-    global::MelreTra.Instrumentation.DiagnosticProcessSample CaptureProcess();
+    DiagnosticProcessSample CaptureProcess();
 
     /// <summary>
     /// Runs the callback when the assembly starts unloading; disposing the handle cancels the
     /// observation.
     /// </summary>
-    global::System.IDisposable ObserveAssemblyUnloading(
-        global::System.Reflection.Assembly assembly,
-        global::System.Action unloading);
+    IDisposable ObserveAssemblyUnloading(Assembly assembly, Action unloading);
 }

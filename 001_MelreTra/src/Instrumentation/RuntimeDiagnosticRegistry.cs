@@ -77,7 +77,7 @@ public static class RuntimeDiagnosticRegistry
     private sealed class Registration : IDisposable
     {
         private RuntimeDiagnosticModule? _module;
-        private readonly System.IDisposable _unloading;
+        private readonly IDisposable _unloading;
 
         internal Registration(RuntimeDiagnosticModule module)
         {

@@ -4,19 +4,17 @@ namespace MelreTra.Platform;
 
 public interface IApplicationPaths
 {
-    global::System.String BaseDirectory { get; }
+    string BaseDirectory { get; }
 
-    global::System.String CurrentDirectory { get; }
+    string CurrentDirectory { get; }
 
-    global::System.String TemporaryDirectory { get; }
+    string TemporaryDirectory { get; }
 
-    global::System.String ProcessPath { get; }
+    string ProcessPath { get; }
 
     /// <summary>
     /// The data directory depends on both company and product names, so changing either moves
     /// stored data.
     /// </summary>
-    global::System.String GetPersistentDataDirectory(
-        global::System.String companyName,
-        global::System.String productName);
+    string GetPersistentDataDirectory(string companyName, string productName);
 }

@@ -9,51 +9,41 @@ namespace MelreTra.Platform;
 /// </summary>
 public interface IBuildTargetCatalog
 {
-    global::System.Collections.Generic.IReadOnlyList<global::MelreTra.Build.BuildTargetDescriptor> All { get; }
+    IReadOnlyList<BuildTargetDescriptor> All { get; }
 
-    global::System.Collections.Generic.IReadOnlyList<global::MelreTra.Build.BuildPlatformDescriptor> Platforms { get; }
+    IReadOnlyList<BuildPlatformDescriptor> Platforms { get; }
 
-    global::MelreTra.Build.BuildTargetDescriptor Get(
-        global::System.String targetId);
+    BuildTargetDescriptor Get(string targetId);
 
     /// <summary>
     /// Non-throwing form of Get for ids that may be unknown.
     /// </summary>
-    global::System.Boolean TryGet(
-        global::System.String targetId,
-        out global::MelreTra.Build.BuildTargetDescriptor descriptor);
+    bool TryGet(string targetId, out BuildTargetDescriptor descriptor);
 
-    global::MelreTra.Build.BuildPlatformDescriptor GetPlatform(
-        global::System.String platformId);
+    BuildPlatformDescriptor GetPlatform(string platformId);
 
-    global::System.String GetPlatformId(
-        global::MelreTra.Build.BuildTargetPlatform platform);
+    string GetPlatformId(BuildTargetPlatform platform);
 
     /// <summary>
     /// Accepts either a target id or a platform id and yields the platform id, so both forms can be
     /// compared.
     /// </summary>
-    global::System.String NormalizePlatformId(
-        global::System.String targetOrPlatformId);
+    string NormalizePlatformId(string targetOrPlatformId);
 
-    global::MelreTra.Build.BuildTargetDescriptor Resolve(
-        global::MelreTra.Build.BuildTargetPlatform platform);
+    BuildTargetDescriptor Resolve(BuildTargetPlatform platform);
 
     /// <summary>
     /// The overload without an architecture leaves the choice of architecture to the catalog.
     /// </summary>
-    global::MelreTra.Build.BuildTargetDescriptor Resolve(
-        global::MelreTra.Build.BuildTargetPlatform platform,
-        global::MelreTra.Build.BuildArchitecture architecture);
+    BuildTargetDescriptor Resolve(BuildTargetPlatform platform, BuildArchitecture architecture);
 
-    global::MelreTra.Build.BuildTargetDescriptor InferCurrentDesktop();
+    BuildTargetDescriptor InferCurrentDesktop();
 
     /// <summary>
     /// The overload taking a platform utility lets callers supply the platform facts used for the
     /// inference.
     /// </summary>
-    global::MelreTra.Build.BuildTargetDescriptor InferCurrentDesktop(
-        global::MelreTra.Platform.PlatformUtility platformService);
+    BuildTargetDescriptor InferCurrentDesktop(PlatformUtility platformService);
 
-    global::System.String InferCurrentDesktopPlatformId();
+    string InferCurrentDesktopPlatformId();
 }

@@ -7,49 +7,36 @@ namespace MelreTra.Platform;
 /// </summary>
 public interface IPathService
 {
-    global::System.Char DirectorySeparatorChar { get; }
+    char DirectorySeparatorChar { get; }
 
-    global::System.Char AltDirectorySeparatorChar { get; }
+    char AltDirectorySeparatorChar { get; }
 
-    global::System.Char PathSeparator { get; }
+    char PathSeparator { get; }
 
-    global::System.String Combine(
-        params global::System.String[] paths);
+    string Combine(params string[] paths);
 
-    global::System.String GetFullPath(
-        global::System.String path);
+    string GetFullPath(string path);
 
-    global::System.String GetFullPath(
-        global::System.String path,
-        global::System.String basePath);
+    string GetFullPath(string path, string basePath);
 
-    global::System.String GetDirectoryName(
-        global::System.String path);
+    string GetDirectoryName(string path);
 
-    global::System.String GetFileName(
-        global::System.String path);
+    string GetFileName(string path);
 
-    global::System.String GetFileNameWithoutExtension(
-        global::System.String path);
+    string GetFileNameWithoutExtension(string path);
 
-    global::System.String GetExtension(
-        global::System.String path);
+    string GetExtension(string path);
 
     /// <summary>
     /// The result is relative to relativeTo, which is taken as a directory.
     /// </summary>
-    global::System.String GetRelativePath(
-        global::System.String relativeTo,
-        global::System.String path);
+    string GetRelativePath(string relativeTo, string path);
 
-    global::System.Char[] GetInvalidFileNameChars();
+    char[] GetInvalidFileNameChars();
 
-    global::System.String TrimEndingDirectorySeparator(
-        global::System.String path);
+    string TrimEndingDirectorySeparator(string path);
 
-    global::System.Boolean IsPathRooted(
-        global::System.String path);
+    bool IsPathRooted(string path);
 
-    global::System.Boolean IsPathFullyQualified(
-        global::System.String path);
+    bool IsPathFullyQualified(string path);
 }

@@ -7,12 +7,9 @@ namespace MelreTra.Platform;
 /// </summary>
 public interface IPlayerPrefsStorage
 {
-    global::System.Object Identity { get; }
+    object Identity { get; }
 
-    global::System.String Read(
-        global::MelreTra.Platform.PlayerPrefsScope scope);
+    string Read(PlayerPrefsScope scope);
 
-    void Write(
-        global::MelreTra.Platform.PlayerPrefsScope scope,
-        global::System.String contents);
+    void Write(PlayerPrefsScope scope, string contents);
 }

@@ -6,10 +6,7 @@ namespace MelreTra.Platform;
 /// Poll needs the framebuffer size and frame delta so touch positions and timing can be computed
 /// per frame.
 /// </summary>
-public interface ITouchInputSource : global::System.IDisposable
+public interface ITouchInputSource : IDisposable
 {
-    global::MelreTra.Touch[] Poll(
-        global::System.Int32 framebufferWidth,
-        global::System.Int32 framebufferHeight,
-        global::MelreTra.Fix64 deltaTime);
+    Touch[] Poll(int framebufferWidth, int framebufferHeight, Fix64 deltaTime);
 }

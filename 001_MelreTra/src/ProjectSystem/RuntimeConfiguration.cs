@@ -106,14 +106,14 @@ public static class RuntimeConfiguration
         // take the general enumerator path.
         if (source.GetType() == typeof(SortingLayerData[]))
         {
-            foreach (SortingLayerData item in (SortingLayerData[])(object)source)
+            foreach (SortingLayerData item in (SortingLayerData[])source)
             {
                 if (IsUnnamed(item)) return true;
             }
         }
         else if (source.GetType() == typeof(List<SortingLayerData>))
         {
-            foreach (SortingLayerData item in System.Runtime.InteropServices.CollectionsMarshal.AsSpan((List<SortingLayerData>)(object)source))
+            foreach (SortingLayerData item in System.Runtime.InteropServices.CollectionsMarshal.AsSpan((List<SortingLayerData>)source))
             {
                 if (IsUnnamed(item)) return true;
             }

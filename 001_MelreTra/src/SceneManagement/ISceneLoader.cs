@@ -4,7 +4,5 @@ namespace MelreTra.SceneManagement;
 
 public interface ISceneLoader
 {
-    global::MelreTra.Scene LoadScene(
-        global::System.String sceneNameOrPath,
-        global::System.IServiceProvider services);
+    Scene LoadScene(string sceneNameOrPath, IServiceProvider services);
 }

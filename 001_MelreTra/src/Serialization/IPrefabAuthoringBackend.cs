@@ -5,9 +5,5 @@ public interface IPrefabAuthoringBackend
     /// <summary>
     /// A null asset id lets the backend decide the id of the saved variant.
     /// </summary>
-    PrefabAsset SaveVariant(
-        GameObject root,
-        PrefabAsset basePrefab,
-        string path,
-        global::System.Guid? assetId);
+    PrefabAsset SaveVariant(GameObject root, PrefabAsset basePrefab, string path, Guid? assetId);
 }
