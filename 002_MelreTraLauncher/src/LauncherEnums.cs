@@ -1,6 +1,5 @@
-using Microsoft.Win32;
-
 namespace MelreTra.Launcher;
+
 internal enum EditorStartupOutcomeKind { Ready, Failed, UnexpectedExit, TimedOut }
 /// <summary>
 /// Which action page is shown for a GitHub package.
