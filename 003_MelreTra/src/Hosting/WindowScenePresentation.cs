@@ -209,7 +209,7 @@ public sealed class WindowScenePresentation : IDisposable
 
     private void OnUpdating(double seconds)
     {
-        Advance(TimeSpan.FromSeconds(System.Math.Max(0, seconds)));
+        Advance(TimeSpan.FromSeconds(Math.Max(0, seconds)));
     }
 
     private void OnRendering(double _)
@@ -226,8 +226,8 @@ public sealed class WindowScenePresentation : IDisposable
             DisposeStartupRenderer();
             // Keep the reported display state correct before user scene code runs.
             DisplayUtility.Current.ReportDisplay(
-                System.Math.Max(1, size.Width),
-                System.Math.Max(1, size.Height),
+                Math.Max(1, size.Width),
+                Math.Max(1, size.Height),
                 _window.IsFullscreen
                     ? FullScreenMode.FullScreenWindow
                     : FullScreenMode.Windowed);
@@ -256,8 +256,8 @@ public sealed class WindowScenePresentation : IDisposable
         try
         {
             rendered = _render.RenderFrame(
-                System.Math.Max(1, size.Width),
-                System.Math.Max(1, size.Height),
+                Math.Max(1, size.Width),
+                Math.Max(1, size.Height),
                 _drawStartup);
         }
         finally

@@ -45,10 +45,10 @@ internal sealed class GraphicsPlatformService(BuildTargetUtility targets, IEnume
     /// </summary>
     public GraphicsRect ResolveViewport(GraphicsRect target, Rect normalizedViewport, GraphicsBackend backend)
     {
-        int x = target.X + (int)Math.Round((double)(normalizedViewport.x * target.Width).RawValue / (1L << 32));
-        int width = (int)Math.Round((double)(normalizedViewport.width * target.Width).RawValue / (1L << 32));
-        int height = (int)Math.Round((double)(normalizedViewport.height * target.Height).RawValue / (1L << 32));
-        int bottom = (int)Math.Round((double)(normalizedViewport.y * target.Height).RawValue / (1L << 32));
+        int x = target.X + (int)Math.Round((double)(normalizedViewport.x * target.Width).RawValue / Fix64.One.RawValue);
+        int width = (int)Math.Round((double)(normalizedViewport.width * target.Width).RawValue / Fix64.One.RawValue);
+        int height = (int)Math.Round((double)(normalizedViewport.height * target.Height).RawValue / Fix64.One.RawValue);
+        int bottom = (int)Math.Round((double)(normalizedViewport.y * target.Height).RawValue / Fix64.One.RawValue);
         int y = backend is GraphicsBackend.OpenGL or GraphicsBackend.OpenGLES or GraphicsBackend.WebGL
             ? target.Y + bottom
             : target.Y + target.Height - bottom - height;

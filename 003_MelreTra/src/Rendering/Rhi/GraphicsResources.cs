@@ -222,7 +222,7 @@ public interface IGraphicsResourceRetirement
     /// Freeing is deferred until TryFlushRetiredResources returns true, rather than done
     /// immediately.
     /// </summary>
-    void RetireResource(System.IDisposable resource);
+    void RetireResource(IDisposable resource);
 }
 
 /// <summary>
@@ -230,7 +230,7 @@ public interface IGraphicsResourceRetirement
 /// </summary>
 public interface IGraphicsResourceDisposal
 {
-    void DisposeResource(System.IDisposable resource, System.IDisposable dependent);
+    void DisposeResource(IDisposable resource, IDisposable dependent);
 }
 
 /// <summary>Backend state cache. Providers call InvalidateState after external native changes.</summary>
