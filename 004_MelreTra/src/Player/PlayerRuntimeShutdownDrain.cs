@@ -17,7 +17,7 @@ internal static class PlayerRuntimeShutdownDrain
         string diagnosticPhase,
         int maximumUpdateCount = DefaultMaximumUpdateCount)
     {
-        return TryComplete(operation, runtimeUpdate, owner, exception => Debug.LogError((object)$"{diagnosticPhase}: {exception}"), maximumUpdateCount);
+        return TryComplete(operation, runtimeUpdate, owner, exception => Debug.LogError($"{diagnosticPhase}: {exception}"), maximumUpdateCount);
     }
 
     internal static bool TryComplete(

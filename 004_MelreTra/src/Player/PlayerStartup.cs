@@ -1,8 +1,3 @@
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using MelreTra.Build;
-
 namespace MelreTra.Player;
 
 /// <summary>

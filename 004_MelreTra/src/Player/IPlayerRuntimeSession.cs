@@ -1,5 +1,6 @@
-using MelreTra.Build;
 using MelreTra.ProjectSystem;
+using MelreTra.Rendering;
+using MelreTra.Rendering.Rhi;
 
 namespace MelreTra.Player;
 
@@ -23,13 +24,13 @@ public interface IPlayerRuntimeSession : IDisposable
 
     bool IsDisposalPending { get; }
 
-    MelreTra.Rendering.SceneRenderStatistics LastRenderStatistics { get; }
+    SceneRenderStatistics LastRenderStatistics { get; }
 
     /// <summary>
     /// With ownsDevice left true, the session is given ownership of the device, not only a
     /// reference to it.
     /// </summary>
-    void AttachGraphicsDevice(MelreTra.Rendering.Rhi.IGraphicsPresentationDevice device, bool ownsDevice = true);
+    void AttachGraphicsDevice(IGraphicsPresentationDevice device, bool ownsDevice = true);
 
     void DetachGraphicsDevice();
 
