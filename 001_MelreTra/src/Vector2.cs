@@ -6,8 +6,8 @@ namespace MelreTra {
 /// floating point.
 /// </summary>
 public readonly struct Vector2 : IEquatable<Vector2> {
-    public static readonly Vector2 zero = new((Fix64)0, (Fix64)0), one = new((Fix64)1, (Fix64)1);
-    public static readonly Vector2 up = new((Fix64)0, (Fix64)1), down = new((Fix64)0, (Fix64)(-1)), right = new((Fix64)1, (Fix64)0), left = new((Fix64)(-1), (Fix64)0);
+    public static readonly Vector2 zero = new(0, 0), one = new(1, 1);
+    public static readonly Vector2 up = new(0, 1), down = new(0, -1), right = new(1, 0), left = new(-1, 0);
     /// <summary>
     /// Rotates counterclockwise by degrees. Exact quarter and half turns skip trigonometry so they
     /// return exact components.
@@ -15,12 +15,12 @@ public readonly struct Vector2 : IEquatable<Vector2> {
     public static Vector2 Rotate(Vector2 value, Fix64 degrees) {
         // Folds the angle into (-180, 180] so that the exact-turn checks below catch every
         // equivalent angle. For example, 450 becomes 90 and -270 becomes 90.
-        degrees %= (Fix64)360;
-        if (degrees > (Fix64)180) degrees -= (Fix64)360; else if (degrees <= (Fix64)(-180)) degrees += (Fix64)360;
-        if (degrees == (Fix64)0) return value;
-        if (degrees == (Fix64)90) return new Vector2(-value.y, value.x);
-        if (degrees == (Fix64)(-90)) return new Vector2(value.y, -value.x);
-        if (degrees == (Fix64)180) return -value;
+        degrees %= 360;
+        if (degrees > 180) degrees -= 360; else if (degrees <= -180) degrees += 360;
+        if (degrees == 0) return value;
+        if (degrees == 90) return new Vector2(-value.y, value.x);
+        if (degrees == -90) return new Vector2(value.y, -value.x);
+        if (degrees == 180) return -value;
         // Other angles go through Sin and Cos, so the result carries their rounding error.
         Fix64 radians = degrees * Fix64.Deg2Rad, cos = Fix64.Cos(radians), sin = Fix64.Sin(radians);
         return new Vector2(value.x * cos - value.y * sin, value.x * sin + value.y * cos);
@@ -31,7 +31,7 @@ public readonly struct Vector2 : IEquatable<Vector2> {
     /// is scaled by 0.4, and becomes (1.2, 1.6).
     /// </summary>
     public static Vector2 ClampMagnitude(Vector2 value, Fix64 maximum) {
-        maximum = Fix64.Max((Fix64)0, maximum);
+        maximum = Fix64.Max(0, maximum);
         Fix64 magnitude = value.magnitude;
         // Vectors at or below Epsilon are returned unchanged, which avoids dividing by a near-zero
         // magnitude.

@@ -65,7 +65,7 @@ internal sealed class TransformData
 	/// <summary>
 	/// The default scale is (1, 1), and position defaults to (0, 0).
 	/// </summary>
-	public FixedVector2Data LocalScale { get; set; } = new((Fix64)1, (Fix64)1);
+	public FixedVector2Data LocalScale { get; set; } = new(1, 1);
 	public Dictionary<string, string> Fields { get; set; } = [];
 	public ComponentGraphData? Graph { get; set; }
 }
