@@ -140,7 +140,7 @@ public class AsyncLoadBatch<T> : AsyncOperation, IDisposable where T : class {
                 try {
                     var context = new AsyncLoadContext(token, fraction => Report(index, fraction)) { priority = priority };
                     var result = await _loader(index, context);
-                    if (result is null) throw new System.IO.InvalidDataException($"Batch item {index} returned no result.");
+                    if (result is null) throw new InvalidDataException($"Batch item {index} returned no result.");
                     _results[index] = result;
                     // The result is stored before this check, so an item finishing after
                     // cancellation is still released by ReleaseResults.
@@ -205,7 +205,7 @@ public class AsyncLoadBatch<T> : AsyncOperation, IDisposable where T : class {
 
 /// <summary>Supplies cancellation and capped progress to a load step.</summary>
 public sealed class AsyncLoadContext {
-    readonly System.Collections.Generic.HashSet<IDisposable> _work = [];
+    readonly HashSet<IDisposable> _work = [];
     readonly Action<float> _report;
     int _priority;
 
@@ -283,7 +283,7 @@ public sealed class AsyncLoadContext {
         return completion.Task;
     }
 
-    public async BTask<byte[]> ReadAllBytesAsync(System.IO.Stream stream, int maximumBytes = 256 * 1024 * 1024) {
+    public async BTask<byte[]> ReadAllBytesAsync(Stream stream, int maximumBytes = 256 * 1024 * 1024) {
         ArgumentNullException.ThrowIfNull(stream);
         ArgumentOutOfRangeException.ThrowIfNegative(maximumBytes);
         if (!stream.CanRead || !stream.CanSeek) throw new NotSupportedException("Cooperative byte reads require a readable, seekable stream.");
@@ -302,7 +302,7 @@ public sealed class AsyncLoadContext {
                     // Read may return fewer bytes than requested, so the loop keeps going until
                     // the buffer is full, and a return of zero means the stream ended early.
                     var count = stream.Read(result, offset, read);
-                    if (count == 0) throw new System.IO.EndOfStreamException();
+                    if (count == 0) throw new EndOfStreamException();
                     offset += count;
                 }
                 return result;

@@ -43,7 +43,7 @@ namespace MelreTra
                 typeof(T), "Resources", loadContext) as T;
             // A missing asset and one that is not a T both end up here.
             if (asset == null)
-                throw new System.IO.FileNotFoundException(
+                throw new FileNotFoundException(
                     $"Resource '{path}' of type {typeof(T).FullName} was not found.");
 
             // Checked before acquiring so a cancelled load takes no lease.

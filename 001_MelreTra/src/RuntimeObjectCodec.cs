@@ -11,7 +11,7 @@ public abstract class RuntimeObjectCodec
     public abstract Type ObjectType { get; }
 
     public abstract BObject ReadReference(string reference,
-        System.Collections.Generic.IReadOnlyDictionary<string, string> legacyFields = null);
+        IReadOnlyDictionary<string, string> legacyFields = null);
     public abstract string WriteReference(BObject value);
 
     /// <summary>
@@ -69,7 +69,7 @@ public static class RuntimeObjectCodecs
         => typeof(BAsset).IsAssignableFrom(type) || Codecs.ContainsKey(type);
 
     public static BObject ReadReference(Type type, string reference,
-        System.Collections.Generic.IReadOnlyDictionary<string, string> legacyFields = null)
+        IReadOnlyDictionary<string, string> legacyFields = null)
     {
         // Blank references read as null without consulting any codec.
         if (string.IsNullOrWhiteSpace(reference)) return null;

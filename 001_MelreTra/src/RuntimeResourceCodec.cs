@@ -10,7 +10,7 @@ namespace MelreTra;
 public readonly record struct RuntimeResourceMetadata(
     string Address, string SourcePathPrefix, string OwnerAddress, Guid Guid,
     Guid OwnerGuid, long LocalIdentifier, string AssetType, string Importer,
-    System.Collections.Generic.IReadOnlyDictionary<string, string> Settings,
+    IReadOnlyDictionary<string, string> Settings,
     bool IsSynthetic = false)
 {
     /// <summary>

@@ -78,7 +78,7 @@ public sealed class FileUtility
     public void AppendAllText(string path, string contents)
     {
         using Stream stream = OpenFile(path, System.IO.FileMode.Append, System.IO.FileAccess.Write,
-            System.IO.FileShare.Read, 4096, System.IO.FileOptions.SequentialScan);
+            FileShare.Read, 4096, FileOptions.SequentialScan);
         // UTF8Encoding(false) writes no byte order mark, so an append into an existing file adds
         // only the text bytes. The writer is disposed before the stream, which flushes its buffer
         // first.

@@ -52,7 +52,7 @@ public sealed class PathUtility
         if (string.IsNullOrWhiteSpace(relative)
             || IsPathRooted(relative)
             || relative.AsSpan().HasInvalidPathSegment(false, true, "/\\"))
-            throw new System.IO.InvalidDataException("Child path must remain relative: " + relative);
+            throw new InvalidDataException("Child path must remain relative: " + relative);
 
         // The trailing separator is trimmed first so the boundary below gets exactly one
         // separator, e.g. "C:\data\" and "C:\data" both give "C:\data\".
@@ -67,7 +67,7 @@ public sealed class PathUtility
         // The comparison ignores case on every host, so on case-sensitive filesystems a candidate
         // differing from root only in case is still accepted.
         if (!candidate.StartsWith(boundary, StringComparison.OrdinalIgnoreCase))
-            throw new System.IO.InvalidDataException("Child path escapes its root: " + relative);
+            throw new InvalidDataException("Child path escapes its root: " + relative);
 
         // The root itself never passes, because the candidate must extend past the trailing
         // separator.

@@ -33,40 +33,40 @@ public static class RuntimeConfiguration
         ArgumentNullException.ThrowIfNull(document);
         RuntimeServiceContributions.GetDefault<IRuntimeConfigurationExtension>()?.Validate(document);
         if (string.IsNullOrWhiteSpace(document.CompanyName) || string.IsNullOrWhiteSpace(document.ProductName))
-            throw new System.IO.InvalidDataException("Company and product names cannot be empty.");
+            throw new InvalidDataException("Company and product names cannot be empty.");
         if (document.Tags is null || document.Tags.Any(string.IsNullOrWhiteSpace))
-            throw new System.IO.InvalidDataException("Project tags cannot contain empty values.");
+            throw new InvalidDataException("Project tags cannot contain empty values.");
         // Tags are trimmed before the ordinal set is built, so "Enemy" and " Enemy" count as
         // duplicates.
         string[] normalizedTags = document.Tags.Select(static tag => tag.Trim()).ToHashSet(StringComparer.Ordinal).ToArray();
         if (normalizedTags.Length != document.Tags.Count)
-            throw new System.IO.InvalidDataException("Project tags must be unique.");
+            throw new InvalidDataException("Project tags must be unique.");
         // A null list is rejected, and so are lists of 4 or 64 layers.
         if (document.SortingLayers is null || document.SortingLayers.Count is < 5 or > 63)
-            throw new System.IO.InvalidDataException("Project settings must define between 5 and 63 layers.");
+            throw new InvalidDataException("Project settings must define between 5 and 63 layers.");
         for (int index = 0; index < document.SortingLayers.Count; index++)
         {
-            SortingLayerData layer = document.SortingLayers[index] ?? throw new System.IO.InvalidDataException("Project sorting layers cannot contain null values.");
+            SortingLayerData layer = document.SortingLayers[index] ?? throw new InvalidDataException("Project sorting layers cannot contain null values.");
             SortingLayer.Validate(layer.Value, false);
             // Each value must equal its one-based position. For example, the third entry must have
             // Value 3.
             if (layer.Value != (ulong)index + 1UL)
-                throw new System.IO.InvalidDataException("Project layer values must be contiguous one-based indices.");
+                throw new InvalidDataException("Project layer values must be contiguous one-based indices.");
         }
         // The ids on entries flagged BuiltIn must match the default set exactly. A missing or
         // repeated id fails the sorted sequence comparison.
         string[] requiredBuiltIns = [.. LayerRegistry.CreateDefaults().Select(static layer => layer.BuiltInId).Order(StringComparer.Ordinal)];
         if (!document.SortingLayers.Where(static layer => layer.BuiltIn)
             .Select(static layer => layer.BuiltInId).Order(StringComparer.Ordinal).ToArray()
-            .SequenceEqual(requiredBuiltIns, StringComparer.Ordinal) || HasRedefinitionPoison(document))
-            throw new System.IO.InvalidDataException("The five built-in Layer identities cannot be removed or duplicated.");
+            .SequenceEqual(requiredBuiltIns, StringComparer.Ordinal) || HasCustomLayerWithBuiltInId(document))
+            throw new InvalidDataException("The five built-in Layer identities cannot be removed or duplicated.");
         if (document.SortingLayers.Select(static item => item.Value).ToHashSet().Count != document.SortingLayers.Count)
-            throw new System.IO.InvalidDataException("Project layer values must be unique.");
+            throw new InvalidDataException("Project layer values must be unique.");
         // Empty names are caught first, so Trim never sees null. Names are compared trimmed and
         // case-insensitively, so "UI" and "ui " collide.
         if (HasInvalidSortingLayerName(document.SortingLayers) || document.SortingLayers.Select(static item => item.Name.Trim())
             .ToHashSet(StringComparer.OrdinalIgnoreCase).Count != document.SortingLayers.Count)
-            throw new System.IO.InvalidDataException("Project sorting layer names must be non-empty and unique.");
+            throw new InvalidDataException("Project sorting layer names must be non-empty and unique.");
     }
 
     /// <summary>Applies platform identity, lifetime, derived tags, and layer catalogue together.</summary>
@@ -84,7 +84,7 @@ public static class RuntimeConfiguration
     }
 
     [SkipLoopGuard]
-    private static bool HasRedefinitionPoison(RuntimeSettingsData document)
+    private static bool HasCustomLayerWithBuiltInId(RuntimeSettingsData document)
     {
         ArgumentNullException.ThrowIfNull(document.SortingLayers);
         for (int i = 0; i < document.SortingLayers.Count; i++)

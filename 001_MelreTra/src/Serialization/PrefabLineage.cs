@@ -8,7 +8,7 @@ public readonly struct PrefabReferenceSnapshot
 	internal PrefabReferenceSnapshot(PrefabReferenceData reference) => _reference = reference;
 	public string Asset => Data.Asset;
 	public Guid Root => Data.Root;
-	public System.Collections.Generic.IReadOnlyDictionary<Guid, Guid> ObjectIds => Data.ObjectIds;
+	public IReadOnlyDictionary<Guid, Guid> ObjectIds => Data.ObjectIds;
 	/// <summary>
 	/// Wraps the stored list directly, so edits made through the returned hierarchy change this
 	/// reference.
@@ -20,7 +20,7 @@ public readonly struct PrefabReferenceSnapshot
 	public void SetBaseline(SerializedHierarchy baseline) => Data.Baseline = baseline.Data;
 	public PrefabReferenceSnapshot Clone() => new(AssetSnapshotClone.Clone(Data));
 	public static PrefabReferenceSnapshot Create(string asset, Guid root,
-		System.Collections.Generic.IReadOnlyDictionary<Guid, Guid> objectIds)
+		IReadOnlyDictionary<Guid, Guid> objectIds)
 	{
 		ArgumentNullException.ThrowIfNull(asset);
 		ArgumentNullException.ThrowIfNull(objectIds);

@@ -8,9 +8,9 @@ namespace MelreTra.Serialization;
 /// </summary>
 public readonly struct SceneComponentReferences
 {
-    readonly System.Collections.Generic.IReadOnlyDictionary<string, string> _fields;
+    readonly IReadOnlyDictionary<string, string> _fields;
 
-    internal SceneComponentReferences(System.Collections.Generic.IReadOnlyDictionary<string, string> fields) => _fields = fields;
+    internal SceneComponentReferences(IReadOnlyDictionary<string, string> fields) => _fields = fields;
 
     /// <summary>
     /// Attempts to read one exact serialized reference field value.
