@@ -54,7 +54,7 @@ public sealed record SceneRenderDiagnosticSnapshot
     /// compares this array by reference, so two snapshots holding equal samples in different arrays
     /// are not equal.
     /// </summary>
-    public SceneRenderDiagnosticSample[] Samples { get; init; } = System.Array.Empty<SceneRenderDiagnosticSample>();
+    public SceneRenderDiagnosticSample[] Samples { get; init; } = Array.Empty<SceneRenderDiagnosticSample>();
 }
 
 /// <summary>

@@ -14,7 +14,7 @@ public readonly record struct GraphicsFrameTiming(
 /// <summary>Process-wide latest-value store for backend GPU timing.</summary>
 public static class GraphicsFrameTimingService
 {
-    private static readonly System.Threading.Lock Gate =
+    private static readonly Lock Gate =
         new();
     private static int _leaseCount;
     private static int _passLeaseCount;
@@ -22,11 +22,11 @@ public static class GraphicsFrameTimingService
     private static GraphicsFrameTiming _latest;
 
     /// <summary>True while at least one diagnostics consumer needs frame timing.</summary>
-    public static bool IsEnabled => System.Threading.Volatile.Read(ref _leaseCount) > 0;
+    public static bool IsEnabled => Volatile.Read(ref _leaseCount) > 0;
 
     /// <summary>True while a consumer needs retained per-pass samples.</summary>
     public static bool IsPassTimingEnabled =>
-        System.Threading.Volatile.Read(ref _passLeaseCount) > 0;
+        Volatile.Read(ref _passLeaseCount) > 0;
 
     /// <summary>Most recently completed GPU timing sample.</summary>
     public static GraphicsFrameTiming Latest
