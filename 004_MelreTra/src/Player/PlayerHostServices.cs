@@ -33,7 +33,7 @@ public static class PlayerHostServices
     /// unless disabled.
     /// </summary>
     public static IPlayerLogWriter CreateBufferedLogWriter(
-        System.IO.TextWriter writer,
+        TextWriter writer,
         Action<string> fallback,
         bool useBackgroundThread = true,
         int capacity = 4096,

@@ -47,7 +47,7 @@ internal sealed class PlayerPersistentApplicationPaths(
         var pathService = resolver.GetRequiredService<PathUtility>();
         // Relative overrides are rejected so the result cannot depend on the current directory.
         if (!pathService.IsPathFullyQualified(environment))
-            throw new System.IO.InvalidDataException(
+            throw new InvalidDataException(
                 "The Player persistent data override must be an absolute path.");
         // Trailing separator removed so "/data/" and "/data" give the same directory.
         var directory = pathService.TrimEndingDirectorySeparator(
