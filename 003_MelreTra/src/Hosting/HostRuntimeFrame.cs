@@ -42,7 +42,7 @@ public static class HostRuntimeFrame
         if (!Application.isFocused && !Application.runInBackground) return false;
         // Elapsed time is converted to fixed point so every scene advances by the same
         // deterministic step.
-        SceneRuntime.TickAll(runtimes, MelreTra.Fix64.FromTimeSpan(elapsed));
+        SceneRuntime.TickAll(runtimes, Fix64.FromTimeSpan(elapsed));
         return true;
     }
 }

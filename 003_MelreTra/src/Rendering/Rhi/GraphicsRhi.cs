@@ -101,7 +101,7 @@ public sealed class GraphicsUtility
 	}
 
 	/// <summary>Map a normalized viewport rect to a target's absolute pixel rect.</summary>
-	public GraphicsRect ResolveViewport(GraphicsRect target, MelreTra.Rect normalizedViewport, GraphicsBackend backend)
+	public GraphicsRect ResolveViewport(GraphicsRect target, Rect normalizedViewport, GraphicsBackend backend)
 	{
 		return _implementation.ResolveViewport(target, normalizedViewport, backend);
 	}
