@@ -146,7 +146,7 @@ internal sealed class LauncherUpdateInstallerForm : Form
                 {
                     // Percent is scaled onto the 0..1000 bar for tenths of a percent, e.g. 42.35
                     // gives 423; the clamp keeps out-of-range reports from throwing.
-                    _progress.Value = (int)Math.Clamp(value.Percent.Value * 10, 0, 1000);
+                    _progress.Value = (int)Math.Clamp(value.Percent.Value * 10, 0, _progress.Maximum);
                 }
             });
             // The install runs on the thread pool so the message loop keeps painting and animating
@@ -164,7 +164,7 @@ internal sealed class LauncherUpdateInstallerForm : Form
                 : T("更新完成，Hub 已重新启动", "Update complete. Hub has restarted.");
             _result.Text = T("项目和偏好设置已保留。更新日志：", "Projects and preferences have been preserved. Update log: ") + Environment.NewLine + _plan.WorkspaceRoot;
             _progress.Style = ProgressBarStyle.Continuous;
-            _progress.Value = 1000;
+            _progress.Value = _progress.Maximum;
             // This must be set before Close, or the FormClosing handler would cancel the close.
             _finished = true;
             Close();
